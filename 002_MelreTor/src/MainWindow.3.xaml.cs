@@ -1,0 +1,56 @@
+using System;
+using System.Drawing.Imaging;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Diagnostics.CodeAnalysis;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon.Primitives;
+using System.Windows.Media.Animation;
+using System.Windows.Media.TextFormatting;
+using System.Windows.Threading;
+using System.Windows.Media.Effects;
+
+using PRIBENIXDesktop.Data;
+using MelreTor.Pages;
+using MelreTor.Reports.FloorplanDDN;
+using MelreTor.Reports.FloorplanPODDN;
+using MelreTor.Reports.WarrantyReports;
+using CefSharp;
+using CefSharp.Wpf;
+using System.ComponentModel.Design;
+
+namespace MelreTor
+{
+    /// <summary>
+    /// MainWindow
+    /// </summary>
+       [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    public partial class MainWindow : Window
+    {
+        /// <summary>
+        /// Turns a stored last-sync timestamp into text like "Jan 5, 2024 at 3:07 PM"; input that
+        /// neither parse accepts is returned unchanged.
+        /// </summary>
+        private static string FormatCustomerLastSyncDisplay(string lastSynced)
+        {
+            // The invariant ISO-style parse runs first, and only on failure is the user's regional
+            // format tried. RoundtripKind keeps any UTC or offset marker as the value's Kind, and
+            // no time zone conversion is applied before display.
+            if (!DateTime.TryParse(lastSynced, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out var utc)
+                && !DateTime.TryParse(lastSynced, System.Globalization.CultureInfo.CurrentCulture,
+                    System.Globalization.DateTimeStyles.None, out utc))
+            {
+                return lastSynced;
+            }
+
+            // en-US is fixed so month names and AM/PM match the English separator regardless of
+            // the machine's locale.
+            var culture = System.Globalization.CultureInfo.GetCultureInfo("en-US");
+            return utc.ToString("MMM d, yyyy", culture) + " at " + utc.ToString("h:mm tt", culture);
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using System;
+using System.Security.Policy;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Media.Animation;
+using CefSharp;
+using MelreTor.Configurations;
+using MelreTor.Managers;
+using MelreTor.Services;
+using MelreTor.Utilities;
+using MelreTor.Windows;
+using Sentry;
+namespace MelreTor;
+
+public partial class MainWindow : Window
+{
+    private async Task RunRecordValidationForAddressAsync(string address, bool showErrorIfNotExportable)
+    {
+        string script = GetValidationScriptForAddress(address);
+
+        if (script == null)
+        {
+            if (showErrorIfNotExportable)
+            {
+                ToastService.Instance.ShowToast("QuickBooks", "This page is not an exportable record type. Open an invoice, payment, quote, purchase order, or bill to validate.", ToastType.Error);
+            }
+            return;
+        }
+
+        if (!webBrowser.CanExecuteJavascriptInMainFrame)
+        {
+            if (showErrorIfNotExportable)
+            {
+                ToastService.Instance.ShowToast("QuickBooks", "The current page is not ready for validation. Try again in a moment.", ToastType.Error);
+            }
+            return;
+        }
+
+        await webBrowser.EvaluateScriptAsync(Configurations.Scripts.MainWindowActions);
+        await webBrowser.EvaluateScriptAsync(script);
+    }
+}

@@ -1,0 +1,5 @@
+namespace MelreTor;
+
+public partial class MainWindowHelper
+{
+}

@@ -1,0 +1,51 @@
+using CefSharp;
+using CefSharp.Wpf;
+using Microsoft.CSharp.RuntimeBinder;
+using MaterialDesignThemes.Wpf; 
+using Microsoft.Win32;
+using QBFC16Lib;
+using RestSharp;
+using Sentry;
+using PRIBENIXViewModel;
+using MelreTor.Data.Models;
+using MelreTor.Data.Services;
+using MelreTor.Data.ServicesWrapper;
+using PRIBENIXModels.Models;
+using PRIBENIXModels.POCOs;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.IO.Compression;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.ServiceProcess;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Identity.Client;
+using Sentry.Protocol;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
+using System.IO.Pipes;
+using MelreTor.Core;
+using PRIBENIXMessaging.Messages;
+namespace MelreTor
+{
+    public partial class MainWindowHelper
+    {
+        /// <summary>
+        /// Entry point for a bill export. Null hierarchies is passed through unchanged, so it is
+        /// left to the shared overload to handle bills with no grouping.
+        /// </summary>
+        public dynamic ProcessBillData(dynamic bill, List<dynamic> items, List<dynamic> hierarchies = null)
+        {
+            // The context is disposed when the using block exits, so the connection lasts only for
+            // this one bill.
+            using (var context = new QBConnectionContext())
+            {
+                // Returning inside the using still disposes the context after the shared routine
+                // finishes.
+                return ProcessBillData(bill, items, hierarchies, "Exporting Bill to QuickBooks", null, context);
+            }
+        }
+    }
+}
