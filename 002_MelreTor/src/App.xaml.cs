@@ -1,6 +1,7 @@
 using CefSharp;
 using CefSharp.Wpf;
 using Sentry;
+using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 

@@ -1,4 +1,5 @@
 using CefSharp;
+using System.IO;
 using MelreTor.Core.Services;
 using MelreTor.Services;
 

@@ -1,6 +1,5 @@
 using CefSharp;
 using CefSharp.Wpf;
-using RestSharp;
 using Sentry;
 using System;
 using System.Linq;
@@ -14,7 +13,6 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using SmartPersonalBackup;
 using System.Windows.Controls.Ribbon;
 using Microsoft.Xaml.Behaviors;
 using MaterialDesignThemes.Wpf;
@@ -25,7 +23,6 @@ using System.Net.Sockets;
 using System.Configuration;
 using MelreTor.Services;
 using Microsoft.Win32;
-using MelreTor.Core.Models;
 using System.Diagnostics;
 using System.Globalization;
 

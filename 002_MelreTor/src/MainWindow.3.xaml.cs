@@ -14,11 +14,6 @@ using System.Windows.Media.TextFormatting;
 using System.Windows.Threading;
 using System.Windows.Media.Effects;
 
-using PRIBENIXDesktop.Data;
-using MelreTor.Pages;
-using MelreTor.Reports.FloorplanDDN;
-using MelreTor.Reports.FloorplanPODDN;
-using MelreTor.Reports.WarrantyReports;
 using CefSharp;
 using CefSharp.Wpf;
 using System.ComponentModel.Design;

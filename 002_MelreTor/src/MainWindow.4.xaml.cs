@@ -1,19 +1,15 @@
 using CefSharp;
 using MelreTor.Services;
 using MelreTor.Core.Services;
-using MelreTor.Pages.CloudSignIn;
-using SSCloud.Desktop.Services;
 using System;
 using System.Diagnostics;
 using System.IO.Ports;
 using System.Threading.Tasks;
 using System.Windows;
-using MelreTor.Core.Protocols;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Linq;
 using System.Collections.Generic;
-using GpsComPort = MelreTor.Core.Services.GpsComPort;
 
 namespace MelreTor
 {

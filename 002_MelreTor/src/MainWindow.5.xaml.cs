@@ -23,7 +23,7 @@ namespace MelreTor
             string accountingPlatform = accountingPlatformTask.Result.ToString();
             if(accountingPlatform != "QuickBooks Desktop")
             {
-                ModalService.Instance.ShowDismissibleModal(title: "Error", dismissText: "Okay", message: "This action is not permitted while your accounting platform is not set to QuickBooks Desktop.");
+                ModalService.Instance.ShowDismissibleModal(mainMessage: "Error", buttonText: "Okay", subMessage: "This action is not permitted while your accounting platform is not set to QuickBooks Desktop.");
                 return;
             }
 
@@ -31,7 +31,7 @@ namespace MelreTor
 
             if(exportRecordType == ExportRecordType.None)
             {
-                ModalService.Instance.ShowDismissibleModal(title: "Error", dismissText: "Okay", message: "Please open an invoice, payment, quote, purchase order, or bill you wish to export to QuickBooks Desktop");
+                ModalService.Instance.ShowDismissibleModal(mainMessage: "Error", buttonText: "Okay", subMessage: "Please open an invoice, payment, quote, purchase order, or bill you wish to export to QuickBooks Desktop");
                 return;
             }
 
@@ -54,6 +54,29 @@ namespace MelreTor
                     await DoExportToQuickBooks(exportRecordType);
                 }),
                 null);
+        }
+
+        /// <summary>
+        /// Starts the page's export for the open record type. The page reports progress and the
+        /// outcome through its own dialog calls.
+        /// </summary>
+        private async Task DoExportToQuickBooks(ExportRecordType exportRecordType)
+        {
+            ModalService.Instance.ShowModal("Exporting to QuickBooks", "Gathering data...");
+
+            // None never gets here: the click handler returns before confirming.
+            string script = exportRecordType switch
+            {
+                ExportRecordType.Invoice => "DataHandler.ExportInvoiceData()",
+                ExportRecordType.Payment => "DataHandler.ExportPaymentData()",
+                ExportRecordType.Quote => "DataHandler.ExportQuoteData()",
+                ExportRecordType.PurchaseOrder => "DataHandler.ExportPurchaseOrderData()",
+                _ => "DataHandler.ExportBillData()",
+            };
+
+            // Defines DataHandler in the page, the same way record validation does.
+            await webBrowser.EvaluateScriptAsync(Configurations.Scripts.MainWindowActions);
+            await webBrowser.EvaluateScriptAsync(script);
         }
 
         /// <summary>

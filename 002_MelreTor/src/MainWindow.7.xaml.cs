@@ -5,10 +5,7 @@ using System.Windows;
 using System.Windows.Media.Animation;
 using CefSharp;
 using MelreTor.Configurations;
-using MelreTor.Managers;
 using MelreTor.Services;
-using MelreTor.Utilities;
-using MelreTor.Windows;
 using Sentry;
 namespace MelreTor;
 

@@ -12,7 +12,7 @@ namespace MelreTor
         {
             // Skips validation when the address has not changed from the previous one.
             if (address == _previousAddress) return;
-            await RunRecordValidationForAddressAsync(address);
+            await RunRecordValidationForAddressAsync(address, false);
         }
 
         // User-initiated record validation triggered from the menu
@@ -29,7 +29,7 @@ namespace MelreTor
                 return;
             }
             string address = webBrowser.Address;
-            await RunRecordValidationForAddressAsync(address, isUserInitiated: true);
+            await RunRecordValidationForAddressAsync(address, showErrorIfNotExportable: true);
         }
 
         /// <summary>

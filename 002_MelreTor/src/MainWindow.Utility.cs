@@ -11,8 +11,6 @@ namespace MelreTor
     using System.Windows.Controls;
     using MelreTor.Services;
     using MelreTor.Core.Services;
-    using MelreTor.Core.Entities;
-    using MelreTor.Core.Models;
     using System.Text.Json;
 
     public partial class MainWindowHelper

@@ -18,16 +18,6 @@ namespace MelreTor
     public partial class MainWindowHelper
     {
         /// <summary>
-        /// This record contains all the reference accounts to be used when creating an item in QuickBooks
-        /// </summary>
-        public partial record AccountReferences(
-            AccountService.Account IncomeAccount,
-            AccountService.Account InventoryAssetAccount,
-            AccountService.Account AssetAccount,
-            AccountService.Account CogsAccount,
-            AccountService.Account ExpenseAccount);
-
-        /// <summary>
         /// Reads the file version of the running assembly from its location on disk.
         /// </summary>
         public string GetDesktopSoftwareVersion() => System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion;

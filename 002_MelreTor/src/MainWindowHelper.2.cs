@@ -100,7 +100,7 @@ namespace MelreTor
                         {
                             // A class with a ListID is updated; one without is created and
                             // reported as new.
-                            Class? classrec = Utils.FromDynamicObject(customerRec.ClassRecord);
+                            Class? classrec = Class.FromDynamicObject(customerRec.ClassRecord);
                             string cacheKeyClass = "class_" + classrec.ClassQbdlistID;
 
                             // A null ListID yields the key "class_" and is never treated as
@@ -145,7 +145,7 @@ namespace MelreTor
                         {
                             // Unlike a class, an existing type is used as is without a call to
                             // update it.
-                            CustomerType? customertype = Utils.FromDynamicObject(customerRec.CustomerType);
+                            CustomerType? customertype = CustomerType.FromDynamicObject(customerRec.CustomerType);
                             string cacheKeyType = "customertype_" + customertype.TypeQbdlistID;
 
                             if (customertype.TypeQbdlistID != null && entityCache.ContainsKey(cacheKeyType))
@@ -183,7 +183,7 @@ namespace MelreTor
                         {
                             // A sales tax must already exist; a missing one stops the whole chain
                             // instead of being created.
-                            SalesTax? salesTaxRec = Utils.FromDynamicObject(customerRec.SalesTaxRecord);
+                            SalesTax? salesTaxRec = SalesTax.FromDynamicObject(customerRec.SalesTaxRecord);
 
                             string? salesTaxEditSequence = SalesTaxService.GetEditSequenceByListID(salesTaxRec.SalesTaxQbdlistID, qbContext);
                             // Combined rates are looked up as groups, replacing the result of the
@@ -210,7 +210,7 @@ namespace MelreTor
                         {
                             // Price levels and terms are only checked for existence, never
                             // created.
-                            PricingOption? priceRec = Utils.FromDynamicObject(customerRec.PricingOptionRecord);
+                            PricingOption? priceRec = PricingOption.FromDynamicObject(customerRec.PricingOptionRecord);
 
                             // Verify the Price Level exists in QB
                             if (PriceLevelService.GetEditSequenceByListID(priceRec.PricingOptionQbdlistID, qbContext) != null)
@@ -228,7 +228,7 @@ namespace MelreTor
                         // Check if the TermsRecord exists and assign to record if needed
                         if (Utils.ObjHasProperty(customerRec, "TermsRecord"))
                         {
-                            Terms? termsRec = Utils.FromDynamicObject(customerRec.TermsRecord);
+                            Terms? termsRec = Terms.FromDynamicObject(customerRec.TermsRecord);
 
                             // Verify the Terms record exists in QB
                             if (TermsService.GetEditSequenceByListID(termsRec.TermsQbdlistID, qbContext) != null)

@@ -3,15 +3,8 @@ using CefSharp.Wpf;
 using Microsoft.CSharp.RuntimeBinder;
 using MaterialDesignThemes.Wpf; 
 using Microsoft.Win32;
-using QBFC16Lib;
-using RestSharp;
 using Sentry;
-using PRIBENIXViewModel;
-using MelreTor.Data.Models;
 using MelreTor.Data.Services;
-using MelreTor.Data.ServicesWrapper;
-using PRIBENIXModels.Models;
-using PRIBENIXModels.POCOs;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.IO.Compression;
@@ -21,13 +14,9 @@ using System.ServiceProcess;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Identity.Client;
 using Sentry.Protocol;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 using System.IO.Pipes;
 using MelreTor.Core;
-using PRIBENIXMessaging.Messages;
 namespace MelreTor
 {
     public partial class MainWindowHelper

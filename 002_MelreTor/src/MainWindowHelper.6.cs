@@ -1,8 +1,6 @@
 using MelreTor.Core.Services;
 using MelreTor.Data;
 using MelreTor.Data.Classes;
-using MelreTor.Data.Comparing;
-using MelreTor.Data.Parsers;
 using MelreTor.Data.Services;
 using System;
 using System.Collections.Generic;

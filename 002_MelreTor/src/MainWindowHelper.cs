@@ -10,7 +10,7 @@ using MelreTor.Core.Services;
 
 namespace MelreTor
 {
-    public class MainWindowHelper
+    public partial class MainWindowHelper
     {
         public TextBlock rightStatusBarTextBlock;
         public ProgressBar rightStatusBarProgressBar;
@@ -42,7 +42,7 @@ namespace MelreTor
         /// </summary>
         public dynamic ProcessPaymentData(List<dynamic> payments)
         {
-            ModalService.Instance.UpdateModal(title: "Exporting Payment to QuickBooks", message: "Processing data...");
+            ModalService.Instance.UpdateModal(mainMessage: "Exporting Payment to QuickBooks", subMessage: "Processing data...");
             var result = new { payments = new List<dynamic>() };
 
             try {

@@ -15,6 +15,7 @@ namespace MelreTor.Tests
             var oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             var oldMax = LogService.MaxLogFileSizeBytes;
             var home = Path.Combine(Path.GetTempPath(), "melretor-log-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
             try
             {
@@ -37,7 +38,7 @@ namespace MelreTor.Tests
             {
                 LogService.MaxLogFileSizeBytes = oldMax;
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfigHome);
-                if (Directory.Exists(home)) Directory.Delete(home, true);
+                Directory.Delete(home, true);
             }
         }
     }

@@ -1,5 +1,3 @@
-using MelreTor.Core.Models.Invoice;
-
 namespace MelreTor.Data.Classes
 {
     /// <summary>
@@ -65,7 +63,7 @@ namespace MelreTor.Data.Classes
             // Nested records are rebuilt through their own FromDynamicObject rather than assigned
             // directly.
             if (Utils.ObjHasProperty(obj, "QbItem"))
-                QbItem = QbItem.FromDynamicObject(obj.QbItem);
+                QbItem = global::MelreTor.Data.Classes.QbItem.FromDynamicObject(obj.QbItem);
             if (Utils.ObjHasProperty(obj, "ClassObject"))
                 ClassObject = Class.FromDynamicObject(obj.ClassObject);
             if (Utils.ObjHasProperty(obj, "TotalCost"))

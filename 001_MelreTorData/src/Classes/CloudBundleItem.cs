@@ -1,5 +1,3 @@
-using MelreTor.Core.Models;
-
 namespace MelreTor.Data.Classes
 {
     /// <summary>

@@ -1,4 +1,3 @@
-using MelreTor.Logger.Services;
 using System;
 using System.Linq;
 

@@ -1,5 +1,4 @@
 using MelreTor.Core.Services;
-using MelreTor.Core.Classes;
 using MelreTor.Data.Services;
 using System.Text.Json.Serialization;
 using System.Xml;

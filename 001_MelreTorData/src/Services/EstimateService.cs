@@ -287,7 +287,7 @@ namespace MelreTor.Data.Services
             {
                 new
                 {
-                    key = "IncludeLineItems",
+                    field = "IncludeLineItems",
                     value = "true"
                 }
             };
@@ -447,10 +447,11 @@ namespace MelreTor.Data.Services
                 // stays current while its bundle components follow, and a plain line moves the
                 // index on by one.
                 var estLineRet = estimate.LineRets[estLineRetIndex];
-                // A non-bundled item after a bundle means the group is finished, so the index
-                // moves past the group line before this item is matched. Without this step the
-                // item would be matched against the group line again.
-                if (item.BundleSeries == 0 && currentBundleHeader.Length > 0)
+                // An item of another series after a bundle (a non-bundled item, or the next
+                // bundle's header) means the group is finished, so the index moves past the group
+                // line before this item is matched. Without this step the item would be matched
+                // against the group line again.
+                if (currentBundleHeader.Length > 0 && item.BundleSeries != quote.QuoteItems[i - 1].BundleSeries)
                 {
                     estLineRetIndex += 1;
                     estLineRet = estimate.LineRets[estLineRetIndex];

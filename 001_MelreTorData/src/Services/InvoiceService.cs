@@ -140,7 +140,7 @@ public class InvoiceService
     /// </summary>
     public static string BuildInvoiceAddRqXML(Invoice invoice, Customer customer)
     {
-        Settings settings = QuickBooksSettingsService.Instance.GetPreferences(false);
+        var settings = QuickBooksSettingsService.Instance.GetPreferences(false);
         
         XmlDocument xmlDoc = new XmlDocument();
 
@@ -370,7 +370,7 @@ public class InvoiceService
             return null;
         }
 
-        List<object> additionalParams = [new KeyValuePair<string, string>("IncludeLineItems", "true")];
+        List<object> additionalParams = [new { field = "IncludeLineItems", value = "true" }];
         string sXmlStr = QuickBooksService.GetQuickBooksQueryXmlString("InvoiceQueryRq", "TxnID", listID, additionalParams);
         string sResponse = QuickBooksService.GetQuickBooksResponseString(sXmlStr);
 
@@ -524,7 +524,7 @@ public class InvoiceService
             return;
         }
 
-        Settings settings = QuickBooksSettingsService.Instance.GetPreferences(false);
+        var settings = QuickBooksSettingsService.Instance.GetPreferences(false);
 
         XmlDocument xmlDoc = new XmlDocument();
 
@@ -552,13 +552,13 @@ public class InvoiceService
             InvoiceItem invItem = cloudInvoice.InvoiceItems[itemIdx];
             // groupIdx points at the returned line that matches the current cloud item. It only
             // moves forward: past a plain line once that line is written, or past a group when the
-            // first non-bundle item follows it.
+            // first item of another series follows it.
             LineRet lineRet = invoice.LineRets[groupIdx];
 
-            // A non-empty bundleRef means the previous items belonged to a group. An item with
-            // BundleSeries 0 ends that group, so this moves on to the next returned line before
-            // the item is handled.
-            if(invItem.BundleSeries == 0 && bundleRef.Length > 0)
+            // A non-empty bundleRef means the previous items belonged to a group. An item of
+            // another BundleSeries (0, or the next bundle's) ends that group, so this moves on to
+            // the next returned line before the item is handled.
+            if(bundleRef.Length > 0 && invItem.BundleSeries != cloudInvoice.InvoiceItems[itemIdx - 1].BundleSeries)
             {
                 groupIdx++;
                 lineRet = invoice.LineRets[groupIdx];

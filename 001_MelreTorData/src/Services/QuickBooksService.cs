@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Xml;
 using Interop.QBXMLRP2Lib;
 using MelreTor.Core.Services;
-using MelreTor.Core.Configuration;
 
 namespace MelreTor.Data.Services
 {

@@ -1,5 +1,0 @@
-namespace MelreTor;
-
-public partial class MainWindowHelper
-{
-}
