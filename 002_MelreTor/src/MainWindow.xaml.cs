@@ -288,11 +288,11 @@ namespace MelreTor
         {
             // These compares are exact and ordinal. Any other domain, including null after a
             // reset, gets the combined title.
-            if (string.Equals(Properties.Settings.Default.ApplicationDomain, "telvilio"))
+            if (string.Equals(Properties.Settings.Default.ApplicationDomain, "smartservice365"))
             {
                 Title = "Smart Service CLOUD";
             }
-            else if (string.Equals(Properties.Settings.Default.ApplicationDomain, "selnovan"))
+            else if (string.Equals(Properties.Settings.Default.ApplicationDomain, "serviceprobono"))
             {
                 Title = "Service Pro Bono";
             }
