@@ -450,7 +450,7 @@ function StringIsEmpty(str) {
 						// Important: Setting UoM reference depends on Units of Measure being imported first
 						let uomid = 2
 						if (record.UnitOfMeasureSetRef && record.UnitOfMeasureSetRef.length > 0) {
-							const matchingUom = window.DataImporter.RecordSets['Unit of Measure'].find(x => x.UomqbdlistID === record.UnitOfMeasureSetRef)
+							const matchingUom = window.DataImporter.RecordSets['Unit of Measure']?.find(x => x.UomqbdlistID === record.UnitOfMeasureSetRef)
 							if (matchingUom) uomid = matchingUom.UomID
 						}
 
