@@ -134,6 +134,13 @@ namespace Interop.QBXMLRP2Lib
                 new XElement("EditSequence", ++_counter),
                 add.Elements().Select(Convert));
             if (!isTxn) Name(ret, type);
+            if (type == "PriceLevel")
+            {
+                // A price level is kept with its type, and its per-item prices as their Ret.
+                foreach (var line in ret.Elements("PriceLevelPerItem")) line.Name = "PriceLevelPerItemRet";
+                ret.Add(new XElement("PriceLevelType", ret.Element("PriceLevelFixedPercentage") != null ? "FixedPercentage" : "PerItem"));
+            }
+
             Records.Add(ret);
             return ret;
         }
@@ -324,6 +331,15 @@ namespace Interop.QBXMLRP2Lib
                         break;
                     default:
                         throw new QbError("3000", $"The filter {filter.Key} of {rq.Name} is not handled by this QuickBooks stand-in.");
+                }
+            }
+
+            // A list query that names no record and no ActiveStatus answers the active records only.
+            if (ListTypes.Contains(type) || type is "Item" or "Terms")
+            {
+                if (!rq.Elements().Any(e => e.Name.LocalName is "ListID" or "FullName" or "ActiveStatus"))
+                {
+                    found = found.Where(r => (string?)r.Element("IsActive") != "false").ToList();
                 }
             }
 

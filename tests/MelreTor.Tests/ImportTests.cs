@@ -288,6 +288,10 @@ namespace MelreTor.Tests
                 Assert.DoesNotContain(Set(set), r => r.ToString().Contains(name));
             }
 
+            var account = Unique("Inactive");
+            Add("Account", new XElement("Name", account), new XElement("AccountType", "AccountsReceivable"), new XElement("IsActive", "false"));
+            Assert.DoesNotContain(Set("AR Accounts"), r => r.ToString().Contains(account));
+
             var method = Unique("Inactive");
             Add("PaymentMethod", new XElement("Name", method), new XElement("IsActive", "false"));
             Assert.DoesNotContain(method, App.QuickBooksDesktopPaymentMethodsJson());
