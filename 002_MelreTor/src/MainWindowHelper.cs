@@ -37,8 +37,8 @@ namespace MelreTor
             MessageBox.Show("There was a problem attempting to communicate with your QuickBooks Desktop software:\r\n\r\n" + response + "\r\n\r\nPlease make sure your QuickBooks Desktop software is running on this computer and opened to your company data file.", "QuickBooks Desktop");
         }
         /// <summary>
-        /// Returns an object with success, an optional message, and exportedPaymentQRIDs holding
-        /// paymentID and paymentQbdlistID pairs.
+        /// Returns an object with success, an optional error, and result holding PaymentID and
+        /// ListID pairs.
         /// </summary>
         public dynamic ProcessPaymentData(List<dynamic> payments)
         {
@@ -60,7 +60,7 @@ namespace MelreTor
 
                     payment.PaymentQbdlistID = PaymentService.Create(payment);
 
-                    result.payments.Add(new { paymentID=payment.PaymentID, paymentQbdlistID=payment.PaymentQbdlistID });
+                    result.payments.Add(new { PaymentID=payment.PaymentID, ListID=payment.PaymentQbdlistID });
                 }
 
                 ModalService.Instance.HideModal();
@@ -71,10 +71,10 @@ namespace MelreTor
                 ModalService.Instance.HideModal();
                 // The partial result is returned on failure, so the caller learns which payments
                 // were created before the failing one and can record their new ids.
-                return new { success = false, message = ex.Message, exportedPaymentQRIDs = result };
+                return new { success = false, error = ex.Message, result };
             }
 
-            return new { success = true, exportedPaymentQRIDs = result };
+            return new { success = true, result };
         }
     }
 }
