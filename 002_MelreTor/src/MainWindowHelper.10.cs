@@ -11,9 +11,9 @@ namespace MelreTor
     public partial class MainWindowHelper
     {
         /// <summary>
-        /// Exports one invoice and returns an anonymous object with success, an optional message
-        /// and createdLists. Setup failures are returned rather than thrown, and createdLists
-        /// always holds whatever was created before the failure.
+        /// Exports one invoice and returns an anonymous object with success, an optional error
+        /// and result. Setup failures are returned rather than thrown, and result always holds
+        /// whatever was created before the failure.
         /// </summary>
         private object ProcessInvoiceData(dynamic invoice, List<dynamic> items, List<dynamic> hierarchy, string dialogTitle, Dictionary<string, object> sharedCache, MelreTor.Data.Services.QBConnectionContext qbContext = null)
         {
@@ -50,6 +50,7 @@ namespace MelreTor
                 items = new List<object>(),
                 itemBalances = new List<object>(),
                 invoices = new List<object>(),
+                tax = new List<object>(),
                 classes = new List<object>(),
                 vendors = new List<object>(),
                 customertypes = new List<object>(),
@@ -99,7 +100,7 @@ namespace MelreTor
                         }
                         // The modal is already hidden above, so the caller only has to read the
                         // result.
-                        return new { success = false, message = result.ErrorMessage, createdLists = allCreatedLists };
+                        return new { success = false, error = result.ErrorMessage, result = allCreatedLists };
                     }
 
                     if (lastCustomerId != null)
@@ -196,7 +197,7 @@ namespace MelreTor
                             }
                             LogService.Log("ProcessInvoiceData", $"Class {invoiceObject.ClassObject.ClassName} doesn't exist, creating");
                             var listId = ClassService.Create(invoiceObject.ClassObject, qbContext);
-                            allCreatedLists.classes.Add(new { Id = invoiceObject.ClassObject.ClassID, ListID = listId });
+                            allCreatedLists.classes.Add(new { ClassID = invoiceObject.ClassObject.ClassID, ListID = listId });
                         }
 
                         // The class is marked as handled for the rest of the batch, whichever
@@ -251,7 +252,7 @@ namespace MelreTor
                     var customer = processedCustomers.Last();
                     string pushedInvoiceId = InvoiceService.Create(invoiceObject, customer, qbContext);
                     LogService.Log("ProcessInvoiceData", "Created Invoice " + pushedInvoiceId);
-                    allCreatedLists.invoices.Add(new { Id = invoice.InvoiceID, TxnID = pushedInvoiceId });
+                    allCreatedLists.invoices.Add(new { InvoiceID = invoice.InvoiceID, ListID = pushedInvoiceId });
 
                     // Update quantities on hand
                     if (!isBatchMode)
@@ -280,10 +281,10 @@ namespace MelreTor
                 LogService.Log("ProcessInvoiceData", ex.Message);
                 // Any exception ends the export with success false, keeping the records created up
                 // to that point.
-                return new { success = false, message = ex.Message, createdLists = allCreatedLists };
+                return new { success = false, error = ex.Message, result = allCreatedLists };
             }
 
-            return new { success = true, createdLists = allCreatedLists };
+            return new { success = true, result = allCreatedLists };
         }
     }
 }

@@ -85,7 +85,7 @@ namespace MelreTor
                                 success = false,
                                 error,
                                 result,
-                                index = i
+                                processedCount = i
                             };
                         }
 
@@ -108,11 +108,11 @@ namespace MelreTor
                 LogService.Log("ProcessBatchInvoiceData", ex.Message, false);
                 // Hide modal on exception
                 ModalService.Instance.HideModal();
-                // index is the number of invoice entries merged before the exception, not the loop
-                // counter i. It only matches the failing position if each earlier invoice added
-                // exactly one entry.
+                // processedCount is the number of invoice entries merged before the exception, not
+                // the loop counter i. It only matches the failing position if each earlier invoice
+                // added exactly one entry.
                 return new { success = false, error = ex.Message, result,
-                    index = result.invoices.Count };
+                    processedCount = result.invoices.Count };
             }
 
             return new { success = true, result };
