@@ -12,7 +12,7 @@ namespace MelreTor
     {
         /// <summary>
         /// Exports one quote as a QuickBooks Desktop estimate. Returns an anonymous object with
-        /// success, an optional message and data listing every record created along the way,
+        /// success, an optional error and result listing every record created along the way,
         /// including those created before a later step failed.
         /// </summary>
         public dynamic ProcessQuoteData(dynamic quote, List<dynamic> items, List<dynamic> hierarchy)
@@ -24,6 +24,7 @@ namespace MelreTor
                 customers = new List<dynamic>(),
                 items = new List<dynamic>(),
                 quotes = new List<dynamic>(),
+                tax = new List<dynamic>(),
                 classes = new List<dynamic>(),
                 customertypes = new List<dynamic>(),
                 terms = new List<dynamic>()
@@ -60,8 +61,8 @@ namespace MelreTor
                     return new 
                     { 
                         success = false, 
-                        message = hierarchyResult.ErrorMessage, 
-                        data 
+                        error = hierarchyResult.ErrorMessage, 
+                        result = data 
                     };
                 }
 
@@ -125,7 +126,7 @@ namespace MelreTor
                         }
                         string newClassId = ClassService.Create(quoteData.ClassObject);
                         // Maps the local ClassID to the new QuickBooks id for the caller.
-                        data.classes.Add(new { quoteData.ClassObject.ClassID, ClassId = newClassId});
+                        data.classes.Add(new { quoteData.ClassObject.ClassID, ListID = newClassId});
                     }
                 }
                 if (quoteData.SalesTaxObject != null)
@@ -170,7 +171,7 @@ namespace MelreTor
                     data.quotes.Add(new
                     {
                         QuoteID = quote.QuoteID,
-                        QuoteListID = quoteListID
+                        ListID = quoteListID
                     });
                 }
                 else
@@ -191,15 +192,15 @@ namespace MelreTor
                 return new
                 {
                     success = false,
-                    message = ex.Message,
-                    data
+                    error = ex.Message,
+                    result = data
                 };
             }
 
             return new
             {
                 success = true,
-                data
+                result = data
             };
         }
     }
