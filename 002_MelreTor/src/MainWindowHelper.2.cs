@@ -125,7 +125,7 @@ namespace MelreTor
                                     classrec.ClassQbdlistID = ClassService.Create(classrec, qbContext);
                                     // Records the pairing of the cloud ID with the new ListID so
                                     // the caller can save it.
-                                    result.NewClasses.Add(new { UniqueID = classrec.ClassID, QuickBooksID = classrec.ClassQbdlistID });
+                                    result.NewClasses.Add(new { ClassID = classrec.ClassID, ListID = classrec.ClassQbdlistID });
                                 }
 
                                 customer.ClassListId = classrec.ClassQbdlistID;
@@ -165,7 +165,7 @@ namespace MelreTor
                                     // Called without qbContext, unlike the other service calls
                                     // here.
                                     customertype.TypeQbdlistID = TypeService.CreateCustomerType(customertype);
-                                    result.NewCustomerTypes.Add(new { UniqueID = customertype.TypeID, QuickBooksID = customertype.TypeQbdlistID });
+                                    result.NewCustomerTypes.Add(new { TypeID = customertype.TypeID, ListID = customertype.TypeQbdlistID });
                                     customer.TypeListId = customertype.TypeQbdlistID;
                                 }
 
@@ -282,7 +282,7 @@ namespace MelreTor
                             customerListId = CustomerService.Create(customer, qbContext);
                             // Only newly created customers are reported here, with the cloud ID
                             // and the ListID returned.
-                            result.NewCustomers.Add(new { UniqueID = customerRec.CustomerID, QuickBooksListID = customerListId });
+                            result.NewCustomers.Add(new { CustomerID = customerRec.CustomerID, ListID = customerListId });
                         }
 
                         customer.CustomerQbdlistID = customerListId;

@@ -14,7 +14,7 @@ namespace MelreTor
     public partial class MainWindowHelper
     {
         /// <summary>
-        /// Collects on-hand stock levels for inventory line items into target as anonymous {ID,
+        /// Collects on-hand stock levels for inventory line items into target as anonymous {ItemID,
         /// BalanceOnHand} entries; any failure is only logged, so export results already in target
         /// are kept.
         /// </summary>
@@ -42,7 +42,7 @@ namespace MelreTor
                     // Results whose list ID was not requested are ignored.
                     if (qbListIdToLineItemId.TryGetValue(qbItem.ItemQbdlistID, out var lineItemId))
                     {
-                        target.Add(new {ID = lineItemId, BalanceOnHand = qbItem.BalanceOnHand});
+                        target.Add(new {ItemID = lineItemId, BalanceOnHand = qbItem.BalanceOnHand});
                     }
                 }
             }
@@ -53,7 +53,7 @@ namespace MelreTor
         }
 
         /// <summary>
-        /// Returns an {ID, ItemQbdlistID} entry only when a new item is created; reuse of an item
+        /// Returns an {ItemID, ListID} entry only when a new item is created; reuse of an item
         /// created earlier in the run and updates return null.
         /// </summary>
         public object? ProcessItem<T>(T? item, MainWindowHelper.AccountReferences accounts, string logCategory, string itemName, QBConnectionContext? qbContext = null, Dictionary<int, string>? createdItemListIds = null) where T : BaseItem
@@ -108,7 +108,7 @@ namespace MelreTor
                     createdItemListIds[item.QbItem.ItemID] = item.QbItem.ItemQbdlistID;
                 }
 
-                return new { ID = item.QbItem.ItemID, item.QbItem.ItemQbdlistID };
+                return new { item.QbItem.ItemID, ListID = item.QbItem.ItemQbdlistID };
             }
 
             // A null edit sequence means the stored list ID is not in the loaded accounting file,
