@@ -22,7 +22,7 @@ namespace MelreTor
         /// <returns>
         /// An object indicating the success status and the lists of created or updated customers, vendors, customer types, classes, items, bills, bill items, and item balances:
         /// <para>- success (<c>bool</c>): True if all processing succeeded; otherwise, false.</para>
-        /// <para>- result: Contains created/updated QuickBooks entities if successful; on failure, message and exportedEntities are returned instead.</para>
+        /// <para>- result: Contains created/updated QuickBooks entities, also on failure, when error holds the message.</para>
         /// </returns>
         /// <remarks>
         /// <para>This method performs necessary exports or updates to QuickBooks using respective web service connectors, ensuring all dependencies for the bill are properly exported.</para>
@@ -126,7 +126,7 @@ namespace MelreTor
                                         {
                                             ModalService.Instance.HideModal();
                                         }
-                                        return new { success = false, message = hierarchyResult.ErrorMessage, exportedEntities };
+                                        return new { success = false, error = hierarchyResult.ErrorMessage, result = exportedEntities };
                                     }
 
                                     // Update cache with processed customer list
@@ -320,7 +320,7 @@ namespace MelreTor
                         var createResult = (billToProcess.BillReceived
                             ? BillService.Create(billToProcess)
                             : ItemReceiptService.Create(billToProcess));
-                        exportedEntities.bills.Add(new { BillID = billToProcess.BillID, TxnID = createResult.TxnID });
+                        exportedEntities.bills.Add(new { BillID = billToProcess.BillID, ListID = createResult.TxnID });
 
                         // Store line item references in billLines and exportedEntities
                         var maxItems = System.Math.Min(billLines.Count, createResult.LineTxnLineIDs.Count);
@@ -375,7 +375,7 @@ namespace MelreTor
                     {
                         ModalService.Instance.HideModal();
                     }
-                    return new { success = false, message = ex.Message, exportedEntities };
+                    return new { success = false, error = ex.Message, result = exportedEntities };
                 }
 
         }

@@ -93,21 +93,21 @@ namespace MelreTor
                             // The modal is hidden before every return, on success, failure and
                             // exception, so the dialog never outlives the call.
                             ModalService.Instance.HideModal();
-                            // Responses still carries everything gathered from bills before index
+                            // result still carries everything gathered from bills before index
                             // i, so the caller can see what was already created before the
-                            // failure. FailedBillIndex is zero-based while the message counts from
-                            // 1.
+                            // failure. processedCount is the number of bills before the failing one,
+                            // while the message counts from 1.
                             return new
                             {
-                                Success = false,
-                                ErrorMessage = string.Format(
+                                success = false,
+                                error = string.Format(
                                     "Failed on bill {0} of {1}: {2}", 
                                     i+1, 
                                     batchData.Count, 
                                     result.error
                                 ),
-                                Responses = resp,
-                                FailedBillIndex = i
+                                result = resp,
+                                processedCount = i
                             };
                         }
                         
@@ -137,24 +137,24 @@ namespace MelreTor
                 LogService.Log("ProcessBatchBillData", batchEx.Message, false);
                 ModalService.Instance.HideModal();
                 
-                // In the catch path FailedBillIndex is resp.bills.Count, the number of bills
+                // In the catch path processedCount is resp.bills.Count, the number of bills
                 // already collected, so it points at the failing bill only if every earlier bill
                 // added exactly one entry to bills. An exception thrown after the loop would also
                 // land here.
                 return new
                 {
-                    Success = false,
-                    ErrorMessage = batchEx.Message,
-                    Responses = resp,
-                    FailedBillIndex = resp.bills.Count
+                    success = false,
+                    error = batchEx.Message,
+                    result = resp,
+                    processedCount = resp.bills.Count
                 };
             }
             
             // Return success with all the collected data
             return new
             {
-                Success = true,
-                Responses = resp
+                success = true,
+                result = resp
             };
         }
     }
