@@ -91,8 +91,8 @@ namespace MelreTor
                             {
                                 success = false,
                                 error = $"Failed on purchase order {i + 1} of {batchData.Count}: {result.error}",
-                                newData = newData,
-                                runFailureIndex = i
+                                result = newData,
+                                processedCount = i
                             };
                         }
 
@@ -121,15 +121,15 @@ namespace MelreTor
                 // Hide modal on exception
                 ModalService.Instance.HideModal();
                 
-                // The exception index is the count of aggregated purchase orders, which equals the
+                // processedCount here is the count of aggregated purchase orders, which equals the
                 // failing order's position only if each earlier order added exactly one purchase
                 // order record.
                 return new
                 {
                     success = false,
                     error = unexpectedError.Message,
-                    newData = newData,
-                    runFailureIndex = newData.purchaseOrders.Count
+                    result = newData,
+                    processedCount = newData.purchaseOrders.Count
                 };
             }
 
@@ -137,7 +137,7 @@ namespace MelreTor
             return new
             {
                 success = true,
-                data = newData
+                result = newData
             };
         }
     }

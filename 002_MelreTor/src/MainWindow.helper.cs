@@ -151,7 +151,7 @@ namespace MelreTor
                                 {
                                     success = false,
                                     error = customerResult.ErrorMessage,
-                                    webEntities = newlyCreatedEntities
+                                    result = newlyCreatedEntities
                                 };
                             }
 
@@ -266,7 +266,7 @@ namespace MelreTor
                     string msg = $"No vendor associated with Purchase Order {qbPurchaseOrder.PurchaseOrderNumber}";
                     LogService.Log("ProcessPurchaseOrderData", msg, false);
                     // Items have already been processed at this point. Any items created in
-                    // QuickBooks before this throw are still returned in webEntities.
+                    // QuickBooks before this throw are still returned in result.
                     throw new Exception(msg);
                 }
 
@@ -308,8 +308,8 @@ namespace MelreTor
                             // Track newly created vendor for web sync
                             newlyCreatedEntities.vendors.Add(new
                             {
-                                vendorID = qbPurchaseOrder.VendorID,
-                                qbdListID = vendorListID
+                                VendorID = qbPurchaseOrder.VendorID,
+                                ListID = vendorListID
                             });
                         }
                     }
@@ -346,8 +346,8 @@ namespace MelreTor
                     // Track newly created purchase order for web sync
                     newlyCreatedEntities.purchaseOrders.Add(new
                     {
-                        purchaseOrderID = qbPurchaseOrder.PurchaseOrderID,
-                        qbdTxnID = createResult.TxnID
+                        PurchaseOrderID = qbPurchaseOrder.PurchaseOrderID,
+                        ListID = createResult.TxnID
                     });
 
                     // Track newly created purchase order items for web sync
@@ -361,9 +361,9 @@ namespace MelreTor
                         // Track the created item
                         newlyCreatedEntities.purchaseOrderItems.Add(new
                         {
-                            purchaseOrderItemID = qbItems[i].PurchaseOrderItemID,
-                            qbdTxnID = qbItems[i].TxnID,
-                            qbdTxnLineID = qbItems[i].TxnLineID
+                            PurchaseOrderItemID = qbItems[i].PurchaseOrderItemID,
+                            TxnID = qbItems[i].TxnID,
+                            TxnLineID = qbItems[i].TxnLineID
                         });
                     }
                 }
@@ -380,7 +380,7 @@ namespace MelreTor
                     MelreTor.Services.ModalService.Instance.HideModal();
                 }
 
-                return new { success = true, webEntities = newlyCreatedEntities };
+                return new { success = true, result = newlyCreatedEntities };
             }
             catch (Exception ex)
             {
@@ -392,7 +392,7 @@ namespace MelreTor
                     MelreTor.Services.ModalService.Instance.HideModal();
                 }
 
-                return new { success = false, error = ex.Message, webEntities = newlyCreatedEntities };
+                return new { success = false, error = ex.Message, result = newlyCreatedEntities };
             }
         }
     }
