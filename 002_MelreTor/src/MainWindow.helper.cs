@@ -231,7 +231,7 @@ namespace MelreTor
 
                 foreach (var item in items)
                 {
-                    var qbItem = PurchaseOrderItem.FromDynamicObject(item);
+                    PurchaseOrderItem qbItem = PurchaseOrderItem.FromDynamicObject(item);
 
                     // Use customer ListID if it's empty and we have a matching ID
                     if (string.IsNullOrEmpty(qbItem.CustomerQbdlistID) && qbItem.CustomerID.HasValue)
