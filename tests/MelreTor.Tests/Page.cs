@@ -7,8 +7,8 @@ namespace MelreTor.Tests
 {
     /// <summary>
     /// Plays the page's side of the pribenixApp calls, as CefSharp hands values across: records as
-    /// ExpandoObjects, arrays as List&lt;object&gt;, whole numbers as int and others as double;
-    /// returned objects are read by their property names, as the browser sees them.
+    /// ExpandoObjects, arrays as List&lt;object&gt;, whole numbers as int and others as double, dates
+    /// as DateTime; returned objects are read by their property names, as the browser sees them.
     /// </summary>
     static class Page
     {
@@ -28,7 +28,7 @@ namespace MelreTor.Tests
             switch (value)
             {
                 case null: return null;
-                case string or bool or int: return value;
+                case string or bool or int or System.DateTime: return value;
                 case long or decimal or float or double:
                     var number = System.Convert.ToDouble(value);
                     return number == (int)number ? (int)number : number;
