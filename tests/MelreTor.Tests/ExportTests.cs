@@ -190,7 +190,7 @@ namespace MelreTor.Tests
         {
             var payment = Page.Record(new
             {
-                PaymentID = NewId(), customer.CustomerID, invoice.InvoiceID, Date = DateTime.Today, PaymentMethod = (string?)null, TotalAmount = 25.0,
+                PaymentID = NewId(), customer.CustomerID, invoice.InvoiceID, Date = DateTime.Today, PaymentMethod = "Paper Check", TotalAmount = 25.0,
                 RefNumber = NewId().ToString(), Memo = (string?)null, IsSplit = false, MerchantResponse = (string?)null, PaymentQbdlistID = listId,
             });
             payment.Customer = customer;
@@ -210,6 +210,7 @@ namespace MelreTor.Tests
             Assert.Equal((string)customer.CustomerQbdlistID, Ref(held, "CustomerRef"));
             Assert.Equal((string)invoice.InvoiceQbdlistID, held.Element("AppliedToTxnRet")!.Element("TxnID")!.Value);
             Assert.Equal(25m, decimal.Parse(held.Element("TotalAmount")!.Value));
+            Assert.Equal("Check", held.Element("PaymentMethodRef")!.Element("FullName")!.Value);
         }
 
         [Fact]
