@@ -7,7 +7,6 @@ namespace CefSharp
     public class JavascriptResponse
     {
         public bool Success { get; set; }
-        public string Message { get; set; }
         public object Result { get; set; }
     }
 
@@ -124,10 +123,6 @@ namespace CefSharp.Wpf
 {
     public class ChromiumWebBrowser : Control, IWebBrowser
     {
-        // The addresses navigated to, so Back and Forward move through them.
-        private readonly List<string> history = new List<string>();
-        private int current = -1;
-
         // Raised by the engine as a page logs and loads; with none, they are never raised.
         public event EventHandler<ConsoleMessageEventArgs> ConsoleMessage;
         public event EventHandler<LoadingStateChangedEventArgs> LoadingStateChanged;
@@ -135,31 +130,21 @@ namespace CefSharp.Wpf
         public IJavascriptObjectRepository JavascriptObjectRepository { get; } = new ObjectRepository();
         public IDownloadHandler DownloadHandler { get; set; }
 
-        public string Address
-        {
-            get => current < 0 ? null : history[current];
-            set
-            {
-                history.RemoveRange(current + 1, history.Count - current - 1);
-                history.Add(value);
-                current++;
-            }
-        }
+        public string Address { get; set; }
 
-        public bool CanGoBack => current > 0;
-        public bool CanGoForward => current < history.Count - 1;
+        // No page is ever loaded, so there is nowhere to go back or forward to.
+        public bool CanGoBack => false;
+        public bool CanGoForward => false;
 
         // No page is ever loaded, so no frame can run script.
         public bool CanExecuteJavascriptInMainFrame => false;
 
         public void Back()
         {
-            if (CanGoBack) current--;
         }
 
         public void Forward()
         {
-            if (CanGoForward) current++;
         }
 
         public void Reload(bool ignoreCache = false)
@@ -172,22 +157,15 @@ namespace CefSharp.Wpf
 
         public Task<JavascriptResponse> EvaluateScriptAsync(string script)
         {
-            return Task.FromResult(new JavascriptResponse
-            {
-                Success = false,
-                Message = "No browser engine is present, so the script was not run."
-            });
+            return Task.FromResult(new JavascriptResponse { Success = false });
         }
 
         private class ObjectRepository : IJavascriptObjectRepository
         {
-            private readonly Dictionary<string, object> objects = new Dictionary<string, object>();
-
             public JavascriptBindingSettings Settings { get; } = new JavascriptBindingSettings();
 
             public void Register(string name, object objectToBind, BindingOptions options = null)
             {
-                objects[name] = objectToBind;
             }
         }
     }

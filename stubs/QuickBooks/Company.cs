@@ -12,7 +12,7 @@ namespace Interop.QBXMLRP2Lib
         private static readonly string[] ListTypes =
         {
             "Account", "Class", "Customer", "CustomerType", "DateDrivenTerms", "Employee", "ItemDiscount", "ItemGroup",
-            "ItemInventory", "ItemInventoryAssembly", "ItemNonInventory", "ItemOtherCharge", "ItemSalesTax",
+            "ItemInventory", "ItemNonInventory", "ItemOtherCharge", "ItemSalesTax",
             "ItemSalesTaxGroup", "ItemService", "JobType", "PaymentMethod", "PriceLevel", "StandardTerms",
             "UnitOfMeasureSet", "Vendor",
         };
@@ -306,7 +306,6 @@ namespace Interop.QBXMLRP2Lib
                 {
                     case "ListID":
                     case "TxnID":
-                    case "RefNumber":
                     case "AccountType":
                     case "PaymentMethodType":
                         found = found.Where(r => r.Element(filter.Key) is { } value && values.Contains(value.Value)).ToList();

@@ -6,8 +6,6 @@ namespace Interop.QBXMLRP2Lib
 {
     public enum QBFileMode
     {
-        qbFileOpenSingleUser,
-        qbFileOpenMultiUser,
         qbFileOpenDoNotCare,
     }
 

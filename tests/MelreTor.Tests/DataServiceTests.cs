@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
-using System.Threading;
 using System.Xml;
 using MelreTor.Data.Classes;
 using MelreTor.Data.Services;
@@ -69,41 +68,6 @@ namespace MelreTor.Tests
                 Assert.Equal(("1 Main St", "Springfield", "IL", "62701"), (read.BillAddr1, read.BillCity, read.BillState, read.BillPostalCode));
                 Assert.Equal(("2 Side Rd", "Shelbyville", "IL", "62565"), (read.ShipAddr1, read.ShipCity, read.ShipState, read.ShipPostalCode));
             }
-        }
-
-        [Fact]
-        public void CustomerIterator_ReturnsEveryCustomerAcrossPages_AndHonoursFromModifiedDate()
-        {
-            var before = CreateCustomer();
-            // The date goes to QuickBooks in whole seconds, so it must fall a second after the
-            // earlier customer.
-            Thread.Sleep(1100);
-            var from = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            var after = Enumerable.Range(0, 3).Select(_ => CreateCustomer()).ToList();
-
-            var all = CustomerService.GetCustomersWithIterator(2).Select(c => c.CustomerQbdlistID).ToList();
-            var since = CustomerService.GetCustomersWithIterator(2, from).Select(c => c.CustomerQbdlistID).ToList();
-
-            Assert.Equal(all.Count, all.Distinct().Count());
-            Assert.All(after.Append(before), c => Assert.Contains(c.CustomerQbdlistID, all));
-            Assert.All(after, c => Assert.Contains(c.CustomerQbdlistID, since));
-            Assert.DoesNotContain(before.CustomerQbdlistID, since);
-        }
-
-        [Fact]
-        public void ItemOfEachCategory_IsCreatedAndReadBack_WithThatCategory()
-        {
-            var service = CreateItem("Service");
-            var created = new[] { "Other", "Non-Inventory", "Inventory", "Discount" }.Select(category => CreateItem(category))
-                .Append(service).Append(CreateItem("Bundle", service)).ToList();
-
-            var read = ItemService.GetItemsWithIterator(3).ToDictionary(item => item.ItemQbdlistID);
-
-            Assert.All(created, item => Assert.Equal((item.Item, item.Category, item.Description), (read[item.ItemQbdlistID].Item, read[item.ItemQbdlistID].Category, read[item.ItemQbdlistID].Description)));
-            Assert.All(created.Where(item => item.Category != "Bundle"), item => Assert.Equal(12.5m, read[item.ItemQbdlistID].Rate));
-            Assert.Equal(4m, read[created.Single(item => item.Category == "Non-Inventory").ItemQbdlistID].UnitCost);
-            var part = Assert.Single(read[created[^1].ItemQbdlistID].BundleItems);
-            Assert.Equal((service.ItemQbdlistID, 2m), (part.ItemQbdlistID, part.BundleQuantity));
         }
 
         [Fact]

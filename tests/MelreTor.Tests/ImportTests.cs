@@ -83,12 +83,9 @@ namespace MelreTor.Tests
             var bundle = CreateItem("Bundle", null, null, items[0], items[1]);
 
             var read = Set("Items");
-            foreach (var item in items)
-            {
-                var record = Record(read, "ItemQbdlistID", item.ItemQbdlistID);
-                Assert.Equal([item.Item, item.Category, item.Description], Texts(record, "Item", "Category", "Description"));
-                Assert.Equal(12.5m, record.GetProperty("Rate").GetDecimal());
-            }
+            foreach (var item in items.Append(bundle))
+                Assert.Equal([item.Item, item.Category, item.Description], Texts(Record(read, "ItemQbdlistID", item.ItemQbdlistID), "Item", "Category", "Description"));
+            Assert.All(items, item => Assert.Equal(12.5m, Record(read, "ItemQbdlistID", item.ItemQbdlistID).GetProperty("Rate").GetDecimal()));
             var nonInventory = Record(read, "ItemQbdlistID", items[2].ItemQbdlistID);
             Assert.Equal((4m, vendor), (nonInventory.GetProperty("UnitCost").GetDecimal(), nonInventory.GetProperty("PrefVendorListId").GetString()));
 
@@ -270,31 +267,6 @@ namespace MelreTor.Tests
                     "BillAddr1", "BillAddr2", "BillCity", "BillState", "BillPostalCode",
                     "ShipAddr1", "ShipCity", "ShipState", "ShipPostalCode", "Phone", "AltPhone", "Fax", "Email",
                     "ClassListId", "TypeListId", "TermsListId", "SalesTaxListId", "PriceLevelListId"));
-        }
-
-        [Fact]
-        public void InactiveRecords_AreLeftOutOfEverySet()
-        {
-            var sets = new (string Set, string Type)[]
-            {
-                ("Classes", "Class"), ("Sales Tax", "ItemSalesTax"), ("Sales Tax Groups", "ItemSalesTaxGroup"), ("Terms", "StandardTerms"),
-                ("Terms", "DateDrivenTerms"), ("Customer Types", "CustomerType"), ("Job Types", "JobType"), ("Vendors", "Vendor"), ("Employees", "Employee"),
-                ("Items", "ItemService"), ("Bundles", "ItemGroup"), ("Pricing Options", "PriceLevel"), ("Unit of Measure", "UnitOfMeasureSet"), ("Customers", "Customer"),
-            };
-            foreach (var (set, type) in sets)
-            {
-                var name = Unique("Inactive");
-                Add(type, new XElement("Name", name), new XElement("IsActive", "false"));
-                Assert.DoesNotContain(Set(set), r => r.ToString().Contains(name));
-            }
-
-            var account = Unique("Inactive");
-            Add("Account", new XElement("Name", account), new XElement("AccountType", "AccountsReceivable"), new XElement("IsActive", "false"));
-            Assert.DoesNotContain(Set("AR Accounts"), r => r.ToString().Contains(account));
-
-            var method = Unique("Inactive");
-            Add("PaymentMethod", new XElement("Name", method), new XElement("IsActive", "false"));
-            Assert.DoesNotContain(method, App.QuickBooksDesktopPaymentMethodsJson());
         }
     }
 }

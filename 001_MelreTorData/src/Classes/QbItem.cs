@@ -90,20 +90,8 @@ namespace MelreTor.Data.Classes
                 UnitCost = QuickBooksService.GetNodeDecimal(prices, "PurchaseCost"),
                 BalanceOnHand = QuickBooksService.GetNodeDecimal(node, "QuantityOnHand"),
                 UnitOfMeasureSetRef = QuickBooksService.GetNodeText(node, "UnitOfMeasureSetRef", "ListID"),
-                UomUnitOfMeasure = QuickBooksService.GetNodeText(node, "UnitOfMeasureSetRef", "FullName"),
                 SalesTaxCodeName = QuickBooksService.GetNodeText(node, "SalesTaxCodeRef", "FullName"),
-                AccountRef = QuickBooksService.GetNodeText(prices, "AccountRef", "ListID") ?? QuickBooksService.GetNodeText(prices, "IncomeAccountRef", "ListID"),
-                CogsAccountRef = QuickBooksService.GetNodeText(node, "COGSAccountRef", "ListID"),
-                AssetAccountRef = QuickBooksService.GetNodeText(node, "AssetAccountRef", "ListID"),
-                ExpenseAccountRef = QuickBooksService.GetNodeText(prices, "ExpenseAccountRef", "ListID"),
                 PrefVendorListId = QuickBooksService.GetNodeText(prices, "PrefVendorRef", "ListID"),
-                BundlePrintInGroup = QuickBooksService.GetNodeText(node, "IsPrintItemsInGroup") == "true",
-                BundleItems = node.SelectNodes("ItemGroupLine").Cast<XmlNode>().Select(line => new CloudBundleItem
-                {
-                    ItemQbdlistID = QuickBooksService.GetNodeText(line, "ItemRef", "ListID"),
-                    Item = QuickBooksService.GetNodeText(line, "ItemRef", "FullName"),
-                    BundleQuantity = QuickBooksService.GetNodeDecimal(line, "Quantity"),
-                }).ToList(),
             };
         }
     }

@@ -78,7 +78,6 @@ namespace MelreTor.Data.Classes
                     ListID = QuickBooksService.GetNodeText(node, "ListID"),
                     Name = QuickBooksService.GetNodeText(node, "Name"),
                     CompanyName = QuickBooksService.GetNodeText(node, "CompanyName"),
-                    Salutation = QuickBooksService.GetNodeText(node, "Salutation"),
                     FirstName = QuickBooksService.GetNodeText(node, "FirstName"),
                     MiddleName = QuickBooksService.GetNodeText(node, "MiddleName"),
                     LastName = QuickBooksService.GetNodeText(node, "LastName"),
@@ -86,7 +85,6 @@ namespace MelreTor.Data.Classes
                     AddressLine2 = QuickBooksService.GetNodeText(node, "VendorAddress", "Addr2"),
                     AddressLine3 = QuickBooksService.GetNodeText(node, "VendorAddress", "Addr3"),
                     AddressLine4 = QuickBooksService.GetNodeText(node, "VendorAddress", "Addr4"),
-                    AddressLine5 = QuickBooksService.GetNodeText(node, "VendorAddress", "Addr5"),
                     AddressCity = QuickBooksService.GetNodeText(node, "VendorAddress", "City"),
                     AddressState = QuickBooksService.GetNodeText(node, "VendorAddress", "State"),
                     AddressPostalCode = QuickBooksService.GetNodeText(node, "VendorAddress", "PostalCode"),
@@ -94,7 +92,6 @@ namespace MelreTor.Data.Classes
                     AltPhone = QuickBooksService.GetNodeText(node, "AltPhone"),
                     Fax = QuickBooksService.GetNodeText(node, "Fax"),
                     Email = QuickBooksService.GetNodeText(node, "Email"),
-                    Contact = QuickBooksService.GetNodeText(node, "Contact"),
                     MobilePhone = QuickBooksService.GetNodeText(node, "AdditionalContactRef[ContactName='Mobile']", "ContactValue"),
                     Website = QuickBooksService.GetNodeText(node, "AdditionalContactRef[ContactName='Website']", "ContactValue"),
                     // The ListID, not the name: the importer matches it against TermsQbdlistID.
