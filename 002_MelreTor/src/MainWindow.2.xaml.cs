@@ -510,21 +510,21 @@ function StringIsEmpty(str) {
 						return
 					}
 
-					console.log(`Processing ${record.Items.length} items for record ${record.Name}`)
+					console.log(`Processing ${record.Items.length} items for record ${record.PricingOptionName}`)
 
 					try {
 						await window.DataImporter.DeletePricingOptionItems(existingRecordId);
 						console.log(`Deleted existing items for pricing option ID ${existingRecordId}`);
 					} catch (err) {
-						console.error(`Failed to delete existing items for pricing option ${record.Name}`, err);
+						console.error(`Failed to delete existing items for pricing option ${record.PricingOptionName}`, err);
 					}
 
 					console.log("Searching Items", window.DataImporter.ProcessedRecordSets['Items'])
 					for (let item of record.Items) {
 
-						const itemRecord = window.DataImporter.ProcessedRecordSets['Items']?.find(x => x.ItemQBDListID === item.ItemListId)
+						const itemRecord = window.DataImporter.ProcessedRecordSets['Items']?.find(x => x.ItemQbdlistID === item.ItemListId)
 						if (!itemRecord) {
-							console.log(`Item with ListID ${item.ListID} not found for record ${record.Name}`)
+							console.log(`Item with ListID ${item.ItemListId} not found for record ${record.PricingOptionName}`)
 							continue;
 						}
 
@@ -539,7 +539,7 @@ function StringIsEmpty(str) {
 						try {
 							await window.DataImporter.DataProcessPromise('PricingOptionItems', newRecord, 'Insert')
 						} catch (err) {
-							console.error(`Failed to add item ${itemRecord.Name} to pricing option ${record.Name}`, err)
+							console.error(`Failed to add item ${itemRecord.Name} to pricing option ${record.PricingOptionName}`, err)
 						}
 					}
 				}
@@ -591,7 +591,7 @@ function StringIsEmpty(str) {
 					let bundleSort = 10
 					for (let item of bundleRecord.Items) {
 
-						const itemRecord = window.DataImporter.ProcessedRecordSets['Items']?.find(x => x.ItemQBDListID === item.ListID)
+						const itemRecord = window.DataImporter.ProcessedRecordSets['Items']?.find(x => x.ItemQbdlistID === item.ListID)
 						if (!itemRecord) {
 							console.log(`Item with ListID ${item.ListID} not found for bundle ${bundleRecord.Name}`)
 							continue;
@@ -715,7 +715,7 @@ function StringIsEmpty(str) {
 								const processedTax = window.DataImporter.ProcessedRecordSets['SalesTax'] ?? []
 								const processedTypes = window.DataImporter.ProcessedRecordSets['CustomerTypes'] ?? []
 
-								const classRecord = processedClasses.find(x => x.ClassQBDListID === record.ClassListId)
+								const classRecord = processedClasses.find(x => x.ClassQbdlistID === record.ClassListId)
 								const pricingRecord = processedPricing.find(x => x.PricingOptionQbdlistID === record.PriceLevelListId)
 								const companyRecord = window.DataImporter.Companies.length > 0 ? window.DataImporter.Companies[0] : null
 								const termsRecord = processedTerms.find(x => x.TermsQbdlistID === record.TermsListId)
@@ -892,7 +892,7 @@ function StringIsEmpty(str) {
 			await this.buildAddressMaps()
 
 			if (importType === 'customers') {
-				const customerImportTypes = ['Classes', 'Sales Tax', 'Pricing Options', 'Terms', 'Customer Types', 'Customers']
+				const customerImportTypes = ['Classes', 'Sales Tax', 'Sales Tax Groups', 'Pricing Options', 'Terms', 'Customer Types', 'Customers']
 				this.DataImportList = this.DataImportList.filter(x => customerImportTypes.includes(x.Name))
 			} else if (importType === 'lists') {
 				this.DataImportList = this.DataImportList.filter(x => x.Name !== 'Customers')

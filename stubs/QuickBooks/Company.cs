@@ -141,6 +141,16 @@ namespace Interop.QBXMLRP2Lib
                 ret.Add(new XElement("PriceLevelType", ret.Element("PriceLevelFixedPercentage") != null ? "FixedPercentage" : "PerItem"));
             }
 
+            // An invoice's lines take their inventory items' stock on hand; a bill's or item
+            // receipt's item lines bring it in.
+            int sign = type == "Invoice" ? -1 : type is "Bill" or "ItemReceipt" ? 1 : 0;
+            foreach (var line in sign == 0 ? [] : ret.Descendants(type == "Invoice" ? "InvoiceLineRet" : "ItemLineRet"))
+            {
+                var item = line.Element("ItemRef") is { } itemRef ? Find(itemRef, "Item") : null;
+                if (item?.Name.LocalName != "ItemInventoryRet" || line.Element("Quantity") == null) continue;
+                item.SetElementValue("QuantityOnHand", ((decimal?)item.Element("QuantityOnHand") ?? 0) + sign * (decimal)line.Element("Quantity")!);
+            }
+
             Records.Add(ret);
             return ret;
         }

@@ -145,7 +145,9 @@ namespace MelreTor.Tests
             Assert.Equal([(int)parent.CustomerID, (int)child.CustomerID], customers.Keys);
             Assert.Equal([(int)stock.ItemID, (int)service.ItemID], items.Keys);
             Assert.Empty(result.GetProperty("tax").EnumerateArray());
-            Assert.Equal((int)stock.ItemID, result.GetProperty("itemBalances")[0].GetProperty("ItemID").GetInt32());
+            // The new item has no stock, so the invoice's 2 take it below nothing, as QuickBooks allows.
+            var balance = result.GetProperty("itemBalances")[0];
+            Assert.Equal(((int)stock.ItemID, -2m), (balance.GetProperty("ItemID").GetInt32(), balance.GetProperty("BalanceOnHand").GetDecimal()));
 
             var held = Held("Invoice", Ids(result, "invoices", "InvoiceID")[(int)invoice.InvoiceID]);
             Assert.Equal((customers[(int)child.CustomerID], (string)invoice.InvoiceNumber), (Ref(held, "CustomerRef"), held.Element("RefNumber")!.Value));
@@ -280,7 +282,8 @@ namespace MelreTor.Tests
             Assert.Equal(Ids(result, "items", "ItemID")[(int)stock.ItemID], Ref(line, "ItemRef"));
             var billItem = result.GetProperty("billItems")[0];
             Assert.Equal((txnId, line.Element("TxnLineID")!.Value), (billItem.GetProperty("TxnID").GetString(), billItem.GetProperty("TxnLineID").GetString()));
-            Assert.Equal((int)stock.ItemID, result.GetProperty("itemBalances")[0].GetProperty("ItemID").GetInt32());
+            var balance = result.GetProperty("itemBalances")[0];
+            Assert.Equal(((int)stock.ItemID, 5m), (balance.GetProperty("ItemID").GetInt32(), balance.GetProperty("BalanceOnHand").GetDecimal()));
         }
 
         [Fact]

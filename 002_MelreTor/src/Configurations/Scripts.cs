@@ -2888,6 +2888,8 @@ $app.execute({
 						} else {
 							throw new Error(addedRecordsResponse.error);
 						}
+					} else {
+						pribenixApp.displayDialog(""Exporting invoice to QuickBooks"", ""Export complete!"")
 					}
 				} else {
 					
@@ -2964,9 +2966,7 @@ $app.execute({
 				console.log(logMsg)
 				pribenixApp.logMessage(logMsg)
 
-				if (selectedInvoiceIds.length > 1) {
-					pribenixApp.displayDialog(""Exporting invoice to QuickBooks"", ""Export complete!"")
-				} else {
+				if (selectedInvoiceIds.length == 1) {
 					DataHandler.ValidateInvoice(""Export complete!"", ""Invoice Export"")
 				}
 
