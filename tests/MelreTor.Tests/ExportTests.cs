@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;
@@ -57,9 +58,9 @@ namespace MelreTor.Tests
             Terms = (string?)null, Class = (string?)null, PurchaseOrder = (string?)null, InvoiceQbdlistID = (string?)null, BillingAddress = Address(), ServiceAddress = Address(),
         };
 
-        static object InvoiceLine(dynamic invoice, dynamic item, int sort = 1) => new
+        static object InvoiceLine(dynamic invoice, dynamic item, int sort = 1, double quantity = 2) => new
         {
-            InvoiceItemID = NewId(), invoice.InvoiceID, item.ItemID, item.Item, ItemCategory = item.Category, item.Description, Quantity = 2, item.Rate, Sort = sort, QbItem = item,
+            InvoiceItemID = NewId(), invoice.InvoiceID, item.ItemID, item.Item, ItemCategory = item.Category, item.Description, Quantity = quantity, item.Rate, Sort = sort, QbItem = item,
         };
 
         static dynamic Quote(dynamic customer, dynamic classRecord) => new
@@ -156,6 +157,28 @@ namespace MelreTor.Tests
             Assert.Equal(customers[(int)parent.CustomerID], Ref(customer, "ParentRef"));
             Assert.Equal(Ids(result, "classes", "ClassID")[(int)classRecord.ClassID], Ref(customer, "ClassRef"));
             Assert.Equal(Ids(result, "customertypes", "TypeID")[(int)customerType.TypeID], Ref(customer, "CustomerTypeRef"));
+        }
+
+        [Fact]
+        public void Invoice_UnderACultureWithADecimalComma_SendsAndReadsAmountsAsQuickBooksWritesThem()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+            try
+            {
+                var (customer, stock) = (Customer(), Item("Inventory"));
+                var invoice = Invoice(customer);
+
+                JsonElement result = Succeeded(pribenixApp.ProcessInvoiceData(Page.Record(invoice), Page.List(InvoiceLine(invoice, stock, quantity: 2.5)), Page.List(customer), null));
+
+                var line = Held("Invoice", Ids(result, "invoices", "InvoiceID")[(int)invoice.InvoiceID]).Element("InvoiceLineRet")!;
+                Assert.Equal(("2.50", "12.50"), (line.Element("Quantity")!.Value, line.Element("Rate")!.Value));
+                Assert.Equal(-2.5m, result.GetProperty("itemBalances")[0].GetProperty("BalanceOnHand").GetDecimal());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

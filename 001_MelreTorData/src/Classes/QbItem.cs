@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml;
 using MelreTor.Data.Services;
 
@@ -86,7 +87,7 @@ namespace MelreTor.Data.Classes
                 Item = QuickBooksService.GetNodeText(node, "Name"),
                 Category = category,
                 Description = QuickBooksService.GetNodeText(prices, "Desc") ?? QuickBooksService.GetNodeText(prices, "SalesDesc") ?? QuickBooksService.GetNodeText(prices, "ItemDesc"),
-                Rate = string.IsNullOrEmpty(rate) ? 0.0M : decimal.Parse(rate),
+                Rate = string.IsNullOrEmpty(rate) ? 0.0M : decimal.Parse(rate, CultureInfo.InvariantCulture),
                 UnitCost = QuickBooksService.GetNodeDecimal(prices, "PurchaseCost"),
                 BalanceOnHand = QuickBooksService.GetNodeDecimal(node, "QuantityOnHand"),
                 UnitOfMeasureSetRef = QuickBooksService.GetNodeText(node, "UnitOfMeasureSetRef", "ListID"),

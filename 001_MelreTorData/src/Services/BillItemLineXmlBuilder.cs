@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml;
 using MelreTor.Data.Classes;
 
@@ -31,15 +32,15 @@ namespace MelreTor.Data.Services
             // QuickBooks applies its own defaults; values are formatted with two decimals.
             if (billItem.Quantity > 0)
             {
-                billItemLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(doc, "Quantity", billItem.Quantity.ToString("0.00")));
+                billItemLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(doc, "Quantity", billItem.Quantity.ToString("0.00", CultureInfo.InvariantCulture)));
             }
             if (billItem.UnitCost > 0)
             {
-                billItemLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(doc, "Cost", billItem.UnitCost.ToString("0.00")));
+                billItemLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(doc, "Cost", billItem.UnitCost.ToString("0.00", CultureInfo.InvariantCulture)));
             }
             if (billItem.TotalCost > 0)
             {
-                billItemLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(doc, "Amount", billItem.TotalCost.ToString("0.00")));
+                billItemLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(doc, "Amount", billItem.TotalCost.ToString("0.00", CultureInfo.InvariantCulture)));
             }
             if (!string.IsNullOrEmpty(billItem.CustomerQbdlistID))
             {

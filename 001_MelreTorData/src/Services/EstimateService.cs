@@ -1,6 +1,7 @@
 using MelreTor.Data.Classes;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 
@@ -243,12 +244,12 @@ namespace MelreTor.Data.Services
                 // afterwards on the EstimateLineGroupMod.
                 decimal itemQty = isBundleHeader ? 1.0M : item.Quantity;
                 estimateLineAddMod.AppendChild(
-                    QuickBooksService.MakeSimpleElem(requestXmlDoc, "Quantity", itemQty.ToString("0.00")));
+                    QuickBooksService.MakeSimpleElem(requestXmlDoc, "Quantity", itemQty.ToString("0.00", CultureInfo.InvariantCulture)));
 
                 if (!isBundleHeader)
                 {
                     estimateLineAddMod.AppendChild(
-                        QuickBooksService.MakeSimpleElem(requestXmlDoc, "Rate", item.Rate.ToString("0.00")));
+                        QuickBooksService.MakeSimpleElem(requestXmlDoc, "Rate", item.Rate.ToString("0.00", CultureInfo.InvariantCulture)));
 
                     if (item.ClassObject != null)
                     {
@@ -263,7 +264,7 @@ namespace MelreTor.Data.Services
                     if (item.Amount > Decimal.Zero)
                     {
                         estimateLineAddMod.AppendChild(
-                        QuickBooksService.MakeSimpleElem(requestXmlDoc, "Amount", item.Amount.ToString("0.00")));
+                        QuickBooksService.MakeSimpleElem(requestXmlDoc, "Amount", item.Amount.ToString("0.00", CultureInfo.InvariantCulture)));
                     }
                 }
             }
@@ -320,9 +321,9 @@ namespace MelreTor.Data.Services
                     var lineRet = new EstimateLineRet
                     {
                         TxLineId = QuickBooksService.GetNodeText(itemLineRet, "TxnLineID"),
-                        Rate = decimal.TryParse(QuickBooksService.GetNodeText(itemLineRet, "Rate"), out decimal rate) ? rate : 0,
-                        Amount = decimal.TryParse(QuickBooksService.GetNodeText(itemLineRet, "Amount"), out decimal amount) ? amount : 0,
-                        Quantity = decimal.TryParse(QuickBooksService.GetNodeText(itemLineRet, "Quantity"), out decimal quantity) ? quantity : 0,
+                        Rate = decimal.TryParse(QuickBooksService.GetNodeText(itemLineRet, "Rate"), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal rate) ? rate : 0,
+                        Amount = decimal.TryParse(QuickBooksService.GetNodeText(itemLineRet, "Amount"), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal amount) ? amount : 0,
+                        Quantity = decimal.TryParse(QuickBooksService.GetNodeText(itemLineRet, "Quantity"), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal quantity) ? quantity : 0,
                         Desc = QuickBooksService.GetNodeText(itemLineRet, "Desc")
                     };
 
@@ -343,7 +344,7 @@ namespace MelreTor.Data.Services
                     var lineGroup = new EstimateLineGroupRet
                     {
                         TxLineId = QuickBooksService.GetNodeText(itemLineRet, "TxnLineID"),
-                        TotalAmount = decimal.TryParse(QuickBooksService.GetNodeText(itemLineRet, "TotalAmount"), out decimal totalAmount) ? totalAmount : 0,
+                        TotalAmount = decimal.TryParse(QuickBooksService.GetNodeText(itemLineRet, "TotalAmount"), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal totalAmount) ? totalAmount : 0,
                         EstimateLines = new List<EstimateLineRet>()
                     };
 
@@ -364,9 +365,9 @@ namespace MelreTor.Data.Services
                         var itemLine = new EstimateLineRet
                         {
                             TxLineId = QuickBooksService.GetNodeText(lineNode, "TxnLineID"),
-                            Rate = decimal.TryParse(QuickBooksService.GetNodeText(lineNode, "Rate"), out decimal rate) ? rate : 0,
-                            Amount = decimal.TryParse(QuickBooksService.GetNodeText(lineNode, "Amount"), out decimal amount) ? amount : 0,
-                            Quantity = decimal.TryParse(QuickBooksService.GetNodeText(lineNode, "Quantity"), out decimal quantity) ? quantity : 0,
+                            Rate = decimal.TryParse(QuickBooksService.GetNodeText(lineNode, "Rate"), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal rate) ? rate : 0,
+                            Amount = decimal.TryParse(QuickBooksService.GetNodeText(lineNode, "Amount"), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal amount) ? amount : 0,
+                            Quantity = decimal.TryParse(QuickBooksService.GetNodeText(lineNode, "Quantity"), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal quantity) ? quantity : 0,
                             Desc = QuickBooksService.GetNodeText(lineNode, "Desc")
                         };
 
@@ -473,7 +474,7 @@ namespace MelreTor.Data.Services
                             groupMod.AppendChild(QuickBooksService.MakeSimpleElem(requestXmlDoc, "TxnLineID", estimateLineGroupRet.TxLineId));
                             // The header's quantity is sent here because the add request always
                             // used 1.
-                            groupMod.AppendChild(QuickBooksService.MakeSimpleElem(requestXmlDoc, "Quantity", item.Quantity.ToString("0.0000")));
+                            groupMod.AppendChild(QuickBooksService.MakeSimpleElem(requestXmlDoc, "Quantity", item.Quantity.ToString("0.0000", CultureInfo.InvariantCulture)));
 
                             // since we got here, we know this is a bundle header so we track it to add the series of items that follow.
                             lineGroupMapBundleHeaderToGroupMod.Add(estimateLineGroupRet.TxLineId, groupMod);
@@ -518,9 +519,9 @@ namespace MelreTor.Data.Services
                         }
 
                         estimateLineMod.AppendChild(
-                            QuickBooksService.MakeSimpleElem(requestXmlDoc, "Quantity", item.Quantity.ToString("0.0000")));
+                            QuickBooksService.MakeSimpleElem(requestXmlDoc, "Quantity", item.Quantity.ToString("0.0000", CultureInfo.InvariantCulture)));
                         estimateLineMod.AppendChild(
-                            QuickBooksService.MakeSimpleElem(requestXmlDoc, "Rate", item.Rate.ToString("0.0000")));
+                            QuickBooksService.MakeSimpleElem(requestXmlDoc, "Rate", item.Rate.ToString("0.0000", CultureInfo.InvariantCulture)));
 
                         if (item.ClassObject != null)
                         {
@@ -533,7 +534,7 @@ namespace MelreTor.Data.Services
                         // Amount is always sent on modified lines, even when it is zero, unlike in
                         // the add request.
                         estimateLineMod.AppendChild(
-                                QuickBooksService.MakeSimpleElem(requestXmlDoc, "Amount", item.Amount.ToString("0.00")));
+                                QuickBooksService.MakeSimpleElem(requestXmlDoc, "Amount", item.Amount.ToString("0.00", CultureInfo.InvariantCulture)));
                     }
                 }
 
@@ -545,11 +546,11 @@ namespace MelreTor.Data.Services
                     invoiceMod.AppendChild(estimateLineMod);
                     estimateLineMod.AppendChild(QuickBooksService.MakeSimpleElem(requestXmlDoc, "TxnLineID", estimateLineRet.TxLineId));
                     estimateLineMod.AppendChild(
-                        QuickBooksService.MakeSimpleElem(requestXmlDoc, "Quantity", item.Quantity.ToString("0.0000")));
+                        QuickBooksService.MakeSimpleElem(requestXmlDoc, "Quantity", item.Quantity.ToString("0.0000", CultureInfo.InvariantCulture)));
                     estimateLineMod.AppendChild(
-                        QuickBooksService.MakeSimpleElem(requestXmlDoc, "Rate", item.Rate.ToString("0.0000")));
+                        QuickBooksService.MakeSimpleElem(requestXmlDoc, "Rate", item.Rate.ToString("0.0000", CultureInfo.InvariantCulture)));
                     estimateLineMod.AppendChild(
-                            QuickBooksService.MakeSimpleElem(requestXmlDoc, "Amount", item.Amount.ToString("0.00")));
+                            QuickBooksService.MakeSimpleElem(requestXmlDoc, "Amount", item.Amount.ToString("0.00", CultureInfo.InvariantCulture)));
                     estLineRetIndex++;
                 }
             }

@@ -1,4 +1,5 @@
 namespace MelreTor.Data.Services;
+using System.Globalization;
 using System.Xml;
 using MelreTor.Data.Classes;
 using MelreTor.Core.Services;
@@ -331,12 +332,12 @@ public class InvoiceService
                 // A header always adds one group. The real group quantity is set later by the
                 // modify request.
                 decimal quantity = bundleHeader ? 1 : invItem.Quantity;
-                invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Quantity", quantity.ToString("0.00")));
+                invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Quantity", quantity.ToString("0.00", CultureInfo.InvariantCulture)));
             }
 
             if (!bundleHeader)
             {
-                invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Rate", invItem.Rate.ToString("0.00")));
+                invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Rate", invItem.Rate.ToString("0.00", CultureInfo.InvariantCulture)));
 
                 if (invItem.ClassObject != null)
                 {
@@ -349,7 +350,7 @@ public class InvoiceService
                 // compute it from quantity and rate.
                 if (invItem.Amount > 0.00m)
                 {
-                    invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Amount", invItem.Amount.ToString("0.00")));
+                    invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Amount", invItem.Amount.ToString("0.00", CultureInfo.InvariantCulture)));
                 }
             }
         }
@@ -402,9 +403,9 @@ public class InvoiceService
                 var invoiceLineRet = new InvoiceLineRet()
                 {
                     TxLineId = QuickBooksService.GetNodeText(lineRet, "TxnLineID"),
-                    Rate = decimal.TryParse(QuickBooksService.GetNodeText(lineRet, "Rate"), out var rate) ? rate : 0,
-                    Amount = decimal.TryParse(QuickBooksService.GetNodeText(lineRet, "Amount"), out var amount) ? amount : 0,
-                    Quantity = decimal.TryParse(QuickBooksService.GetNodeText(lineRet, "Quantity"), out var qty) ? qty : 0,
+                    Rate = decimal.TryParse(QuickBooksService.GetNodeText(lineRet, "Rate"), NumberStyles.Number, CultureInfo.InvariantCulture, out var rate) ? rate : 0,
+                    Amount = decimal.TryParse(QuickBooksService.GetNodeText(lineRet, "Amount"), NumberStyles.Number, CultureInfo.InvariantCulture, out var amount) ? amount : 0,
+                    Quantity = decimal.TryParse(QuickBooksService.GetNodeText(lineRet, "Quantity"), NumberStyles.Number, CultureInfo.InvariantCulture, out var qty) ? qty : 0,
                     Desc = QuickBooksService.GetNodeText(lineRet, "Desc"),
                 };
 
@@ -424,7 +425,7 @@ public class InvoiceService
                 var invoiceLineGroupRet = new InvoiceLineGroupRet()
                 {
                     TxLineId = QuickBooksService.GetNodeText(lineRet, "TxnLineID"),
-                    TotalAmount = decimal.TryParse(QuickBooksService.GetNodeText(lineRet, "TotalAmount"), out var totalAmount) ? totalAmount : 0,
+                    TotalAmount = decimal.TryParse(QuickBooksService.GetNodeText(lineRet, "TotalAmount"), NumberStyles.Number, CultureInfo.InvariantCulture, out var totalAmount) ? totalAmount : 0,
 
                     InvoiceLines = [],
                 };
@@ -446,9 +447,9 @@ public class InvoiceService
                     var invoiceLineRet = new InvoiceLineRet()
                     {
                         TxLineId = QuickBooksService.GetNodeText(invoiceLine, "TxnLineID"),
-                        Rate = decimal.TryParse(QuickBooksService.GetNodeText(invoiceLine, "Rate"), out var rate) ? rate : 0,
-                        Amount = decimal.TryParse(QuickBooksService.GetNodeText(invoiceLine, "Amount"), out var amount) ? amount : 0,
-                        Quantity = decimal.TryParse(QuickBooksService.GetNodeText(invoiceLine, "Quantity"), out var qty) ? qty : 0,
+                        Rate = decimal.TryParse(QuickBooksService.GetNodeText(invoiceLine, "Rate"), NumberStyles.Number, CultureInfo.InvariantCulture, out var rate) ? rate : 0,
+                        Amount = decimal.TryParse(QuickBooksService.GetNodeText(invoiceLine, "Amount"), NumberStyles.Number, CultureInfo.InvariantCulture, out var amount) ? amount : 0,
+                        Quantity = decimal.TryParse(QuickBooksService.GetNodeText(invoiceLine, "Quantity"), NumberStyles.Number, CultureInfo.InvariantCulture, out var qty) ? qty : 0,
                         Desc = QuickBooksService.GetNodeText(invoiceLine, "Desc"),
                     };
 
@@ -579,7 +580,7 @@ public class InvoiceService
                         // Group quantity comes from the header item. Four decimals are used here,
                         // while the add request used two decimals and forced the header quantity
                         // to 1.
-                        txnLine.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Quantity", invItem.Quantity.ToString("0.0000")));
+                        txnLine.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Quantity", invItem.Quantity.ToString("0.0000", CultureInfo.InvariantCulture)));
                         
                         inRets.Add(group.TxLineId, txnLine);
                         // Any following non-header item in this group is attached under this
@@ -620,12 +621,12 @@ public class InvoiceService
 
                     if (invItem.Category != "Discount")
                     {
-                        invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Quantity", invItem.Quantity.ToString("0.0000")));
+                        invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Quantity", invItem.Quantity.ToString("0.0000", CultureInfo.InvariantCulture)));
                     }
 
                     // Rate and Quantity use four decimals and Amount uses two. Amount is always
                     // sent here, even when it is zero.
-                    invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Rate", invItem.Rate.ToString("0.0000")));
+                    invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Rate", invItem.Rate.ToString("0.0000", CultureInfo.InvariantCulture)));
 
 
                     if (invItem.ClassObject != null)
@@ -635,7 +636,7 @@ public class InvoiceService
                         eClassRef.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "ListID", invItem.ClassObject.ClassQbdlistID));
                     }
 
-                    invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Amount", invItem.Amount.ToString("0.00")));
+                    invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Amount", invItem.Amount.ToString("0.00", CultureInfo.InvariantCulture)));
                 }
             }
 
@@ -649,11 +650,11 @@ public class InvoiceService
 
                 if (invItem.Category != "Discount")
                 {
-                    invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Quantity", invItem.Quantity.ToString("0.0000")));
+                    invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Quantity", invItem.Quantity.ToString("0.0000", CultureInfo.InvariantCulture)));
                 }
 
-                invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Rate", invItem.Rate.ToString("0.0000")));
-                invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Amount", invItem.Amount.ToString("0.00")));
+                invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Rate", invItem.Rate.ToString("0.0000", CultureInfo.InvariantCulture)));
+                invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Amount", invItem.Amount.ToString("0.00", CultureInfo.InvariantCulture)));
 
                 // Advances past this plain line so the next cloud item lines up with the next
                 // returned line.

@@ -1,6 +1,7 @@
 using MelreTor.Data.Classes;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -441,7 +442,7 @@ namespace MelreTor.Data.Services
                 XmlElement itemRef = doc.CreateElement("ItemRef");
                 itemGroupLine.AppendChild(itemRef);
                 itemRef.AppendChild(QuickBooksService.MakeSimpleElem(doc, "ListID", bundleItem.ItemQbdlistID));
-                itemGroupLine.AppendChild(QuickBooksService.MakeSimpleElem(doc, "Quantity", bundleItem.BundleQuantity.ToString()));
+                itemGroupLine.AppendChild(QuickBooksService.MakeSimpleElem(doc, "Quantity", bundleItem.BundleQuantity.ToString(CultureInfo.InvariantCulture)));
                 itemAdd.AppendChild(itemGroupLine);
             }
         }
@@ -455,7 +456,7 @@ namespace MelreTor.Data.Services
             {
                 XmlElement salesAndPurchase = doc.CreateElement("SalesAndPurchase" + (mod ? "Mod" : ""));
                 salesAndPurchase.AppendChild(QuickBooksService.MakeSimpleElem(doc, "SalesDesc", item.Description));
-                salesAndPurchase.AppendChild(QuickBooksService.MakeSimpleElem(doc, "SalesPrice", item.Rate.ToString()));
+                salesAndPurchase.AppendChild(QuickBooksService.MakeSimpleElem(doc, "SalesPrice", item.Rate.ToString(CultureInfo.InvariantCulture)));
                 // Account references are sent only on create; Mod blocks never change the posting
                 // account.
                 if (!mod)
@@ -464,7 +465,7 @@ namespace MelreTor.Data.Services
                     incomeAccountRef.AppendChild(QuickBooksService.MakeSimpleElem(doc, "ListID", item.AccountRef));
                     salesAndPurchase.AppendChild(incomeAccountRef);
                 }
-                salesAndPurchase.AppendChild(QuickBooksService.MakeSimpleElem(doc, "PurchaseCost", item.UnitCost.ToString()));
+                salesAndPurchase.AppendChild(QuickBooksService.MakeSimpleElem(doc, "PurchaseCost", item.UnitCost.ToString(CultureInfo.InvariantCulture)));
                 AppendPrefVendorRef(doc, salesAndPurchase, item);
                 itemAdd.AppendChild(salesAndPurchase);
             }
@@ -472,7 +473,7 @@ namespace MelreTor.Data.Services
             {
                 XmlElement salesOrPurchase = doc.CreateElement("SalesOrPurchase" + (mod ? "Mod" : ""));
                 salesOrPurchase.AppendChild(QuickBooksService.MakeSimpleElem(doc, "Desc", item.Description));
-                salesOrPurchase.AppendChild(QuickBooksService.MakeSimpleElem(doc, "Price", item.Rate.ToString()));
+                salesOrPurchase.AppendChild(QuickBooksService.MakeSimpleElem(doc, "Price", item.Rate.ToString(CultureInfo.InvariantCulture)));
                 if (!mod)
                 {
                     XmlElement accountRef = doc.CreateElement("AccountRef");
@@ -486,7 +487,7 @@ namespace MelreTor.Data.Services
         private static void AddInventoryElements(XmlDocument doc, XmlElement itemAdd, QbItem item, bool mod = false)
         {
             itemAdd.AppendChild(QuickBooksService.MakeSimpleElem(doc, "SalesDesc", item.Description));
-            itemAdd.AppendChild(QuickBooksService.MakeSimpleElem(doc, "SalesPrice", item.Rate.ToString()));
+            itemAdd.AppendChild(QuickBooksService.MakeSimpleElem(doc, "SalesPrice", item.Rate.ToString(CultureInfo.InvariantCulture)));
             // Inventory items need income, COGS and asset accounts on create; each one that is
             // missing throws, naming the account type the company file lacks.
             if (!mod)
@@ -501,7 +502,7 @@ namespace MelreTor.Data.Services
                 }
                 itemAdd.AppendChild(incomeAccountRef);
             }
-            itemAdd.AppendChild(QuickBooksService.MakeSimpleElem(doc, "PurchaseCost", item.UnitCost.ToString()));
+            itemAdd.AppendChild(QuickBooksService.MakeSimpleElem(doc, "PurchaseCost", item.UnitCost.ToString(CultureInfo.InvariantCulture)));
             if (!mod)
             {
                 XmlElement cogsAccountRef = doc.CreateElement("COGSAccountRef");
@@ -533,14 +534,14 @@ namespace MelreTor.Data.Services
             {
                 XmlElement salesAndPurchase = doc.CreateElement("SalesAndPurchase" + (mod ? "Mod" : ""));
                 salesAndPurchase.AppendChild(QuickBooksService.MakeSimpleElem(doc, "SalesDesc", item.Description));
-                salesAndPurchase.AppendChild(QuickBooksService.MakeSimpleElem(doc, "SalesPrice", item.Rate.ToString()));
+                salesAndPurchase.AppendChild(QuickBooksService.MakeSimpleElem(doc, "SalesPrice", item.Rate.ToString(CultureInfo.InvariantCulture)));
                 if (!mod)
                 {
                     XmlElement incomeAccountRef = doc.CreateElement("IncomeAccountRef");
                     incomeAccountRef.AppendChild(QuickBooksService.MakeSimpleElem(doc, "ListID", item.AccountRef));
                     salesAndPurchase.AppendChild(incomeAccountRef);
                 }
-                salesAndPurchase.AppendChild(QuickBooksService.MakeSimpleElem(doc, "PurchaseCost", item.UnitCost.ToString()));
+                salesAndPurchase.AppendChild(QuickBooksService.MakeSimpleElem(doc, "PurchaseCost", item.UnitCost.ToString(CultureInfo.InvariantCulture)));
                 // The expense account is optional, and like the other accounts it is set only on
                 // create.
                 if (!mod && !string.IsNullOrEmpty(item.ExpenseAccountRef))
@@ -556,7 +557,7 @@ namespace MelreTor.Data.Services
             {
                 XmlElement sop = doc.CreateElement("SalesOrPurchase" + (mod ? "Mod" : ""));
                 sop.AppendChild(QuickBooksService.MakeSimpleElem(doc, "Desc", item.Description));
-                sop.AppendChild(QuickBooksService.MakeSimpleElem(doc, "Price", item.Rate.ToString()));
+                sop.AppendChild(QuickBooksService.MakeSimpleElem(doc, "Price", item.Rate.ToString(CultureInfo.InvariantCulture)));
                 if (!mod)
                 {
                     XmlElement accountRef = doc.CreateElement("AccountRef");
@@ -572,7 +573,7 @@ namespace MelreTor.Data.Services
             itemAdd.AppendChild(QuickBooksService.MakeSimpleElem(doc, "ItemDesc", item.Description));
             // Rate goes out exactly as stored; this code does not convert it between a percentage
             // and an amount.
-            itemAdd.AppendChild(QuickBooksService.MakeSimpleElem(doc, "DiscountRate", item.Rate.ToString()));
+            itemAdd.AppendChild(QuickBooksService.MakeSimpleElem(doc, "DiscountRate", item.Rate.ToString(CultureInfo.InvariantCulture)));
             if (!mod)
             {
                 XmlElement accountRef = doc.CreateElement("AccountRef");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Xml;
@@ -208,7 +209,7 @@ namespace MelreTor.Data.Services
             }
 
             // Add the Amount
-            receivePaymentAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "TotalAmount", payment.TotalAmount.ToString("0.00")));
+            receivePaymentAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "TotalAmount", payment.TotalAmount.ToString("0.00", CultureInfo.InvariantCulture)));
                 
             // Build Memo
             string memoValue = string.IsNullOrEmpty(payment.RefNumber) ? "" : payment.RefNumber;
@@ -253,7 +254,7 @@ namespace MelreTor.Data.Services
                     appliedToTxnAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "TxnID", invoiceQuickBooksID));
                     // The whole payment total is applied to the invoice, formatted with two
                     // decimals, e.g. 12.5 becomes "12.50".
-                    appliedToTxnAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "PaymentAmount", payment.TotalAmount.ToString("0.00")));
+                    appliedToTxnAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "PaymentAmount", payment.TotalAmount.ToString("0.00", CultureInfo.InvariantCulture)));
                 }
                 else
                 {

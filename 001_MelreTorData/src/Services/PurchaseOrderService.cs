@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 using MelreTor.Data.Classes;
@@ -224,19 +225,19 @@ namespace MelreTor.Data.Services
                 // Add Quantity if provided
                 if (item.Quantity > 0)
                 {
-                    purchaseOrderLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Quantity", item.Quantity.ToString("0.00")));
+                    purchaseOrderLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Quantity", item.Quantity.ToString("0.00", CultureInfo.InvariantCulture)));
                 }
 
                 // Add Rate if provided
                 if (item.UnitCost > 0)
                 {
-                    purchaseOrderLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Rate", item.UnitCost.ToString("0.00")));
+                    purchaseOrderLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Rate", item.UnitCost.ToString("0.00", CultureInfo.InvariantCulture)));
                 }
 
                 // Add Amount if TotalCost is provided
                 if (item.TotalCost > 0)
                 {
-                    purchaseOrderLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Amount", item.TotalCost.ToString("0.00")));
+                    purchaseOrderLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Amount", item.TotalCost.ToString("0.00", CultureInfo.InvariantCulture)));
                 }
 
                 // Add CustomerRef if provided

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 using Interop.QBXMLRP2Lib;
 using MelreTor.Core.Services;
@@ -332,9 +333,9 @@ namespace MelreTor.Data.Services
         {
             string text = GetNodeText(node, nodeName);
             // Missing or empty text gives 0, but text that is present and not a number still
-            // throws FormatException. decimal.Parse uses the current culture.
+            // throws FormatException. QuickBooks writes numbers with a dot, whatever the culture.
             if (!string.IsNullOrEmpty(text))
-                return decimal.Parse(text);
+                return decimal.Parse(text, CultureInfo.InvariantCulture);
             return 0.0M;
         }
 
@@ -345,7 +346,7 @@ namespace MelreTor.Data.Services
         {
             string text = GetNodeText(node, nodeName1, nodeName2);
             if (!string.IsNullOrEmpty(text))
-                return decimal.Parse(text);
+                return decimal.Parse(text, CultureInfo.InvariantCulture);
             return 0.0M;
         }
 

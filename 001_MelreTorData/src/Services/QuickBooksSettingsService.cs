@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 using static MelreTor.Data.Services.QuickBooksService;
 
@@ -568,9 +569,9 @@ namespace MelreTor.Data.Services
         {
             // Null or empty text gives null instead of 0.
             if (string.IsNullOrEmpty(value)) return null;
-            // TryParse uses the current culture. Text it cannot parse becomes null instead of
-            // throwing.
-            if (decimal.TryParse(value, out decimal result)) return result;
+            // QuickBooks writes numbers with a dot, so they are read in the invariant culture. Text
+            // it cannot parse becomes null instead of throwing.
+            if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal result)) return result;
             return null;
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 using MelreTor.Data.Classes;
 
@@ -194,7 +195,7 @@ namespace MelreTor.Data.Services
             standardTermsAdd.AppendChild(QuickBooksService.MakeSimpleElem(inputXMLDoc, "StdDueDays", paymentTerms.TermsDueDays.ToString()));
             standardTermsAdd.AppendChild(QuickBooksService.MakeSimpleElem(inputXMLDoc, "StdDiscountDays", paymentTerms.TermsDiscountDays.ToString()));
             // The discount is sent with four decimals. For example, 2 becomes "2.0000".
-            standardTermsAdd.AppendChild(QuickBooksService.MakeSimpleElem(inputXMLDoc, "DiscountPct", paymentTerms.TermsDiscountPercent.ToString("0.0000")));
+            standardTermsAdd.AppendChild(QuickBooksService.MakeSimpleElem(inputXMLDoc, "DiscountPct", paymentTerms.TermsDiscountPercent.ToString("0.0000", CultureInfo.InvariantCulture)));
 
             // This is a fixed request ID, since the message carries only one request.
             standardTermsAddRq.SetAttribute("requestID", "99");
@@ -231,7 +232,7 @@ namespace MelreTor.Data.Services
             dateDrivenTermsAdd.AppendChild(QuickBooksService.MakeSimpleElem(inputXMLDoc, "DiscountDayOfMonth", paymentTerms.TermsDiscountDayOfMonth.ToString()));
             // The discount uses the same four-decimal format as standard terms. For example, 1.5
             // becomes "1.5000".
-            dateDrivenTermsAdd.AppendChild(QuickBooksService.MakeSimpleElem(inputXMLDoc, "DiscountPct", paymentTerms.TermsDiscountPercent.ToString("0.0000")));
+            dateDrivenTermsAdd.AppendChild(QuickBooksService.MakeSimpleElem(inputXMLDoc, "DiscountPct", paymentTerms.TermsDiscountPercent.ToString("0.0000", CultureInfo.InvariantCulture)));
 
             // This is a fixed request ID, since the message carries only one request.
             dateDrivenTermsAddRq.SetAttribute("requestID", "99");
