@@ -223,11 +223,14 @@ namespace MelreTor.Tests
             return payment;
         }
 
-        [Fact]
-        public void Payment_IsAppliedToItsInvoice_AndItsListIdComesBack()
+        [Theory]
+        [InlineData("Paper Check", "1001", "Check")]
+        [InlineData("Credit Card", null, "Credit Card")]
+        public void Payment_IsAppliedToItsInvoice_AndItsListIdComesBack(string method, string? refNumber, string quickBooksMethod)
         {
             var (customer, invoice) = ExportedInvoice();
             var payment = Payment(customer, invoice);
+            (payment.PaymentMethod, payment.RefNumber) = (method, refNumber);
 
             JsonElement result = Succeeded(pribenixApp.ProcessPaymentData(new List<dynamic> { payment }));
 
@@ -235,7 +238,7 @@ namespace MelreTor.Tests
             Assert.Equal((string)customer.CustomerQbdlistID, Ref(held, "CustomerRef"));
             Assert.Equal((string)invoice.InvoiceQbdlistID, held.Element("AppliedToTxnRet")!.Element("TxnID")!.Value);
             Assert.Equal(25m, decimal.Parse(held.Element("TotalAmount")!.Value));
-            Assert.Equal("Check", held.Element("PaymentMethodRef")!.Element("FullName")!.Value);
+            Assert.Equal(quickBooksMethod, held.Element("PaymentMethodRef")!.Element("FullName")!.Value);
         }
 
         [Fact]
@@ -252,6 +255,26 @@ namespace MelreTor.Tests
             Assert.Equal(Ids(result, "customers", "CustomerID")[(int)customer.CustomerID], Ref(held, "CustomerRef"));
             Assert.Equal(Ids(result, "classes", "ClassID")[(int)classRecord.ClassID], Ref(held, "ClassRef"));
             Assert.Equal(Ids(result, "items", "ItemID")[(int)item.ItemID], Ref(held.Element("EstimateLineRet")!, "ItemRef"));
+
+            // The next quote of that class, before its ListID is written back, finds it by name.
+            dynamic written = Page.Record(customer);
+            written.CustomerQbdlistID = Ids(result, "customers", "CustomerID")[(int)customer.CustomerID];
+            var next = Quote(customer, classRecord);
+            result = Succeeded(pribenixApp.ProcessQuoteData(Page.Record(next), Page.List(QuoteLine(next, Item())), new List<dynamic> { written }));
+            Assert.Equal(Ref(held, "ClassRef"), Ref(Held("Estimate", Ids(result, "quotes", "QuoteID")[(int)next.QuoteID]), "ClassRef"));
+        }
+
+        [Fact]
+        public void ACustomersClassExportedBefore_TakesItsNewNameInQuickBooks()
+        {
+            var listId = ClassService.Create(new MelreTor.Data.Classes.Class { ClassName = Unique("Class") });
+            var classRecord = new { ClassID = NewId(), Class = Unique("Renamed"), ClassQbdlistID = listId };
+            var (customer, item) = (Customer(classRecord: classRecord), Item());
+            var invoice = Invoice(customer);
+
+            Succeeded(pribenixApp.ProcessInvoiceData(Page.Record(invoice), Page.List(InvoiceLine(invoice, item)), Page.List(customer), null));
+
+            Assert.Equal(classRecord.Class, Held("Class", listId).Element("Name")!.Value);
         }
 
         [Fact]

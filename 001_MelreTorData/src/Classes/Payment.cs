@@ -75,16 +75,15 @@ public class Payment
                 break;
             case "Credit Card":
                 // Card brand comes only from the lowercase prefix of RefNumber, e.g. "MC-1234"
-                // gives "MasterCard" and "Visa 99" gives "Visa"; any other prefix falls back to
-                // "OtherCreditCard". RefNumber must be non-null for credit card payments, or this
-                // line throws.
-                if (RefNumber.ToLower().StartsWith("visa"))
+                // gives "MasterCard" and "Visa 99" gives "Visa"; any other prefix, or no
+                // RefNumber, falls back to "OtherCreditCard".
+                if (RefNumber?.ToLower().StartsWith("visa") == true)
                     paymentMethod = "Visa";
-                else if (RefNumber.ToLower().StartsWith("mc"))
+                else if (RefNumber?.ToLower().StartsWith("mc") == true)
                     paymentMethod = "MasterCard";
-                else if (RefNumber.ToLower().StartsWith("disc"))
+                else if (RefNumber?.ToLower().StartsWith("disc") == true)
                     paymentMethod = "Discover";
-                else if (RefNumber.ToLower().StartsWith("amex"))
+                else if (RefNumber?.ToLower().StartsWith("amex") == true)
                     paymentMethod = "AmericanExpress";
                 else
                     paymentMethod = "OtherCreditCard";

@@ -46,7 +46,8 @@ public class ClassService
 
     /// <summary>
     /// Needs a ListID or a Name. The EditSequence is looked up by ListID first and by FullName only
-    /// when that gives null, so a stale ListID still finds the class by name.
+    /// when that gives null, so a stale ListID still finds the class by name; the class then takes
+    /// the ListID QuickBooks holds under that name, as ClassMod names the class by ListID.
     /// </summary>
     public static string? Update(Class classObj, QBConnectionContext context)
     {
@@ -56,9 +57,12 @@ public class ClassService
         }
 
         string? editSequence;
-        // These lookups pass a null context, so they do not use the supplied connection.
-        editSequence = GetEditSequenceByListID(classObj.ClassQbdlistID, null);
-        editSequence ??= GetEditSequenceByName(classObj.ClassFullName, null);
+        editSequence = GetEditSequenceByListID(classObj.ClassQbdlistID, context);
+        if (editSequence == null)
+        {
+            editSequence = GetEditSequenceByName(classObj.ClassFullName ?? classObj.ClassName, context);
+            classObj.ClassQbdlistID = FindListIDByName(classObj.ClassFullName ?? classObj.ClassName, context) ?? classObj.ClassQbdlistID;
+        }
         // Without an EditSequence QuickBooks rejects a ClassMod, so this fails before sending.
         if (string.IsNullOrEmpty(editSequence))
         {
@@ -136,6 +140,29 @@ public class ClassService
         return QuickBooksService.GetNodeText(xmlDoc.GetElementsByTagName("ClassQueryRs")[0].FirstChild, "EditSequence");
     }
 
+    /// <summary>
+    /// Queries by FullName for the ListID; a null name returns null without a query.
+    /// </summary>
+    public static string? FindListIDByName(string name, QBConnectionContext? context = null)
+    {
+        if (name == null)
+        {
+            return null;
+        }
+
+        string responseString = QuickBooksService.GetQuickBooksResponseString(QuickBooksService.GetQuickBooksQueryXmlString("ClassQueryRq", "FullName", name), context);
+        string[] values = QuickBooksService.ProcessQBDResponse(responseString, "ClassQueryRs")
+            ?? throw new Exception("No response from QuickBooks. Please ensure QuickBooks is running.");
+        if (!values[0].Equals("0"))
+        {
+            return null;
+        }
+
+        var xmlDoc = new XmlDocument();
+        xmlDoc.LoadXml(responseString);
+        return QuickBooksService.GetNodeText(xmlDoc.GetElementsByTagName("ClassQueryRs")[0].FirstChild, "ListID");
+    }
+
     private static string BuildClassAddRqXML(Class classObj)
     {
         var doc = new XmlDocument();
@@ -171,6 +198,11 @@ public class ClassService
         }
 
         classMod.AppendChild(QuickBooksService.MakeSimpleElem(doc, "EditSequence", editSequence));
+        // As in ClassAdd, an empty name leaves Name out, so the class keeps its own.
+        if (!string.IsNullOrEmpty(classObj.ClassName))
+        {
+            classMod.AppendChild(QuickBooksService.MakeSimpleElem(doc, "Name", classObj.ClassName));
+        }
 
         classModRq.SetAttribute("requestID", "99");
         return doc.OuterXml;
