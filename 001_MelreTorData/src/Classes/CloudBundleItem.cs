@@ -54,6 +54,7 @@ namespace MelreTor.Data.Classes
             // dynamic are bound at run time, and a value whose type cannot convert throws there.
             if (Utils.ObjHasProperty(obj, "BundleID")) BundleID = obj.BundleID;
             if (Utils.ObjHasProperty(obj, "BundleItem")) BundleItem = obj.BundleItem;
+            if (Utils.ObjHasProperty(obj, "BundleItemID")) BundleItemID = obj.BundleItemID;
             // The explicit cast converts the dynamic value to decimal at run time, so a numeric
             // value of another type, such as a double, is accepted here.
             if (Utils.ObjHasProperty(obj, "BundleQuantity")) BundleQuantity = (decimal)obj.BundleQuantity;

@@ -67,6 +67,7 @@ namespace MelreTor.Data.Classes
                     output.TermsType = "DATE_DRIVEN";
                     output.TermsDayOfMonthDue = QuickBooksService.GetNodeInteger(node, "DayOfMonthDue");
                     output.TermsDueNextMonthDays = QuickBooksService.GetNodeInteger(node, "DueNextMonthDays");
+                    output.TermsDiscountDayOfMonth = QuickBooksService.GetNodeInteger(node, "DiscountDayOfMonth");
 
                 }
                 return output;

@@ -15,14 +15,14 @@ public static class AccountService
     }
 
     /// <summary>
-    /// Returns null when the query status is not "0"; otherwise the ListID of the first returned
+    /// Returns null when there is no response or its status is not "0"; otherwise the ListID of the first returned
     /// account, so the pick depends on QuickBooks' result order.
     /// </summary>
     public static string GetFirstIncomeAccountId()
     {
         string? quickBooksResponseString = QuickBooksService.GetQuickBooksResponseString(QuickBooksService.GetQuickBooksQueryXmlString("AccountQueryRq", "AccountType", "Income"));
 
-        if (!QuickBooksService.ProcessQBDResponse(quickBooksResponseString, "AccountQueryRs")[0].Equals("0"))
+        if (QuickBooksService.ProcessQBDResponse(quickBooksResponseString, "AccountQueryRs")?[0] != "0")
         {
             return null;
         }

@@ -378,9 +378,8 @@ namespace MelreTor.Data.Services
 
             string response = QuickBooksService.GetQuickBooksResponseString(xmlQuery, context);
 
-            // Unlike the ListID lookups, there is no null check on the parsed tokens here. A
-            // response without a CustomerQueryRs fails when the status token is read.
-            string[] responseTokens = QuickBooksService.ProcessQBDResponse(response, "CustomerQueryRs");
+            string[] responseTokens = QuickBooksService.ProcessQBDResponse(response, "CustomerQueryRs")
+                ?? throw new Exception("No response from QuickBooks. Please ensure QuickBooks is running.");
 
             // A non-zero status, such as no customer with this full name, returns null.
             if (!responseTokens[0].Equals("0"))
@@ -403,7 +402,8 @@ namespace MelreTor.Data.Services
 
             string response = QuickBooksService.GetQuickBooksResponseString(xmlQuery, context);
 
-            string[] responseTokens = QuickBooksService.ProcessQBDResponse(response, "CustomerQueryRs");
+            string[] responseTokens = QuickBooksService.ProcessQBDResponse(response, "CustomerQueryRs")
+                ?? throw new Exception("No response from QuickBooks. Please ensure QuickBooks is running.");
 
             if (!responseTokens[0].Equals("0"))
             {
@@ -620,10 +620,7 @@ namespace MelreTor.Data.Services
             // Both sides are normalized the same way: whitespace-separated tokens joined by one
             // space, so blank lines and doubled spaces don't cause a mismatch. For example, "12
             // Main St", "", "Springfield", "IL", "62701" becomes "12 Main St Springfield IL
-            // 62701". The customer side joins Addr1 to Addr4 here, but only Addr1, Addr2, City,
-            // State and PostalCode are used when each stored address is read. Any text in
-            // ShipAddr3 or ShipAddr4 therefore keeps the strings apart, and ShipAddress is
-            // written.
+            // 62701". Both sides join Addr1 to Addr4, City, State and PostalCode.
             string currentShipAddress = string.Join(" ", $"{shipAddr1} {shipAddr2} {shipAddr3} {shipAddr4} {shipCity} {shipState} {shipPostalCode}".Split(' ', StringSplitOptions.RemoveEmptyEntries));
             
             // ShipAddress is sent only when the current ship address matches none of the stored
@@ -847,11 +844,13 @@ namespace MelreTor.Data.Services
                 {
                     string addr1 = node.SelectSingleNode("Addr1")?.InnerText ?? "";
                     string addr2 = node.SelectSingleNode("Addr2")?.InnerText ?? "";
+                    string addr3 = node.SelectSingleNode("Addr3")?.InnerText ?? "";
+                    string addr4 = node.SelectSingleNode("Addr4")?.InnerText ?? "";
                     string city = node.SelectSingleNode("City")?.InnerText ?? "";
                     string state = node.SelectSingleNode("State")?.InnerText ?? "";
                     string postal = node.SelectSingleNode("PostalCode")?.InnerText ?? "";
                     
-                    string combinedAddress = string.Join(" ", $"{addr1} {addr2} {city} {state} {postal}".Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                    string combinedAddress = string.Join(" ", $"{addr1} {addr2} {addr3} {addr4} {city} {state} {postal}".Split(' ', StringSplitOptions.RemoveEmptyEntries));
                     addresses.Add(combinedAddress);
                 }
             }

@@ -45,7 +45,8 @@ namespace MelreTor.Data.Services
 
         public static string Create(Quote quote, Customer customer)
         {
-            string response = QuickBooksService.GetQuickBooksResponseString(BuildEstimateAddRqXML(quote, customer));
+            string response = QuickBooksService.GetQuickBooksResponseString(BuildEstimateAddRqXML(quote, customer))
+                ?? throw new Exception("No response from QuickBooks. Please ensure QuickBooks is running.");
 
             if (response.StartsWith("Error:"))
             {

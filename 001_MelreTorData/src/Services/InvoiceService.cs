@@ -46,19 +46,19 @@ public class InvoiceService
             {
                 // The invoice is read back with its line items so the group lines QuickBooks
                 // created, and their TxnLineIDs, are known before modifying them.
-                InvoiceQuery createdInvoice = GetInvoiceByListID(TxnID);
+                InvoiceQuery createdInvoice = GetInvoiceByListID(TxnID, context);
 
                 if (createdInvoice != null)
                 {
                     try
                     {
-                        ModifyInvoiceGroupItems(createdInvoice, invoice);
+                        ModifyInvoiceGroupItems(createdInvoice, invoice, context);
                     }
                     catch (Exception ex)
                     {
                         // Rollback, so that a half-built invoice does not stay in QuickBooks. If
                         // the delete itself throws, that exception replaces the original one.
-                        DeleteInvoice(createdInvoice.TxnID);
+                        DeleteInvoice(createdInvoice.TxnID, context);
                         // Only the message is kept; the inner exception's stack is not carried
                         // over.
                         throw new Exception($"(InvoiceService.Create): {ex.Message}");
@@ -364,7 +364,7 @@ public class InvoiceService
     /// Reads an invoice by TxnID, including its lines, in document order. Top-level plain lines and
     /// groups are both kept in one list, with group components nested inside their group.
     /// </summary>
-    private static InvoiceQuery GetInvoiceByListID(string listID)
+    private static InvoiceQuery GetInvoiceByListID(string listID, QBConnectionContext context)
     {
         if (string.IsNullOrEmpty(listID))
         {
@@ -373,7 +373,7 @@ public class InvoiceService
 
         List<object> additionalParams = [new { field = "IncludeLineItems", value = "true" }];
         string sXmlStr = QuickBooksService.GetQuickBooksQueryXmlString("InvoiceQueryRq", "TxnID", listID, additionalParams);
-        string sResponse = QuickBooksService.GetQuickBooksResponseString(sXmlStr);
+        string sResponse = QuickBooksService.GetQuickBooksResponseString(sXmlStr, context);
 
         string[] sRetStatus = QuickBooksService.ProcessQBDResponse(sResponse, "InvoiceQueryRs") ?? throw new Exception("No response from QuickBooks. Please ensure QuickBooks is running.");
         // A nonzero status yields null, and Create then skips the group rebuild.
@@ -476,7 +476,7 @@ public class InvoiceService
     /// Removes a transaction of type Invoice by its TxnID. Throws on a transport error string or an
     /// error status. Any other response is ignored.
     /// </summary>
-    private static void DeleteInvoice(string invoiceListId)
+    private static void DeleteInvoice(string invoiceListId, QBConnectionContext context)
     {
         XmlDocument xmlDoc = new XmlDocument();
 
@@ -493,7 +493,7 @@ public class InvoiceService
         invoiceAddRq.SetAttribute("requestID", "100");
 
         string sXmlStr = xmlDoc.OuterXml;
-        string sResponse = QuickBooksService.GetQuickBooksResponseString(sXmlStr);
+        string sResponse = QuickBooksService.GetQuickBooksResponseString(sXmlStr, context);
 
         if (sResponse.StartsWith("Error:"))
         {
@@ -517,7 +517,7 @@ public class InvoiceService
     /// returned lines (invoice.LineRets), so both lists must be in the same order. Each bundle
     /// series counts as one entry in LineRets, and each plain line counts as one entry.
     /// </summary>
-    private static void ModifyInvoiceGroupItems(InvoiceQuery invoice, Invoice cloudInvoice)
+    private static void ModifyInvoiceGroupItems(InvoiceQuery invoice, Invoice cloudInvoice, QBConnectionContext context)
     {
         // With no returned lines there is nothing to line up, so no modify request is sent.
         if (invoice == null || invoice.LineRets == null || invoice.LineRets.Count == 0)
@@ -665,7 +665,7 @@ public class InvoiceService
         invoiceModRq.SetAttribute("requestID", "100");
 
         string sXmlStr = xmlDoc.OuterXml;
-        string sResponse = QuickBooksService.GetQuickBooksResponseString(sXmlStr);
+        string sResponse = QuickBooksService.GetQuickBooksResponseString(sXmlStr, context);
 
         if (sResponse.StartsWith("Error:"))
         {

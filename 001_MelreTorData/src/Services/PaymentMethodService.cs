@@ -11,13 +11,14 @@ namespace MelreTor.Data.Services
 
         /// <summary>
         /// Returns the ListID of the first payment method with this type, or null when the status
-        /// is non-zero, for example when none exists.
+        /// is non-zero, for example when none exists. Throws when QuickBooks gives no response.
         /// </summary>
         public static string GetListIdForType(string methodType)
         {
             var responseString = QuickBooksService.GetQuickBooksResponseString(
                 QuickBooksService.GetQuickBooksQueryXmlString("PaymentMethodQueryRq", "PaymentMethodType", methodType), null);
-            var statusCodeSeverityArray = QuickBooksService.ProcessQBDResponse(responseString, "PaymentMethodQueryRs");
+            var statusCodeSeverityArray = QuickBooksService.ProcessQBDResponse(responseString, "PaymentMethodQueryRs")
+                ?? throw new Exception("No response from QuickBooks. Please ensure QuickBooks is running.");
             if (!statusCodeSeverityArray[0].Equals("0")) return null;
             XmlDocument xmlMsgsRs = new XmlDocument();
             xmlMsgsRs.LoadXml(responseString);

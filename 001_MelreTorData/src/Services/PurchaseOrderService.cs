@@ -231,7 +231,7 @@ namespace MelreTor.Data.Services
                 // Add Rate if provided
                 if (item.UnitCost > 0)
                 {
-                    purchaseOrderLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Rate", item.UnitCost.ToString("0.00", CultureInfo.InvariantCulture)));
+                    purchaseOrderLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Rate", item.UnitCost.ToString("0.0000", CultureInfo.InvariantCulture)));
                 }
 
                 // Add Amount if TotalCost is provided

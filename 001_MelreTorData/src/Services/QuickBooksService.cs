@@ -321,10 +321,10 @@ namespace MelreTor.Data.Services
         }
 
         /// <summary>
-        /// Gets a boolean from a node NOTE: "true" is the only valid value
+        /// Gets a boolean from a node NOTE: "true" is the only valid value; a missing node is false
         /// </summary>
         public static bool GetNodeBool(XmlNode node, string nodeName)
-            => GetNodeText(node, nodeName).Equals("true");
+            => GetNodeText(node, nodeName) == "true";
 
         /// <summary>
         /// Gets a decimal from a node (returns 0 on null/empty)

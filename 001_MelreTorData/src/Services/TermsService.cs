@@ -21,8 +21,8 @@ namespace MelreTor.Data.Services
             string requestXML = QuickBooksService.GetQuickBooksQueryXmlStringWithFullName("StandardTermsQueryRq", termsFullName);
             string responseStr = QuickBooksService.GetQuickBooksResponseString(requestXML);
 
-            // A non-zero status, which includes no match, returns null.
-            if (QuickBooksService.ProcessQBDResponse(responseStr, "StandardTermsQueryRs")[0].Equals("0") == false)
+            // No response, or a non-zero status, which includes no match, returns null.
+            if (QuickBooksService.ProcessQBDResponse(responseStr, "StandardTermsQueryRs")?[0] != "0")
             {
                 return null;
             }
