@@ -374,7 +374,7 @@ function StringIsEmpty(str) {
 					{
 						ControllerName: 'Vendors',
 						GetRecordValues: function (record) {
-							const processedTerms = window.DataImporter.ProcessedRecordSets['PaymentTerms']
+							const processedTerms = window.DataImporter.ProcessedRecordSets['PaymentTerms'] ?? []
 							const termsRecord = processedTerms.find(x => x.TermsQbdlistID === record.TermsRef)
 
 							let vendorRecord = [
@@ -435,9 +435,9 @@ function StringIsEmpty(str) {
 						if (record.PrefVendorListId && record.PrefVendorListId.length > 0) {
 							console.log(`${record.Item} has vendor`, record.PrefVendorListId)
 							console.log(window.DataImporter.ProcessedRecordSets['Vendors'])
-							const matchingVendor = window.DataImporter.ProcessedRecordSets['Vendors'].find(x => x.VendorQbdlistID === record.PrefVendorListId)
+							const matchingVendor = window.DataImporter.ProcessedRecordSets['Vendors']?.find(x => x.VendorQbdlistID === record.PrefVendorListId)
 							console.log(""Matched Vendor"", matchingVendor)
-							newRecord.push({ name: ""VendorID"", newValue: matchingVendor.VendorID })
+							if (matchingVendor) newRecord.push({ name: ""VendorID"", newValue: matchingVendor.VendorID })
 							
 						}
 
@@ -851,7 +851,7 @@ function StringIsEmpty(str) {
 			this.RecordSets = {}
 			this.Companies = await this.fetchCompanies()
 			this.SubCustomerIds = await this.fetchSubCustomerIds()
-			this.Companies = this.Companies.sort((a, b) => b.QbocustomerNamePrefix?.length - a.QbocustomerNamePrefix?.length)
+			this.Companies = this.Companies.sort((a, b) => (b.QbocustomerNamePrefix?.length ?? 0) - (a.QbocustomerNamePrefix?.length ?? 0))
 
 			// Initialize address maps for optimization
 			await this.buildAddressMaps()
@@ -948,6 +948,8 @@ function StringIsEmpty(str) {
 					done: function (result) {
 						if (result.errors && result.errors.length > 0) {
 							console.error(`Error (${controllerName} / ${cmd})`, result.errors)
+							reject(result.errors)
+							return
 						}
 						if (DataImporter.ProcessedRecordSets[controllerName] == null) DataImporter.ProcessedRecordSets[controllerName] = []
 						DataImporter.ProcessedRecordSets[controllerName].push(result[controllerName])
