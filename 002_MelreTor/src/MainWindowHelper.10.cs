@@ -279,6 +279,10 @@ namespace MelreTor
             catch (Exception ex)
             {
                 LogService.Log("ProcessInvoiceData", ex.Message);
+                if (!isBatchMode)
+                {
+                    ModalService.Instance.HideModal();
+                }
                 // Any exception ends the export with success false, keeping the records created up
                 // to that point.
                 return new { success = false, error = ex.Message, result = allCreatedLists };

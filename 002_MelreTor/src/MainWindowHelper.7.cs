@@ -55,8 +55,7 @@ namespace MelreTor
                 if (!hierarchyResult.Success)
                 {
                     LogService.Log("ProcessQuoteData", $"Customer hierarchy processing failed: {hierarchyResult.ErrorMessage}");
-                    // The modal is hidden only on this early return and on success; the catch
-                    // block leaves it showing.
+                    // The modal is hidden on this early return, on success and in the catch block.
                     ModalService.Instance.HideModal();
                     return new 
                     { 
@@ -189,6 +188,7 @@ namespace MelreTor
                 // Items, customers and classes created before the failure stay in QuickBooks and
                 // are still listed in data.
                 LogService.Log("ProcessQuoteData", ex.Message);
+                ModalService.Instance.HideModal();
                 return new
                 {
                     success = false,

@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Xml.Linq;
 using MelreTor.Data.Services;
+using MelreTor.Services;
 using Xunit;
 
 namespace MelreTor.Tests
@@ -339,6 +340,35 @@ namespace MelreTor.Tests
             Assert.StartsWith($"The specified customer ({customer.FullName}) has been previously exported", read.GetProperty("error").GetString());
             Assert.Empty(read.GetProperty("result").GetProperty(created).EnumerateArray());
             Assert.Empty(read.GetProperty("result").GetProperty("items").EnumerateArray());
+        }
+
+        [Theory]
+        [InlineData("invoices")]
+        [InlineData("quotes")]
+        public void AClassExportedBefore_ButMissingFromQuickBooks_StopsTheExport_AndHidesItsProgress(string created)
+        {
+            var classRecord = new { ClassID = NewId(), Class = Unique("Class"), ClassQbdlistID = MissingListId };
+            var (customer, item) = (Customer(), Item());
+            var (invoice, quote) = (Page.Record(Invoice(customer)), Quote(customer, classRecord));
+            invoice.ClassObject = Page.Record(classRecord);
+            int hidden = 0;
+            Action hide = () => hidden++;
+            ModalService.Instance.OnHideModal += hide;
+            try
+            {
+                JsonElement read = Page.Read(created == "invoices"
+                    ? pribenixApp.ProcessInvoiceData(invoice, Page.List(InvoiceLine(invoice, item)), Page.List(customer), null)
+                    : pribenixApp.ProcessQuoteData(Page.Record(quote), Page.List(QuoteLine(quote, item)), Page.List(customer)));
+
+                Assert.False(read.GetProperty("success").GetBoolean());
+                Assert.Contains(classRecord.Class, read.GetProperty("error").GetString());
+                Assert.Empty(read.GetProperty("result").GetProperty(created).EnumerateArray());
+                Assert.Equal(1, hidden);
+            }
+            finally
+            {
+                ModalService.Instance.OnHideModal -= hide;
+            }
         }
 
         [Theory]
