@@ -201,6 +201,7 @@ $app.execute({
 				this.SalesTax = this.SalesTax || new Map()
 				this.PaymentTerms = this.PaymentTerms || new Map()
 				this.PricingOptions = this.PricingOptions || new Map()
+				throw error
 			}
 		},
 
@@ -351,13 +352,14 @@ $app.execute({
 			let recordList = []
 			while (id != null) {
 				let record = await DataHandler.GetCustomerById(id)
+				if (record == null) throw new Error(`Customer (ID ${id}) could not be found. Please check the record and try again`)
 
 				if (record?.ClassID) record.ClassRecord = this.Classes.get(record.ClassID)
 				if (record?.Type) record.CustomerType = this.CustomerTypes.get(record.TypeID)
 
 				if (record?.CompanyID) {
 					let company = this.Companies.get(record.CompanyID)
-					if (company?.QbocustomerNamePrefix) record.FullName = `${company.QbocustomerNamePrefix}${record.FullName}`
+					if (company?.QbocustomerNamePrefix) record = { ...record, FullName: `${company.QbocustomerNamePrefix}${record.FullName}` }
 				}
 
 				if (record?.SalesTaxID) record.SalesTaxRecord = this.SalesTax.get(record.SalesTaxID)
@@ -368,8 +370,8 @@ $app.execute({
 
 				recordList.push(record)
 
-				if (record.ParentCustomerID === id) {
-					throw new Error(`Customer '${record.FullName} (ID ${id}) has self referenced ParentCustomerID. Please check the record and try again'`)
+				if (recordList.some(r => r.CustomerID === record.ParentCustomerID)) {
+					throw new Error(`Customer '${record.FullName} (ID ${id}) has circular ParentCustomerID. Please check the record and try again'`)
 				}
 				id = record.ParentCustomerID
 			}
