@@ -101,7 +101,7 @@ namespace MelreTor
                     // learns of the failure from this toast.
                     ToastService.Instance.ShowToast(
                         "Download Error",
-                        $"Error attempting to download {Path.GetFileName(downloadItem.FullPath)}",
+                        $"Error attempting to download {downloadItem.SuggestedFileName}",
                         ToastType.Error);
 
                     LogService.Log($"Error in async download task: {taskEx.Message}");

@@ -26,6 +26,11 @@ namespace MelreTor.Controls
 		private ToastAction _action;
 
 		/// <summary>
+		/// Set while a fade-out is under way, so a show during it can take the toast back.
+		/// </summary>
+		private bool _fadingOut;
+
+		/// <summary>
 		/// Number of seconds before automatic dismissal.
 		/// </summary>
 		private const int DisplaySeconds = 7;
@@ -45,6 +50,12 @@ namespace MelreTor.Controls
 			// One timer per control; each tick hides the toast, which also stops the timer, so it
 			// fires at most once per show.
 			_timer.Tick += Timer_Tick;
+			// Added once here rather than on each hide, so handlers do not pile up on the shared
+			// storyboard. A toast shown again during the fade is not collapsed.
+			((Storyboard)this.FindResource("FadeOut")).Completed += (s, e) =>
+			{
+				if (_fadingOut) this.Visibility = Visibility.Collapsed;
+			};
 			// Update clip once layout is ready so the rounded inner edge matches the accent corner
 			this.Loaded += (_, _) => UpdateToastContentClip();
 		}
@@ -142,10 +153,11 @@ namespace MelreTor.Controls
 				OpenButton.Foreground = IconBlock.Foreground;
 			}
 
-			// Fade in only when hidden; a toast already showing just swaps its content and
-			// restarts the countdown.
-			if (this.Visibility != Visibility.Visible)
+			// Fade in only when hidden or fading out; a toast already showing just swaps its
+			// content and restarts the countdown.
+			if (this.Visibility != Visibility.Visible || _fadingOut)
 			{
+				_fadingOut = false;
 				this.Visibility = Visibility.Visible;
 				// Set Opacity to 0 before the storyboard starts so no frame is drawn at full
 				// opacity.
@@ -165,10 +177,7 @@ namespace MelreTor.Controls
 		public void HideToast()
 		{
 			var storyboard = (Storyboard)this.FindResource("FadeOut");
-			storyboard.Completed += (s, e) =>
-			{
-				this.Visibility = Visibility.Collapsed;
-			};
+			_fadingOut = true;
 			storyboard.Begin(this);
 			_timer.Stop();
 		}
