@@ -1767,7 +1767,7 @@ function StringIsEmpty(str) {
             var accountingPlatform = await webBrowser.EvaluateScriptAsync("__settings.accountingPlatform");
             // Compares against the exact display string. Any other platform, or a different
             // spelling or case, blocks the import.
-            if (accountingPlatform.Result.ToString() != "QuickBooks Desktop")
+            if (accountingPlatform.Result?.ToString() != "QuickBooks Desktop")
             {
                 ModalService.Instance.ShowDismissibleModal("Error", "Okay", "This action is not permitted while your accounting platform is not set to QuickBooks Desktop.");
                 return;

@@ -33,9 +33,9 @@ namespace MelreTor
         private static string FormatCustomerLastSyncDisplay(string lastSynced)
         {
             // The invariant ISO-style parse runs first, and only on failure is the user's regional
-            // format tried. RoundtripKind keeps any UTC or offset marker as the value's Kind, and
-            // no time zone conversion is applied before display.
-            if (!DateTime.TryParse(lastSynced, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out var utc)
+            // format tried. A value with a UTC or offset marker is converted to local time; one
+            // without a marker is shown as stored.
+            if (!DateTime.TryParse(lastSynced, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var utc)
                 && !DateTime.TryParse(lastSynced, System.Globalization.CultureInfo.CurrentCulture,
                     System.Globalization.DateTimeStyles.None, out utc))
             {

@@ -105,6 +105,7 @@ namespace MelreTor
                 ModalOverlay.Visibility = Visibility.Collapsed;
                 ModalDismissButton.Visibility = Visibility.Collapsed;
                 ModalActionButtons.Visibility = Visibility.Collapsed;
+                ModalTripleActionButtons.Visibility = Visibility.Collapsed;
                 // Only the two-button actions are cleared here. Triple actions stay set until a
                 // button click runs CloseModalAndClearActions.
                 _currentPositiveAction = null;
@@ -121,6 +122,7 @@ namespace MelreTor
                 ModalDismissButton.Content = buttonText;
                 ModalDismissButton.Visibility = Visibility.Visible;
                 ModalActionButtons.Visibility = Visibility.Collapsed;
+                ModalTripleActionButtons.Visibility = Visibility.Collapsed;
                 ModalOverlay.Visibility = Visibility.Visible;
             });
         }
@@ -304,7 +306,9 @@ namespace MelreTor
 
         private void WebBrowser_ConsoleMessage(object sender, ConsoleMessageEventArgs e)
         {
-            AddToConsole(e.Message);
+            // CefSharp raises ConsoleMessage off the UI thread; the builder is only touched on the
+            // dispatcher, where the console menu also reads it.
+            Dispatcher.Invoke(() => AddToConsole(e.Message));
         }
 
         private void WebBrowser_LoadingStateChangedMessage(object sender, LoadingStateChangedEventArgs e)

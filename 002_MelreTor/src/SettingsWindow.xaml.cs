@@ -16,10 +16,11 @@ public partial class SettingsWindow : Window
     {
         InitializeComponent();
         
-        // If the entry assembly's location is unavailable, an empty path is passed instead of
-        // null.
-        var versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly()?.Location ?? "");
-        var version = versionInfo.FileVersion ?? "unknown";
+        // If the entry assembly's location is unavailable, as in a single-file deployment, no
+        // file is read and the version shows as unknown.
+        var location = Assembly.GetEntryAssembly()?.Location;
+        var versionInfo = string.IsNullOrEmpty(location) ? null : System.Diagnostics.FileVersionInfo.GetVersionInfo(location);
+        var version = versionInfo?.FileVersion ?? "unknown";
         VersionLabel.Content = "Application version " + version;
         
         // Load current settings
