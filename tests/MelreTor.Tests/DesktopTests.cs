@@ -14,6 +14,9 @@ namespace MelreTor.Tests
     /// The pribenixApp calls behind record validation, dialogs, toasts, Open in QuickBooks and the
     /// customer look-ups, played from the page's side against the QuickBooks stand-in.
     /// </summary>
+    // Exports and the dialog tests both raise and count the one ModalService's events, so they
+    // take turns.
+    [Collection("ModalService events")]
     public class DesktopTests
     {
         const string UnknownTxnId = "0-0";

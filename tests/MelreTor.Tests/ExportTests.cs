@@ -19,6 +19,9 @@ namespace MelreTor.Tests
     /// {…ID, ListID} pairs its UpdateNew…Records functions write back to the cloud). Every test
     /// shares the one in-memory company, and the export caches cloud IDs, so both are unique.
     /// </summary>
+    // Exports and the dialog tests both raise and count the one ModalService's events, so they
+    // take turns.
+    [Collection("ModalService events")]
     public class ExportTests
     {
         static int _lastId = Random.Shared.Next(1_000_000, 1_000_000_000);
