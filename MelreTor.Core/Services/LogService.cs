@@ -7,10 +7,10 @@ namespace MelreTor.Core.Services
     public class LogService
     {
         public static long MaxLogFileSizeBytes { get; set; } = 10 * 1024 * 1024; // 10MB default
-        public static int MaxLogFilesToKeep { get; set; } = 30; // Cleanup logs older than 30 days (configurable)
+        public static int MaxLogAgeDays { get; set; } = 30; // Cleanup logs older than 30 days (configurable)
         public static int MaxRotationFiles { get; set; } = 5; // Max number of rotation files per day (e.g., .1, .2, etc.)
 
-        public static string LogDirectory => System.IO.Path.Combine(
+        public static string LogDirectory => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "Smart Service CLOUD",
             "Logs"
@@ -83,7 +83,7 @@ namespace MelreTor.Core.Services
         {
             try
             {
-                var cutoffDate = DateTime.Now.AddDays(-MaxLogFilesToKeep);
+                var cutoffDate = DateTime.Now.AddDays(-MaxLogAgeDays);
                 var logFiles = Directory.GetFiles(logPath, "*.txt")
                     .Select(f => new FileInfo(f))
                     .Where(f => f.CreationTime < cutoffDate)
@@ -123,7 +123,7 @@ namespace MelreTor.Core.Services
             var logDate = DateTime.Now;
             string dateString = logDate.ToString("ddd MMM dd yyyy");
             // Only the main file counts; verbose and numbered files are left out.
-            var logFileName = System.IO.Path.Combine(LogDirectory, dateString + ".txt");
+            var logFileName = Path.Combine(LogDirectory, dateString + ".txt");
 
             if (!File.Exists(logFileName))
                 return 0;
