@@ -2,12 +2,8 @@ using CefSharp;
 using MelreTor.Services;
 using MelreTor.Core.Services;
 using System;
-using System.Diagnostics;
-using System.IO.Ports;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Runtime.Versioning;
-using System.Text.Json;
 using System.Linq;
 using System.Collections.Generic;
 

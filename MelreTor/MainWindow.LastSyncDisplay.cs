@@ -1,22 +1,5 @@
 using System;
-using System.Drawing.Imaging;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Diagnostics.CodeAnalysis;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Ribbon;
-using System.Windows.Controls.Ribbon.Primitives;
-using System.Windows.Media.Animation;
-using System.Windows.Media.TextFormatting;
-using System.Windows.Threading;
-using System.Windows.Media.Effects;
-
-using CefSharp;
-using CefSharp.Wpf;
-using System.ComponentModel.Design;
 
 namespace MelreTor
 {

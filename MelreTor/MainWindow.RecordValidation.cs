@@ -1,12 +1,9 @@
 using System;
-using System.Security.Policy;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Media.Animation;
 using CefSharp;
 using MelreTor.Configurations;
 using MelreTor.Services;
-using Sentry;
 namespace MelreTor;
 
 public partial class MainWindow : Window

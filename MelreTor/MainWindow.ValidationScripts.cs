@@ -1,12 +1,6 @@
-using CefSharp;
 using System;
-using System.Diagnostics.CodeAnalysis;
-using System.Drawing.Imaging;
 using System.Runtime.Versioning;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Threading;
 
 namespace MelreTor;
 

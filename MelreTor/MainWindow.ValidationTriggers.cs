@@ -1,8 +1,5 @@
 using CefSharp;
-using Sentry;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace MelreTor
 {

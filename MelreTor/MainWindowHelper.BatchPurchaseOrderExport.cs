@@ -4,14 +4,10 @@ namespace MelreTor
     using System.Collections;
     using System.Collections.Generic;
     using System.Data;
-    using System.Diagnostics;
     using System.Linq;
-    using CefSharp;
     using MelreTor.Data.Services;
-    using System.Windows.Controls;
     using MelreTor.Services;
     using MelreTor.Core.Services;
-    using System.Text.Json;
 
     public partial class MainWindowHelper
     {

@@ -7,7 +7,6 @@ using MelreTor.Data.Services;
 using MelreTor.Data.Classes;
 using MelreTor.Core.Services;
 using MelreTor.Services;
-using Sentry;
 
 namespace MelreTor
     {

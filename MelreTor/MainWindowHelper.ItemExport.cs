@@ -5,9 +5,7 @@ using MelreTor.Data.Services;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.IO;
 using System.Linq;
-using System.Xml.Schema;
 
 namespace MelreTor
 {

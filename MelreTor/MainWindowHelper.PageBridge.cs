@@ -2,13 +2,9 @@ namespace MelreTor
 {
     using System;
     using System.Collections.Generic;
-    using System.IO;
     using System.Linq;
     using System.Reflection;
-    using System.Runtime.InteropServices;
-    using System.Windows.Interop;
     using System.Xml;
-    using Microsoft.Win32;
     using System.Text.Json;
     using System.Diagnostics;
     using System.Windows;

@@ -1,22 +1,5 @@
-using CefSharp;
-using CefSharp.Wpf;
-using Microsoft.CSharp.RuntimeBinder;
-using MaterialDesignThemes.Wpf; 
-using Microsoft.Win32;
-using Sentry;
 using MelreTor.Data.Services;
 using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.ServiceProcess;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using Sentry.Protocol;
-using System.IO.Pipes;
-using MelreTor.Core;
 namespace MelreTor
 {
     public partial class MainWindowHelper
