@@ -16,13 +16,13 @@ namespace MelreTor
         /// <summary>
         /// Reads the file version of the running assembly from its location on disk.
         /// </summary>
-        public string GetDesktopSoftwareVersion() => System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion;
+        public string GetDesktopSoftwareVersion() => FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
 
         public void ReceiveMessage(string msg)
         {
             // Callers may run on a background thread, so the status bar text is set through the UI
             // dispatcher; Invoke blocks until the UI thread has applied it.
-            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 this.rightStatusBarTextBlock.Text = msg;
             });
@@ -30,7 +30,7 @@ namespace MelreTor
 
         public void SetProgressBarVisibility(bool visible)
         {
-            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 // Collapsed rather than Hidden, so the bar takes no space in the status bar when
                 // not shown.
@@ -43,7 +43,7 @@ namespace MelreTor
 
         public void SetProgressBarMaximum(int maximumValue)
         {
-            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 // The value is reset before the new maximum is set, so a value left from an
                 // earlier run never appears above or beyond the new range.
@@ -58,7 +58,7 @@ namespace MelreTor
 
         public void SetProgressBarValue(int value)
         {
-            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 // The value should stay between zero and the maximum last passed to
                 // SetProgressBarMaximum.
@@ -86,9 +86,9 @@ namespace MelreTor
             {
                 // Clearing the list ID makes the service treat the record as new rather than as an
                 // update of an existing customer.
-                customer.CustomerQbdlistID = (string)null;
+                customer.CustomerQbdlistID = null;
                 // The suffix marks the copy, for example "Acme" becomes "Acme - Test Import".
-                customer.Name = string.Format("{0} - Test Import", (object)customer.Name);
+                customer.Name = string.Format("{0} - Test Import", customer.Name);
                 CustomerService.Create(customer);
             }
         }
@@ -98,10 +98,10 @@ namespace MelreTor
             // Strips every whitespace character, not only the ends, so "Sales Tax Groups" and "
             // salestaxgroups " both select the same case; a null dataType throws here before any
             // lookup.
-            dataType = new string(((IEnumerable<char>)dataType.ToLower().ToCharArray()).Where<char>((Func<char, bool>)(c => !char.IsWhiteSpace(c))).ToArray<char>());
+            dataType = new string(dataType.ToLower().ToCharArray().Where(c => !char.IsWhiteSpace(c)).ToArray());
             // Any name that matches no case yields an empty JSON array rather than null or an
             // exception, so callers always get parseable JSON for unknown types.
-            switch ((dataType).ToLower())
+            switch (dataType.ToLower())
             {
                 case "salestax":
                     return this.QuickBooksDesktopSalesTaxJson();
@@ -114,7 +114,7 @@ namespace MelreTor
                 case "customers":
                     // A blank or whitespace-only date is turned into null, which asks the customer
                     // service for the full list instead of a filtered one.
-                    return this.QuickBooksDesktopCustomersJson(string.IsNullOrWhiteSpace(fromModifiedDate) ? (string)null : fromModifiedDate);
+                    return this.QuickBooksDesktopCustomersJson(string.IsNullOrWhiteSpace(fromModifiedDate) ? null : fromModifiedDate);
                 case "employees":
                     return this.QuickBooksDesktopEmployeesJson();
                 case "items":
@@ -141,26 +141,26 @@ namespace MelreTor
         public string QuickBooksDesktopARAccountsJson()
         {
             // Serialises whatever the account service returns for accounts receivable accounts.
-            return System.Text.Json.JsonSerializer.Serialize(MelreTor.Data.Services.AccountService.GetARAccounts());
+            return JsonSerializer.Serialize(AccountService.GetARAccounts());
         }
 
         public string QuickBooksDesktopPricingOptionsJson()
         {
-            string quickbooksResponseString = MelreTor.Data.Services.QuickBooksService.GetQuickBooksResponseString(MelreTor.Data.Services.QuickBooksService.GetQuickBooksQueryXmlString("PriceLevelQueryRq"),null);
+            string quickbooksResponseString = QuickBooksService.GetQuickBooksResponseString(QuickBooksService.GetQuickBooksQueryXmlString("PriceLevelQueryRq"), null);
             // An error response is shown to the user and reported to the caller as null, never as
             // an empty list.
             if (this.IsResponseError(quickbooksResponseString))
             {
                 this.ShowResponseError(quickbooksResponseString);
-                return (string)null;
+                return null;
             }
             else
             {
                 // An empty response also gives null, so null means "error or nothing returned" and
                 // "[]" means a successful query with no usable rows.
                 if (string.IsNullOrEmpty(quickbooksResponseString))
-                    return (string)null;
-                List<MelreTor.Data.Classes.PricingOption> pricingOptionList = new List<MelreTor.Data.Classes.PricingOption>();
+                    return null;
+                List<PricingOption> pricingOptionList = new List<PricingOption>();
                 XmlDocument xmlDocument = new XmlDocument();
                 xmlDocument.LoadXml(quickbooksResponseString);
                 // Only the first response element is read; each child node is handed to the
@@ -168,11 +168,11 @@ namespace MelreTor
                 // skipped.
                 foreach (XmlNode childNode in xmlDocument.GetElementsByTagName("PriceLevelQueryRs").Item(0).ChildNodes)
                 {
-                    MelreTor.Data.Classes.PricingOption pricingOption = Data.Classes.PricingOption.ParseNode(childNode);
-                    if ((object)pricingOption != null)
+                    PricingOption pricingOption = PricingOption.ParseNode(childNode);
+                    if (pricingOption != null)
                         pricingOptionList.Add(pricingOption);
                 }
-                return System.Text.Json.JsonSerializer.Serialize(pricingOptionList);
+                return JsonSerializer.Serialize(pricingOptionList);
             }
         }
 
@@ -182,22 +182,22 @@ namespace MelreTor
             if (this.IsResponseError(quickbooksResponseString))
             {
                 this.ShowResponseError(quickbooksResponseString);
-                return (string)null;
+                return null;
             }
             else
             {
                 if (string.IsNullOrEmpty(quickbooksResponseString))
-                    return (string)null;
+                    return null;
                 List<QbClass> qbClassList = new List<QbClass>();
                 XmlDocument xmlDocument = new XmlDocument();
                 xmlDocument.LoadXml(quickbooksResponseString);
                 foreach (XmlNode childNode in xmlDocument.GetElementsByTagName("ClassQueryRs").Item(0).ChildNodes)
                 {
                     QbClass qbClass = QbClass.ParseNode(childNode);
-                    if ((object)qbClass != null)
+                    if (qbClass != null)
                         qbClassList.Add(qbClass);
                 }
-                return System.Text.Json.JsonSerializer.Serialize(qbClassList);
+                return JsonSerializer.Serialize(qbClassList);
             }
         }
 
@@ -207,22 +207,22 @@ namespace MelreTor
             if (this.IsResponseError(quickbooksResponseString))
             {
                 this.ShowResponseError(quickbooksResponseString);
-                return (string)null;
+                return null;
             }
             else
             {
                 if (string.IsNullOrEmpty(quickbooksResponseString))
-                    return (string)null;
+                    return null;
                 List<SalesTax> salesTaxList = new List<SalesTax>();
                 XmlDocument xmlDocument = new XmlDocument();
                 xmlDocument.LoadXml(quickbooksResponseString);
                 foreach (XmlNode childNode in xmlDocument.GetElementsByTagName("ItemSalesTaxQueryRs").Item(0).ChildNodes)
                 {
                     SalesTax salesTax = SalesTax.ParseNode(childNode);
-                    if ((object)salesTax != null)
+                    if (salesTax != null)
                         salesTaxList.Add(salesTax);
                 }
-                return System.Text.Json.JsonSerializer.Serialize(salesTaxList);
+                return JsonSerializer.Serialize(salesTaxList);
             }
         }
 
@@ -232,22 +232,22 @@ namespace MelreTor
             if (this.IsResponseError(quickbooksResponseString))
             {
                 this.ShowResponseError(quickbooksResponseString);
-                return (string)null;
+                return null;
             }
             else
             {
                 if (string.IsNullOrEmpty(quickbooksResponseString))
-                    return (string)null;
+                    return null;
                 List<SalesTaxGroup> salesTaxGroupList = new List<SalesTaxGroup>();
                 XmlDocument xmlDocument = new XmlDocument();
                 xmlDocument.LoadXml(quickbooksResponseString);
                 foreach (XmlNode childNode in xmlDocument.GetElementsByTagName("ItemSalesTaxGroupQueryRs").Item(0).ChildNodes)
                 {
                     SalesTaxGroup salesTaxGroup = SalesTaxGroup.ParseNode(childNode);
-                    if ((object)salesTaxGroup != null)
+                    if (salesTaxGroup != null)
                         salesTaxGroupList.Add(salesTaxGroup);
                 }
-                return System.Text.Json.JsonSerializer.Serialize(salesTaxGroupList);
+                return JsonSerializer.Serialize(salesTaxGroupList);
             }
         }
 
@@ -257,7 +257,7 @@ namespace MelreTor
             if (this.IsResponseError(quickbooksResponseString))
             {
                 this.ShowResponseError(quickbooksResponseString);
-                return (string)null;
+                return null;
             }
             else
             {
@@ -269,10 +269,10 @@ namespace MelreTor
                 foreach (XmlNode childNode in xmlDocument.GetElementsByTagName("TermsQueryRs").Item(0).ChildNodes)
                 {
                     Terms terms = Terms.ParseNode(childNode);
-                    if ((object)terms != null)
+                    if (terms != null)
                         termsList.Add(terms);
                 }
-                return System.Text.Json.JsonSerializer.Serialize(termsList);
+                return JsonSerializer.Serialize(termsList);
             }
         }
 
@@ -282,7 +282,7 @@ namespace MelreTor
             if (this.IsResponseError(quickbooksResponseString))
             {
                 this.ShowResponseError(quickbooksResponseString);
-                return (string)null;
+                return null;
             }
             else
             {
@@ -292,10 +292,10 @@ namespace MelreTor
                 foreach (XmlNode childNode in xmlDocument.GetElementsByTagName("UnitOfMeasureSetQueryRs").Item(0).ChildNodes)
                 {
                     UnitOfMeasureSet measureSet = UnitOfMeasureSet.ParseNode(childNode);
-                    if ((object)measureSet != null)
+                    if (measureSet != null)
                         measureSetList.Add(measureSet);
                 }
-                return System.Text.Json.JsonSerializer.Serialize(measureSetList);
+                return JsonSerializer.Serialize(measureSetList);
             }
         }
 
@@ -305,7 +305,7 @@ namespace MelreTor
             if (this.IsResponseError(quickbooksResponseString))
             {
                 this.ShowResponseError(quickbooksResponseString);
-                return (string)null;
+                return null;
             }
             else
             {
@@ -315,10 +315,10 @@ namespace MelreTor
                 foreach (XmlNode childNode in xmlDocument.GetElementsByTagName("PaymentMethodQueryRs").Item(0).ChildNodes)
                 {
                     PaymentMethod paymentMethod = PaymentMethod.ParseNode(childNode);
-                    if ((object)paymentMethod != null)
+                    if (paymentMethod != null)
                         paymentMethodList.Add(paymentMethod);
                 }
-                return System.Text.Json.JsonSerializer.Serialize(paymentMethodList);
+                return JsonSerializer.Serialize(paymentMethodList);
             }
         }
 
@@ -328,7 +328,7 @@ namespace MelreTor
             if (this.IsResponseError(quickbooksResponseString))
             {
                 this.ShowResponseError(quickbooksResponseString);
-                return (string)null;
+                return null;
             }
             else
             {
@@ -338,10 +338,10 @@ namespace MelreTor
                 foreach (XmlNode childNode in xmlDocument.GetElementsByTagName("VendorQueryRs").Item(0).ChildNodes)
                 {
                     Vendor vendor = Vendor.ParseNode(childNode);
-                    if ((object)vendor != null)
+                    if (vendor != null)
                         vendorList.Add(vendor);
                 }
-                return System.Text.Json.JsonSerializer.Serialize(vendorList);
+                return JsonSerializer.Serialize(vendorList);
             }
         }
 
@@ -351,7 +351,7 @@ namespace MelreTor
             if (this.IsResponseError(quickbooksResponseString))
             {
                 this.ShowResponseError(quickbooksResponseString);
-                return (string)null;
+                return null;
             }
             else
             {
@@ -361,10 +361,10 @@ namespace MelreTor
                 foreach (XmlNode childNode in xmlDocument.GetElementsByTagName("EmployeeQueryRs").Item(0).ChildNodes)
                 {
                     Employee employee = Employee.ParseNode(childNode);
-                    if ((object)employee != null)
+                    if (employee != null)
                         employeeList.Add(employee);
                 }
-                return System.Text.Json.JsonSerializer.Serialize(employeeList);
+                return JsonSerializer.Serialize(employeeList);
             }
         }
 
@@ -374,7 +374,7 @@ namespace MelreTor
             {
                // Items are fetched in pages of 5000 through the iterator; any failure is shown to
                // the user and the method falls through to return null.
-               return System.Text.Json.JsonSerializer.Serialize(ItemService.GetItemsWithIterator(5000));
+               return JsonSerializer.Serialize(ItemService.GetItemsWithIterator(5000));
 
             }
             catch (Exception ex)
@@ -391,7 +391,7 @@ namespace MelreTor
             {
                // Unlike the other list readers, this one shows the error and then rethrows, so the
                // caller sees the failure as well as the user.
-               return System.Text.Json.JsonSerializer.Serialize(CustomerService.GetCustomersWithIterator(500, fromModifiedDate));
+               return JsonSerializer.Serialize(CustomerService.GetCustomersWithIterator(500, fromModifiedDate));
             }
             catch (Exception ex)
             {
@@ -407,7 +407,7 @@ namespace MelreTor
         {
             try
             {
-               return System.Text.Json.JsonSerializer.Serialize(MelreTor.Data.Services.TypeService.GetCustomerTypes());
+               return JsonSerializer.Serialize(TypeService.GetCustomerTypes());
             }
             catch (Exception ex)
             {
@@ -423,7 +423,7 @@ namespace MelreTor
         {
             try
             {
-               return System.Text.Json.JsonSerializer.Serialize(MelreTor.Data.Services.TypeService.GetJobTypes());
+               return JsonSerializer.Serialize(TypeService.GetJobTypes());
             }
             catch (Exception ex)
             {
@@ -441,7 +441,7 @@ namespace MelreTor
             if (this.IsResponseError(quickbooksResponseString))
             {
                 this.ShowResponseError(quickbooksResponseString);
-                return (string)null;
+                return null;
             }
             else
             {
@@ -451,10 +451,10 @@ namespace MelreTor
                 foreach (XmlNode childNode in xmlDocument.GetElementsByTagName("ItemGroupQueryRs").Item(0).ChildNodes)
                 {
                     ItemGroup itemGroup = ItemGroup.ParseNode(childNode);
-                    if ((object)itemGroup != null)
+                    if (itemGroup != null)
                         itemGroupList.Add(itemGroup);
                 }
-                return System.Text.Json.JsonSerializer.Serialize(itemGroupList);
+                return JsonSerializer.Serialize(itemGroupList);
             }
         }
 
@@ -512,7 +512,7 @@ namespace MelreTor
         {
             try
             {
-                return MelreTor.Data.Services.EstimateService.GetEditSequenceByListID(listId) != null;
+                return EstimateService.GetEditSequenceByListID(listId) != null;
             }
             catch (Exception)
             {
@@ -524,7 +524,7 @@ namespace MelreTor
         {
             try
             {
-                var result = MelreTor.Data.Services.PurchaseOrderService.GetEditSequenceByListID(listId);
+                var result = PurchaseOrderService.GetEditSequenceByListID(listId);
                 return result != null;
             }
             catch (Exception) { return false; }
@@ -536,14 +536,14 @@ namespace MelreTor
             {
                 // A bill reference may belong either to a bill or to an item receipt, so the bill
                 // lookup runs first and the item receipt lookup only runs when it finds nothing.
-                var billList = MelreTor.Data.Services.BillService.GetEditSequenceByListID(listId);
+                var billEditSequence = BillService.GetEditSequenceByListID(listId);
 
-                if (billList != null)
+                if (billEditSequence != null)
                 {
                     return true;
                 }
 
-                return MelreTor.Data.Services.ItemReceiptService.GetEditSequenceByListID(listId) != null;
+                return ItemReceiptService.GetEditSequenceByListID(listId) != null;
             }
             catch (Exception) { return false; }
         }
@@ -552,7 +552,7 @@ namespace MelreTor
         {
             try
             {
-                var result = MelreTor.Data.Services.PaymentService.GetEditSequenceByListID(listId);
+                var result = PaymentService.GetEditSequenceByListID(listId);
                 return result != null;
             }
             catch (Exception) { return false; }
