@@ -68,20 +68,20 @@ namespace MelreTor
                         ModalService.Instance.UpdateModal(progressMessage, detailMessage);
                         
                         // Collect the items and hierarchies passed for this bill
-                        var classes = Enumerable.ToList<object>(Enumerable.Cast<object>(bill.items));
+                        var billItems = Enumerable.ToList<object>(Enumerable.Cast<object>(bill.items));
                         // A null hierarchies is passed on as null rather than as an empty list,
                         // whereas items is always enumerated and so must not be null.
-                        List<dynamic> billClasses = null;
+                        List<dynamic> billHierarchies = null;
                         if (bill.hierarchies != null)
                         {
-                            billClasses = Enumerable.ToList<object>(Enumerable.Cast<object>(bill.hierarchies));
+                            billHierarchies = Enumerable.ToList<object>(Enumerable.Cast<object>(bill.hierarchies));
                         }
                         
                         // Process this individual bill
                         dynamic result = ProcessBillData(
                             bill.bill, 
-                            classes, 
-                            billClasses, 
+                            billItems, 
+                            billHierarchies, 
                             progressMessage,
                             sharedContext,
                             qbConnectionContext

@@ -34,9 +34,9 @@ namespace MelreTor
 
             try
             {
-                // One message dictionary is passed to every invoice, so entries from earlier
-                // invoices are visible to later ones.
-                var workflowMessages = new Dictionary<string, object>();
+                // One cache is passed to every invoice, so customers, classes and items resolved
+                // for earlier invoices are reused by later ones.
+                var sharedCache = new Dictionary<string, object>();
 
                 // Open connection to QuickBooks
                 using (var connection = new QBConnectionContext())
@@ -54,29 +54,23 @@ namespace MelreTor
                             $"Processing Invoice #{invoice.invoice.InvoiceNumber}"
                         );
 
-                        var getInvoice = ProcessInvoiceData(
+                        var invoiceResponse = ProcessInvoiceData(
                             invoice.invoice,
                             invoice.items,
                             invoice.hierarchy,
                             stepContent,
-                            workflowMessages,
+                            sharedCache,
                             connection
                         );
 
                         // This return skips the HideModal after the loop, so the modal is hidden
                         // here first. The using block still disposes the connection on return.
-                        if (!getInvoice.success)
+                        if (!invoiceResponse.success)
                         {
                             // Hide modal on failure
                             ModalService.Instance.HideModal();
 
-                            var error = $@"Failed on invoice {
-                                i + 1
-                            } of {
-                                batchData.Count
-                            }: {
-                                getInvoice.error
-                            }";
+                            var error = $"Failed on invoice {i + 1} of {batchData.Count}: {invoiceResponse.error}";
 
                             // result holds only the invoices before i. Nothing from the failing
                             // invoice is merged, and no later invoice is attempted.
@@ -89,7 +83,7 @@ namespace MelreTor
                             };
                         }
 
-                        var invoiceResult = getInvoice.result;
+                        var invoiceResult = invoiceResponse.result;
                         result.customers.AddRange(invoiceResult.customers);
                         result.items.AddRange(invoiceResult.items);
                         result.invoices.AddRange(invoiceResult.invoices);

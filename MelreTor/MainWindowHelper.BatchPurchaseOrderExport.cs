@@ -37,9 +37,9 @@ namespace MelreTor
 
             try
             {
-                // Shared across all orders in the batch so custom items resolved for one order are
-                // reused by later orders instead of being looked up again.
-                Dictionary<string, dynamic> customItemDictionary = new Dictionary<string, dynamic>();
+                // Shared across all orders in the batch so customers, vendors and items resolved for
+                // one order are reused by later orders instead of being looked up again.
+                Dictionary<string, dynamic> sharedCache = new Dictionary<string, dynamic>();
 
                 // One connection context spans the whole batch and is disposed on every exit path,
                 // including the early failure return and exceptions.
@@ -71,7 +71,7 @@ namespace MelreTor
                             items,
                             hierarchies,
                             statusText,
-                            customItemDictionary,
+                            sharedCache,
                             context
                         );
 

@@ -69,7 +69,7 @@ namespace MelreTor
                 {
                     var customerIdMapping = new Dictionary<int, string>();
 
-                    // Step 1: Process Customer Hierarchy
+                    // Process Customer Hierarchy
 
                     if (hierarchies != null && hierarchies.Count > 0)
                     {
@@ -156,7 +156,7 @@ namespace MelreTor
                         }
                     }
 
-                    // Step 2: Process Bill
+                    // Process Bill
                     var incomeAccountNames = new List<string> { "Income" };
                     var assetAccountNames = new List<string> { "OtherAsset", "OtherCurrentAsset" };
                     var cogsAccountNames = new List<string> { "CostOfGoodsSold" };
@@ -201,7 +201,7 @@ namespace MelreTor
                         }
                         // The line's own item name takes precedence, with the linked QB item's
                         // name as fallback. The result may be null.
-                        var qbItemName = !string.IsNullOrEmpty(billLine.Item) ? billLine.Item : ((BaseItem)billLine).QbItem?.Item;
+                        var qbItemName = !string.IsNullOrEmpty(billLine.Item) ? billLine.Item : billLine.QbItem?.Item;
                         var itemRef = ProcessItem(
                             billLine,
                             new AccountReferences(
@@ -226,7 +226,7 @@ namespace MelreTor
                         billLines.Add(billLine);
                     }
 
-                    Data.Classes.Bill billToProcess = Data.Classes.Bill.FromDynamicObject(bill);
+                    Bill billToProcess = Bill.FromDynamicObject(bill);
                     if (!isChildOperation) {
                         ModalService.Instance.UpdateModal(dialogTitle, "Processing vendor data...");
                     }
@@ -322,7 +322,7 @@ namespace MelreTor
                         exportedEntities.bills.Add(new { BillID = billToProcess.BillID, ListID = createResult.TxnID });
 
                         // Store line item references in billLines and exportedEntities
-                        var maxItems = System.Math.Min(billLines.Count, createResult.LineTxnLineIDs.Count);
+                        var maxItems = Math.Min(billLines.Count, createResult.LineTxnLineIDs.Count);
                         for (int i = 0; i < maxItems; i++)
                         {
                             billLines[i].TxnID = createResult.TxnID;

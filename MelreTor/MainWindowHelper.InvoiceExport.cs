@@ -15,7 +15,7 @@ namespace MelreTor
         /// and result. Setup failures are returned rather than thrown, and result always holds
         /// whatever was created before the failure.
         /// </summary>
-        private object ProcessInvoiceData(dynamic invoice, List<dynamic> items, List<dynamic> hierarchy, string dialogTitle, Dictionary<string, object> sharedCache, MelreTor.Data.Services.QBConnectionContext qbContext = null)
+        private object ProcessInvoiceData(dynamic invoice, List<dynamic> items, List<dynamic> hierarchy, string dialogTitle, Dictionary<string, object> sharedCache, QBConnectionContext qbContext = null)
         {
             if (string.IsNullOrEmpty(dialogTitle))
             {
@@ -111,12 +111,12 @@ namespace MelreTor
                     }
                 }
 
-                var accountNames = new List<string> { "OtherAsset", "OtherCurrentAsset" };
+                var assetAccountNames = new List<string> { "OtherAsset", "OtherCurrentAsset" };
                 var incomeAccountNames = new List<string> { "Income" };
                 var cogsAccountNames = new List<string> { "CostOfGoodsSold" };
                 var expenseAccountNames = new List<string> { "Expense" };
 
-                var allAccountNames = new List<string>(accountNames);
+                var allAccountNames = new List<string>(assetAccountNames);
                 allAccountNames.AddRange(incomeAccountNames);
                 allAccountNames.AddRange(cogsAccountNames);
                 allAccountNames.AddRange(expenseAccountNames);
@@ -128,11 +128,11 @@ namespace MelreTor
                 AccountService.Account accountRefInventory = allAccounts?.Find(x => x.Name == "Inventory Asset");
                 // The account named "Inventory Asset" is preferred. Otherwise the first OtherAsset
                 // or OtherCurrentAsset account returned is used.
-                AccountService.Account accountRefAssets = accountRefInventory ?? (allAccounts != null ? allAccounts.Where(x => accountNames.Contains(x.Type)).FirstOrDefault() : null);
+                AccountService.Account accountRefAssets = accountRefInventory ?? (allAccounts != null ? allAccounts.Where(x => assetAccountNames.Contains(x.Type)).FirstOrDefault() : null);
                 AccountService.Account accountRefCogs = allAccounts != null ? allAccounts.Where(x => cogsAccountNames.Contains(x.Type)).FirstOrDefault() : null;
                 AccountService.Account accountRefExpenses = allAccounts != null ? allAccounts.Where(x => expenseAccountNames.Contains(x.Type)).FirstOrDefault() : null;
 
-                var otherChargeItemListId = VendorService.GetFirstVendorListId();
+                VendorService.GetFirstVendorListId();
 
                 if (!isBatchMode)
                 {
@@ -177,9 +177,9 @@ namespace MelreTor
                     string classKey = $"class_{invoiceObject.ClassObject.ClassID}";
                     if (!cache.ContainsKey(classKey))
                     {
-                        var classListId = ClassService.GetEditSequenceByName(invoiceObject.ClassObject?.ClassFullName, qbContext);
+                        var classEditSequence = ClassService.GetEditSequenceByName(invoiceObject.ClassObject?.ClassFullName, qbContext);
 
-                        if (classListId != null)
+                        if (classEditSequence != null)
                         {
                             if (invoiceObject.ClassObject.ClassQbdlistID != null)
                             {
@@ -206,18 +206,17 @@ namespace MelreTor
                     }
                 }
 
-                var termsListId = invoiceObject.Terms;
                 if (invoiceObject.SalesTaxObject != null)
                 {
                     string taxKey = $"tax_{invoiceObject.SalesTaxID}";
                     if (!cache.ContainsKey(taxKey))
                     {
-                        // A class without a combined rate is looked up as a single sales tax item.
+                        // A sales tax without a combined rate is looked up as a single sales tax item.
                         // A combined rate is looked up as a sales tax group.
                         if (invoiceObject.SalesTaxObject.SalesTaxCombinedRate == false)
                         {
-                            var salesTaxListId = SalesTaxService.GetEditSequenceByListID(invoiceObject.SalesTaxObject?.SalesTaxQbdlistID, qbContext);
-                            if (salesTaxListId == null)
+                            var salesTaxEditSequence = SalesTaxService.GetEditSequenceByListID(invoiceObject.SalesTaxObject?.SalesTaxQbdlistID, qbContext);
+                            if (salesTaxEditSequence == null)
                             {
                                 var errorMessage = $"Sales tax item '{invoiceObject.SalesTaxObject.Name}' assigned to invoice '{invoiceObject.InvoiceNumber}' does not exist in QuickBooks.";
                                 LogService.Log("ProcessInvoiceData", errorMessage);
@@ -226,8 +225,8 @@ namespace MelreTor
                         }
                         else
                         {
-                            var salesTaxListId = SalesTaxGroupService.GetEditSequenceByListID(invoiceObject.SalesTaxObject?.SalesTaxQbdlistID, qbContext);
-                            if (salesTaxListId == null)
+                            var salesTaxEditSequence = SalesTaxGroupService.GetEditSequenceByListID(invoiceObject.SalesTaxObject?.SalesTaxQbdlistID, qbContext);
+                            if (salesTaxEditSequence == null)
                             {
                                 var errorMessage = $"Sales tax group item '{invoiceObject.SalesTaxObject.Name}' has not been imported from QuickBooks. Please import your item list and try again.";
                                 LogService.Log("ProcessInvoiceData", errorMessage);
@@ -239,9 +238,9 @@ namespace MelreTor
 
                 // A null result means the invoice is not yet in QuickBooks. Any existing match
                 // stops the export, so the same invoice is never pushed twice.
-                var invoiceListId = InvoiceService.GetEditSequenceByListID(invoiceObject?.InvoiceQbdlistID, qbContext);
+                var invoiceEditSequence = InvoiceService.GetEditSequenceByListID(invoiceObject?.InvoiceQbdlistID, qbContext);
 
-                if (invoiceListId == null)
+                if (invoiceEditSequence == null)
                 {
                     invoiceObject.InvoiceItems = invoiceItems;
                     LogService.Log("ProcessInvoiceData", "Pushing invoice to quickbooks...");

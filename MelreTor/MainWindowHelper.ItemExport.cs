@@ -54,7 +54,7 @@ namespace MelreTor
         /// Returns an {ItemID, ListID} entry only when a new item is created; reuse of an item
         /// created earlier in the run and updates return null.
         /// </summary>
-        public object? ProcessItem<T>(T? item, MainWindowHelper.AccountReferences accounts, string logCategory, string itemName, QBConnectionContext? qbContext = null, Dictionary<int, string>? createdItemListIds = null) where T : BaseItem
+        public object? ProcessItem<T>(T? item, AccountReferences accounts, string logCategory, string itemName, QBConnectionContext? qbContext = null, Dictionary<int, string>? createdItemListIds = null) where T : BaseItem
         {
             if (item?.QbItem == null)
             {

@@ -201,7 +201,7 @@ namespace MelreTor
                 // OtherAsset or OtherCurrentAsset account is used. Any of these accounts may be
                 // null when nothing matches.
                 AccountService.Account inventoryAssetAccount = allAccounts?.Find(x => x.Name == "Inventory Asset");
-                AccountService.Account inventoryAccount = inventoryAssetAccount
+                AccountService.Account assetAccount = inventoryAssetAccount
                                     ?? allAccounts?.Where(x => assetAccountNames.Contains(x.Type)).FirstOrDefault();
                 AccountService.Account cogsAccount = allAccounts?.Where(x => cogsAccountNames.Contains(x.Type)).FirstOrDefault();
                 AccountService.Account expenseAccount = allAccounts?.Where(x => expenseAccountNames.Contains(x.Type)).FirstOrDefault();
@@ -243,7 +243,7 @@ namespace MelreTor
                     }
 
                     // Use our unified ProcessItem method with PO-specific context
-                    dynamic createdItem = ProcessItem(qbItem, new AccountReferences(incomeAccount, inventoryAssetAccount, inventoryAccount, cogsAccount, expenseAccount), "ProcessPurchaseOrderData", qbItem.Item, qbContext, createdItems);
+                    dynamic createdItem = ProcessItem(qbItem, new AccountReferences(incomeAccount, inventoryAssetAccount, assetAccount, cogsAccount, expenseAccount), "ProcessPurchaseOrderData", qbItem.Item, qbContext, createdItems);
 
                     if (createdItem != null)
                     {
@@ -270,7 +270,7 @@ namespace MelreTor
                     throw new Exception(msg);
                 }
 
-                // Task: Handle saving Vendor to QuickBooks
+                // Handle saving Vendor to QuickBooks
                 var vendorCacheKey = $"vendor_{qbPurchaseOrder.VendorID}";
                 // The cached value must be a string ListID; any other type stored under this key
                 // falls through and the vendor is looked up and saved again.
@@ -331,7 +331,7 @@ namespace MelreTor
                     MelreTor.Services.ModalService.Instance.UpdateModal(dialogTitle, "Processing purchase order data...");
                 }
 
-                // Task: Handle saving Purchase Order to QuickBooks
+                // Handle saving Purchase Order to QuickBooks
                 string purchaseOrderEditSequence = PurchaseOrderService.GetEditSequenceByListID(qbPurchaseOrder?.PurchaseOrderQbdlistID, qbContext);
                 // Only a purchase order that is not already found gets created. Finding an
                 // existing one throws, so re-running an export never creates a duplicate
