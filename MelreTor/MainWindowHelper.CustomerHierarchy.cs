@@ -115,7 +115,7 @@ namespace MelreTor
                                 if (classrec.ClassQbdlistID != null && classrec.ClassQbdlistID.Length > 0)
                                 {
                                     LogService.Log(nameof(ProcessCustomerHierarchy), $"Class {classrec.ClassName} exists, updating");
-                                    var editSequenceClass = ClassService.GetEditSequenceByListID(classrec.ClassQbdlistID, qbContext);
+                                    ClassService.GetEditSequenceByListID(classrec.ClassQbdlistID, qbContext);
                                     // Update returns the ListID that is stored back and cached.
                                     classrec.ClassQbdlistID = ClassService.Update(classrec, qbContext);
                                 }
@@ -190,7 +190,7 @@ namespace MelreTor
                             // single-item lookup.
                             if (salesTaxRec.SalesTaxCombinedRate == true)
                             {
-                                salesTaxEditSequence = SalesTaxGroupService.GetEditSequenceByListID((string)salesTaxRec.SalesTaxQbdlistID, qbContext);
+                                salesTaxEditSequence = SalesTaxGroupService.GetEditSequenceByListID(salesTaxRec.SalesTaxQbdlistID, qbContext);
                             }
 
                             if (salesTaxEditSequence != null)
