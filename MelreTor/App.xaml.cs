@@ -92,7 +92,7 @@ internal static class CefBootstrap
         }
         catch (Exception ex)
         {
-            Sentry.SentrySdk.CaptureException(ex);
+            SentrySdk.CaptureException(ex);
             ShowInitFailure(ex.Message, settings.LogFile);
             return false;
         }
@@ -103,7 +103,7 @@ internal static class CefBootstrap
         if (exitCode is CefSharp.Enums.ResultCode.NormalExitProcessNotified or CefSharp.Enums.ResultCode.NormalExitAutoDeElevated)
             return false;
 
-        Sentry.SentrySdk.CaptureMessage($"Cef.Initialize failed with exit code {exitCode} ({(int)exitCode})", Sentry.SentryLevel.Error);
+        SentrySdk.CaptureMessage($"Cef.Initialize failed with exit code {exitCode} ({(int)exitCode})", SentryLevel.Error);
         ShowInitFailure($"Browser startup failed ({exitCode}).", settings.LogFile);
         return false;
     }

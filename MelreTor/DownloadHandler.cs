@@ -31,7 +31,7 @@ namespace MelreTor
 
             // This holds the whole extension including the dot, for example ".pdf", and is empty
             // when the path has none.
-            string lastFourChars = Path.GetExtension(downloadItem.FullPath);
+            string extension = Path.GetExtension(downloadItem.FullPath);
 
             // The notice and the automatic open happen only on the update where IsComplete is set.
             if (downloadItem.IsComplete)
@@ -41,7 +41,7 @@ namespace MelreTor
                     FileService.Openfile(downloadItem.FullPath);
                 });
                 // PDFs open straight away, in addition to the toast's Open action.
-                if (lastFourChars.ToLower().EndsWith("pdf"))
+                if (extension.ToLower().EndsWith("pdf"))
                 {
                     FileService.Openfile(downloadItem.FullPath);
                 }
@@ -58,10 +58,10 @@ namespace MelreTor
             {
                 try
                 {
-                    // 1. Determine Filename Context
+                    // Determine Filename Context
                     string? contextData = await GetDownloadFileName(browser);
 
-                    // 2. Determine Extension
+                    // Determine Extension
                     string extension = Path.GetExtension(downloadItem.SuggestedFileName);
                     string fileName;
 

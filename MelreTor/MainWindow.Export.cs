@@ -19,8 +19,8 @@ namespace MelreTor
 
             // Reads the platform setting from the loaded page, and the export is only offered when
             // it is exactly "QuickBooks Desktop".
-            var accountingPlatformTask = await webBrowser.EvaluateScriptAsync("__settings.accountingPlatform");
-            string accountingPlatform = accountingPlatformTask.Result?.ToString();
+            var accountingPlatformResponse = await webBrowser.EvaluateScriptAsync("__settings.accountingPlatform");
+            string accountingPlatform = accountingPlatformResponse.Result?.ToString();
             if(accountingPlatform != "QuickBooks Desktop")
             {
                 ModalService.Instance.ShowDismissibleModal(mainMessage: "Error", buttonText: "Okay", subMessage: "This action is not permitted while your accounting platform is not set to QuickBooks Desktop.");

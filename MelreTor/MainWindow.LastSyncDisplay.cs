@@ -6,7 +6,7 @@ namespace MelreTor
     /// <summary>
     /// MainWindow
     /// </summary>
-       [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     public partial class MainWindow : Window
     {
         /// <summary>
@@ -18,9 +18,9 @@ namespace MelreTor
             // The invariant ISO-style parse runs first, and only on failure is the user's regional
             // format tried. A value with a UTC or offset marker is converted to local time; one
             // without a marker is shown as stored.
-            if (!DateTime.TryParse(lastSynced, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var utc)
+            if (!DateTime.TryParse(lastSynced, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var syncTime)
                 && !DateTime.TryParse(lastSynced, System.Globalization.CultureInfo.CurrentCulture,
-                    System.Globalization.DateTimeStyles.None, out utc))
+                    System.Globalization.DateTimeStyles.None, out syncTime))
             {
                 return lastSynced;
             }
@@ -28,7 +28,7 @@ namespace MelreTor
             // en-US is fixed so month names and AM/PM match the English separator regardless of
             // the machine's locale.
             var culture = System.Globalization.CultureInfo.GetCultureInfo("en-US");
-            return utc.ToString("MMM d, yyyy", culture) + " at " + utc.ToString("h:mm tt", culture);
+            return syncTime.ToString("MMM d, yyyy", culture) + " at " + syncTime.ToString("h:mm tt", culture);
         }
     }
 }

@@ -30,7 +30,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        await webBrowser.EvaluateScriptAsync(Configurations.Scripts.MainWindowActions);
+        await webBrowser.EvaluateScriptAsync(Scripts.MainWindowActions);
         await webBrowser.EvaluateScriptAsync(script);
     }
 }

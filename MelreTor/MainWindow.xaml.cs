@@ -200,7 +200,7 @@ namespace MelreTor
             {
                 actionToExecute?.Invoke();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 MelreTor.Core.Services.LogService.Log($"Error executing positive modal action: {ex.Message}", false);
                 ToastService.Instance.ShowToast("Error", "An error occurred while executing the action.", ToastType.Error);
@@ -215,7 +215,7 @@ namespace MelreTor
             {
                 actionToExecute?.Invoke();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 MelreTor.Core.Services.LogService.Log($"Error executing negative modal action: {ex.Message}", false);
                 ToastService.Instance.ShowToast("Error", "An error occurred while executing the action.", ToastType.Error);
@@ -246,14 +246,14 @@ namespace MelreTor
             {
                 actionToExecute?.Invoke();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 MelreTor.Core.Services.LogService.Log($"Error executing triple modal action: {ex.Message}", false);
                 ToastService.Instance.ShowToast("Error", "An error occurred while executing the action.", ToastType.Error);
             }
         }
 
-        protected override void OnClosed(System.EventArgs e)
+        protected override void OnClosed(EventArgs e)
         {
             // The services are singletons that outlive the window. Unsubscribing stops them
             // holding this window and calling into controls after it has closed.
@@ -366,7 +366,7 @@ namespace MelreTor
             // The script returns '' when __settings or appName is missing. The check also drops
             // the text "null", which String() gives when appName holds that text.
             if (string.IsNullOrWhiteSpace(appName)
-                || appName.Equals("null", System.StringComparison.OrdinalIgnoreCase))
+                || appName.Equals("null", StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
@@ -404,7 +404,7 @@ namespace MelreTor
                 return null;
             }
 
-            if (string.Equals(subdomain, "telvilio-staging", System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(subdomain, "telvilio-staging", StringComparison.OrdinalIgnoreCase))
             {
                 return "https://telvilio-staging.example/";
             }
@@ -478,9 +478,9 @@ namespace MelreTor
                 }
                 System.Diagnostics.Process.Start("explorer.exe", path);
             }
-            catch (System.Exception e1)
+            catch (Exception ex)
             {
-                ModalService.Instance.ShowDismissibleModal("Error", "Okay", e1.Message);
+                ModalService.Instance.ShowDismissibleModal("Error", "Okay", ex.Message);
             }
         }
         private void DownloadDirectory_Click(object sender, RoutedEventArgs e)
@@ -495,9 +495,9 @@ namespace MelreTor
                 }
                 System.Diagnostics.Process.Start("explorer.exe", path);
             }
-            catch (System.Exception e1)
+            catch (Exception ex)
             {
-                ModalService.Instance.ShowDismissibleModal("Error", "Okay", e1.Message);
+                ModalService.Instance.ShowDismissibleModal("Error", "Okay", ex.Message);
             }
         }
 
@@ -508,7 +508,7 @@ namespace MelreTor
             // sent.
             if (contentToSend.Equals("DateTime.Now"))
             {
-                contentToSend = System.DateTime.Now.ToString();
+                contentToSend = DateTime.Now.ToString();
             }
             if (webBrowser.CanExecuteJavascriptInMainFrame)
             {

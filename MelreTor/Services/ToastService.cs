@@ -45,7 +45,7 @@ public class ToastService
     public event Action? OnHideToast;
 
     /// <summary>
-    /// Shows a toast notification at the top of the screen.
+    /// Shows a toast notification at the bottom right of the main window.
     /// </summary>
     /// <param name="title">The bold title text</param>
     /// <param name="message">The detailed message text</param>
@@ -57,7 +57,7 @@ public class ToastService
     }
 
     /// <summary>
-    /// Shows a toast notification at the top of the screen with an action button.
+    /// Shows a toast notification at the bottom right of the main window with an action button.
     /// </summary>
     /// <param name="title">The bold title text</param>
     /// <param name="message">The detailed message text</param>
