@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using System.Xml;
 using MelreTor.Data.Classes;
 
@@ -36,25 +35,18 @@ public static class AccountService
 
     public static List<ARAccount>? GetARAccounts()
     {
-        // The list is sized and filled through its span, so it holds exactly one type string.
-        const int v = 1;
-        var accountTypes = new List<string>(v);
-        CollectionsMarshal.SetCount(accountTypes, v);
-        var accountTypesSpan = CollectionsMarshal.AsSpan(accountTypes);
-        int index = 0;
-        accountTypesSpan[index] = "AccountsReceivable";
+        var accountTypes = new List<string> { "AccountsReceivable" };
         var accounts = GetAccountsByTypes(accountTypes);
         var result = new List<ARAccount>();
         // Maps each account to ARAccount using FullName rather than Name, so subaccounts keep
         // their parent path.
         foreach (var item in accounts)
         {
-            var temp = new ARAccount
+            result.Add(new ARAccount
             {
                 Araccount = item.FullName,
                 AraccountQbdlistID = item.ListID
-            };
-            result.Add(temp);
+            });
         }
 
         return result;
@@ -71,10 +63,9 @@ public static class AccountService
         qbxml.SetAttribute("onError", "stopOnError");
         var accountQueryRq = doc.CreateElement("AccountQueryRq");
         qbxml.AppendChild(accountQueryRq);
-        foreach (var it in accountTypes)
+        foreach (var accountType in accountTypes)
         {
-            var accountType = QuickBooksService.MakeSimpleElem(doc, "AccountType", it);
-            accountQueryRq.AppendChild(accountType);
+            accountQueryRq.AppendChild(QuickBooksService.MakeSimpleElem(doc, "AccountType", accountType));
         }
 
         // The request ID is fixed, as only one request goes in this envelope.
@@ -96,14 +87,13 @@ public static class AccountService
         // Reads every AccountRet in the document.
         foreach (XmlNode node in respDoc.GetElementsByTagName("AccountRet"))
         {
-            var account = new Account
+            results.Add(new Account
             {
                 ListID = QuickBooksService.GetNodeText(node, "ListID"),
                 Name = QuickBooksService.GetNodeText(node, "Name"),
                 FullName = QuickBooksService.GetNodeText(node, "FullName"),
                 Type = QuickBooksService.GetNodeText(node, "AccountType")
-            };
-            results.Add(account);
+            });
         }
 
         return results;
@@ -111,15 +101,7 @@ public static class AccountService
 
     public static List<Account>? GetAssetAccounts()
     {
-        // Two slots, filled below with the two asset account types.
-        const int v = 2;
-        var accountTypes = new List<string>(v); // Initial capacity
-        CollectionsMarshal.SetCount(accountTypes, v);
-        var accountTypesSpan = CollectionsMarshal.AsSpan(accountTypes);
-        int index = 0;
-        accountTypesSpan[index] = "OtherCurrentAsset";
-        index++;
-        accountTypesSpan[index] = "OtherAsset";
+        var accountTypes = new List<string> { "OtherCurrentAsset", "OtherAsset" };
         return GetAccountsByTypes(accountTypes);
     }
 }
