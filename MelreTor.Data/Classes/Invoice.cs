@@ -16,10 +16,10 @@ public class Invoice
     public string Class { get; set; }
     public string PurchaseOrder { get; set; }
     public string Araccount { get; set; }
-    public List<Classes.InvoiceItem> InvoiceItems { get; set; }
+    public List<InvoiceItem> InvoiceItems { get; set; }
     public string InvoiceQbdlistID { get; set; }
-    public Classes.Address BillingAddress { get; set; }
-    public Classes.Address ShippingAddress { get; set; }
+    public Address BillingAddress { get; set; }
+    public Address ShippingAddress { get; set; }
     
     /// <summary>
     /// Copies only the keys that exist on obj and leaves others at their defaults (0, null or
@@ -77,7 +77,7 @@ public class Invoice
 
         if (Utils.ObjHasProperty(obj, "SalesTaxObject"))
         {
-            result.SalesTaxObject = Classes.SalesTax.FromDynamicObject(obj.SalesTaxObject);
+            result.SalesTaxObject = SalesTax.FromDynamicObject(obj.SalesTaxObject);
         }
 
         if (Utils.ObjHasProperty(obj, "ClassObject"))

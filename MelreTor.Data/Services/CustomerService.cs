@@ -89,7 +89,7 @@ namespace MelreTor.Data.Services
 
             try
             {
-                rp = new Interop.QBXMLRP2Lib.RequestProcessor2Class();
+                rp = new RequestProcessor2Class();
                 rp.OpenConnection("", "Smart Service CLOUD");
                 ticket = rp.BeginSession("", QBFileMode.qbFileOpenDoNotCare);
 

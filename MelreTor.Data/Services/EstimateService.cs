@@ -317,7 +317,7 @@ namespace MelreTor.Data.Services
             // inside each group below.
             foreach (XmlNode itemLineRet in foo.SelectNodes("./*[self::EstimateLineRet or self::EstimateLineGroupRet]"))
             {
-                if ((itemLineRet as XmlNode).Name == "EstimateLineRet")
+                if (itemLineRet.Name == "EstimateLineRet")
                 {
                     var lineRet = new EstimateLineRet
                     {
@@ -328,7 +328,7 @@ namespace MelreTor.Data.Services
                         Desc = QuickBooksService.GetNodeText(itemLineRet, "Desc")
                     };
 
-                    var itemRefNode = itemLineRet.SelectSingleNode("ItemRef") as XmlNode;
+                    var itemRefNode = itemLineRet.SelectSingleNode("ItemRef");
                     if (itemRefNode != null)
                     {
                         lineRet.ItemRef = new ItemRef
@@ -340,7 +340,7 @@ namespace MelreTor.Data.Services
 
                     estimate.LineRets.Add(lineRet);
                 }
-                else if ((itemLineRet as XmlNode).Name == "EstimateLineGroupRet")
+                else if (itemLineRet.Name == "EstimateLineGroupRet")
                 {
                     var lineGroup = new EstimateLineGroupRet
                     {
@@ -349,7 +349,7 @@ namespace MelreTor.Data.Services
                         EstimateLines = new List<EstimateLineRet>()
                     };
 
-                    var itemGroupRefNode = itemLineRet.SelectSingleNode("ItemGroupRef") as XmlNode;
+                    var itemGroupRefNode = itemLineRet.SelectSingleNode("ItemGroupRef");
                     if (itemGroupRefNode != null)
                     {
                         lineGroup.ItemGroupRef = new ItemRef
@@ -360,7 +360,7 @@ namespace MelreTor.Data.Services
                     }
 
                     // The descendant search collects every EstimateLineRet inside the group.
-                    var lineNodes = itemLineRet.SelectNodes(".//EstimateLineRet") as XmlNodeList;
+                    var lineNodes = itemLineRet.SelectNodes(".//EstimateLineRet");
                     foreach (XmlNode lineNode in lineNodes)
                     {
                         var itemLine = new EstimateLineRet
@@ -372,7 +372,7 @@ namespace MelreTor.Data.Services
                             Desc = QuickBooksService.GetNodeText(lineNode, "Desc")
                         };
 
-                        var itemRefNode = lineNode.SelectSingleNode("ItemRef") as XmlNode;
+                        var itemRefNode = lineNode.SelectSingleNode("ItemRef");
                         if (itemRefNode != null)
                         {
                             itemLine.ItemRef = new ItemRef

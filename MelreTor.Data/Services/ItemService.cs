@@ -20,7 +20,7 @@ namespace MelreTor.Data.Services
         /// </summary>
         public static List<QbItem> GetItemsWithIterator(int chunkSize)
         {
-            System.Collections.Generic.List<QbItem> returnList = new System.Collections.Generic.List<QbItem>();
+            List<QbItem> returnList = new List<QbItem>();
             GetItemsRecursive(returnList, null, chunkSize);
             return returnList;
         }
@@ -55,15 +55,15 @@ namespace MelreTor.Data.Services
             string newIteratorId = iteratorIdAttribute.Value;
             // Each child of ItemQueryRs is one item record of any kind; ParseNode may return null
             // for nodes it does not handle, and those are dropped.
-            foreach (var qbItemNode in itemQueryRsNode.ChildNodes)
+            foreach (XmlNode qbItemNode in itemQueryRsNode.ChildNodes)
             {
                 // Assembly records are skipped here and again in GetQuantityOnHandByListIds, so
                 // they never reach the caller.
-                if (((XmlNode)qbItemNode).Name.Equals("ItemInventoryAssemblyRet"))
+                if (qbItemNode.Name.Equals("ItemInventoryAssemblyRet"))
                 {
                     continue;
                 }
-                var qbItem = QbItem.ParseNode((XmlNode)qbItemNode);
+                var qbItem = QbItem.ParseNode(qbItemNode);
                 if (qbItem != null) returnList.Add(qbItem);
             }
             // Zero remaining means this page was the last one; the final iterator ID is not used
@@ -80,16 +80,16 @@ namespace MelreTor.Data.Services
         /// </summary>
         public static string GetRequestString(bool useIterator, string iteratorId, int chunkSize)
         {
-            System.Xml.XmlDocument requestXML = new System.Xml.XmlDocument();
-            requestXML.AppendChild((System.Xml.XmlNode)requestXML.CreateXmlDeclaration("1.0", null, null));
-            requestXML.AppendChild((System.Xml.XmlNode)requestXML.CreateProcessingInstruction("qbxml", Constants.QBXML_VERSION_STRING));
-            System.Xml.XmlElement qbXML = requestXML.CreateElement("QBXML");
-            requestXML.AppendChild((System.Xml.XmlNode)qbXML);
-            System.Xml.XmlElement qbXMLMsgsRq = requestXML.CreateElement("QBXMLMsgsRq");
-            qbXML.AppendChild((System.Xml.XmlNode)qbXMLMsgsRq);
+            XmlDocument requestXML = new XmlDocument();
+            requestXML.AppendChild(requestXML.CreateXmlDeclaration("1.0", null, null));
+            requestXML.AppendChild(requestXML.CreateProcessingInstruction("qbxml", Constants.QBXML_VERSION_STRING));
+            XmlElement qbXML = requestXML.CreateElement("QBXML");
+            requestXML.AppendChild(qbXML);
+            XmlElement qbXMLMsgsRq = requestXML.CreateElement("QBXMLMsgsRq");
+            qbXML.AppendChild(qbXMLMsgsRq);
             qbXMLMsgsRq.SetAttribute("onError", "stopOnError");
-            System.Xml.XmlElement itemQueryRq = requestXML.CreateElement("ItemQueryRq");
-            qbXMLMsgsRq.AppendChild((System.Xml.XmlNode)itemQueryRq);
+            XmlElement itemQueryRq = requestXML.CreateElement("ItemQueryRq");
+            qbXMLMsgsRq.AppendChild(itemQueryRq);
             // Only one request is sent per message, so a fixed requestID is enough to match the
             // reply.
             itemQueryRq.SetAttribute("requestID", "1");
@@ -104,9 +104,9 @@ namespace MelreTor.Data.Services
                 {
                     itemQueryRq.SetAttribute("iterator", "Start");
                 }
-                System.Xml.XmlElement maxRecords = requestXML.CreateElement("MaxReturned");
+                XmlElement maxRecords = requestXML.CreateElement("MaxReturned");
                 maxRecords.InnerText = $"{chunkSize}";
-                itemQueryRq.AppendChild((System.Xml.XmlNode)maxRecords);
+                itemQueryRq.AppendChild(maxRecords);
             }
             return requestXML.OuterXml;
         }

@@ -221,14 +221,14 @@ namespace MelreTor.Data.Services
             else
             {
                 // create processor and response to null
-                Interop.QBXMLRP2Lib.RequestProcessor2 rp = null;
+                RequestProcessor2 rp = null;
                 string ticket = null;
                 string response = null;
                 try // establish connection with QuickBooks and get response
                 {
                     // With no context, each call opens a connection, begins a session, sends one
                     // request and closes everything again.
-                    rp = new Interop.QBXMLRP2Lib.RequestProcessor2Class();
+                    rp = new RequestProcessor2Class();
                     rp.OpenConnection("", "Dispatch Desk");
                     // Passing an empty file name together with qbFileOpenDoNotCare uses whichever
                     // company file is already open.
@@ -262,7 +262,7 @@ namespace MelreTor.Data.Services
         /// <param name="rp"></param>
         /// <param name="ticket"></param>
         /// <returns></returns>
-        public static string GetQuickBooksResponseStringWithProcessor(string xmlString, Interop.QBXMLRP2Lib.RequestProcessor2 rp, string ticket)
+        public static string GetQuickBooksResponseStringWithProcessor(string xmlString, RequestProcessor2 rp, string ticket)
         {
             string response = null;
             try // get response using the open session

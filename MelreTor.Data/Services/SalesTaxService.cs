@@ -181,7 +181,7 @@ namespace MelreTor.Data.Services
 
             // Rate is held as a fraction and sent as a percent with four decimals. For example,
             // 0.0725 × 100 = 7.25, which is sent as "7.2500".
-            itemSalesTaxMod.AppendChild(QuickBooksService.MakeSimpleElem(inputXMLDoc, "TaxRate", (decimal.Parse(salesTax.Rate.ToString()) * 100.0M).ToString("0.0000", CultureInfo.InvariantCulture)));
+            itemSalesTaxMod.AppendChild(QuickBooksService.MakeSimpleElem(inputXMLDoc, "TaxRate", (salesTax.Rate * 100.0M).ToString("0.0000", CultureInfo.InvariantCulture)));
 
             // This is a fixed request ID. There is only one request per message, so it is not used
             // to match responses.
@@ -220,7 +220,7 @@ namespace MelreTor.Data.Services
 
             // This is the same conversion from fraction to percent as in the modify request. For
             // example, 0.06 is sent as "6.0000".
-            itemSalesTaxAdd.AppendChild(QuickBooksService.MakeSimpleElem(inputXMLDoc, "TaxRate", (decimal.Parse(salesTax.Rate.ToString()) * 100.0M).ToString("0.0000", CultureInfo.InvariantCulture)));
+            itemSalesTaxAdd.AppendChild(QuickBooksService.MakeSimpleElem(inputXMLDoc, "TaxRate", (salesTax.Rate * 100.0M).ToString("0.0000", CultureInfo.InvariantCulture)));
 
             // Add the tax vendor reference
             XmlElement taxVendorRef = inputXMLDoc.CreateElement("TaxVendorRef");
