@@ -20,12 +20,11 @@ namespace MelreTor.Data.Classes
             if (NodeIsActive(node))
             {
                 // AraccountID is not set from the node and stays 0.
-                ARAccount array = new ARAccount()
+                return new ARAccount()
                 {
                     AraccountQbdlistID = GetNodeText(node, "ListID"),
                     Araccount = GetNodeText(node, "Name"),
                 };
-                return array;
             }
             return null;
         }

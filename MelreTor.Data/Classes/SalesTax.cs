@@ -71,15 +71,12 @@ namespace MelreTor.Data.Classes
 
             // TaxVendorListId and SalesTaxCombinedRate are not read from the node and stay at
             // their defaults.
-            var salestax = new SalesTax
+            return new SalesTax
             {
                 SalesTaxQbdlistID = listId,
                 Name = name,
                 Rate = rate
             };
-
-            return salestax;
-
         }
     }
 }

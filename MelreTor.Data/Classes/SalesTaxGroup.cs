@@ -36,24 +36,22 @@ namespace MelreTor.Data.Classes
             // Inactive groups are dropped here, so callers must handle a null result.
             if (!QuickBooksService.NodeIsActive(node)) return null;
 
-            string ListID = QuickBooksService.GetNodeText(node, "ListID");
+            string listId = QuickBooksService.GetNodeText(node, "ListID");
             string name = QuickBooksService.GetNodeText(node, "Name");
             List<string> itemIds = new();
             // Collects every ItemSalesTaxRef under the node at any depth, in document order;
             // duplicates are kept, and a group with no refs yields an empty list rather than null.
             foreach (System.Xml.XmlNode item in node.SelectNodes(".//ItemSalesTaxRef"))
             {
-                string taxID = QuickBooksService.GetNodeText(item, "ListID");
-
-                itemIds.Add(taxID);
+                itemIds.Add(QuickBooksService.GetNodeText(item, "ListID"));
             }
 
-            return (new SalesTaxGroup
+            return new SalesTaxGroup
             {
-                SalesTaxQbdlistID = ListID,
+                SalesTaxQbdlistID = listId,
                 Name = name,
                 taxItemIds = itemIds
-            });
+            };
         }
     }
 }

@@ -145,8 +145,7 @@ public class InvoiceService
         
         XmlDocument xmlDoc = new XmlDocument();
 
-        string qbXml = Constants.QBXML_VERSION;
-        XmlElement qbXmlMsgsRq = QuickBooksService.BuildRequestEnvelope(xmlDoc, qbXml);
+        XmlElement qbXmlMsgsRq = QuickBooksService.BuildRequestEnvelope(xmlDoc, Constants.QBXML_VERSION);
         qbXmlMsgsRq.SetAttribute("onError", "stopOnError");
 
         XmlElement invoiceAddRq = xmlDoc.CreateElement("InvoiceAddRq");
@@ -480,8 +479,7 @@ public class InvoiceService
     {
         XmlDocument xmlDoc = new XmlDocument();
 
-        string qbXml = Constants.QBXML_VERSION;
-        XmlElement qbXmlMsgsRq = QuickBooksService.BuildRequestEnvelope(xmlDoc, qbXml);
+        XmlElement qbXmlMsgsRq = QuickBooksService.BuildRequestEnvelope(xmlDoc, Constants.QBXML_VERSION);
         qbXmlMsgsRq.SetAttribute("onError", "stopOnError");
 
         XmlElement invoiceAddRq = xmlDoc.CreateElement("TxnDelRq");
@@ -529,8 +527,7 @@ public class InvoiceService
 
         XmlDocument xmlDoc = new XmlDocument();
 
-        string qbXml = Constants.QBXML_VERSION;
-        XmlElement qbXmlMsgsRq = QuickBooksService.BuildRequestEnvelope(xmlDoc, qbXml);
+        XmlElement qbXmlMsgsRq = QuickBooksService.BuildRequestEnvelope(xmlDoc, Constants.QBXML_VERSION);
         qbXmlMsgsRq.SetAttribute("onError", "stopOnError");
 
         XmlElement invoiceModRq = xmlDoc.CreateElement("InvoiceModRq");

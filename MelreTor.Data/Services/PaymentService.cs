@@ -79,8 +79,7 @@ namespace MelreTor.Data.Services
                 XmlNode receivePaymentAddRsNode = receivePaymentAddRsNodes[0]!;
 
                 // Parse QBDListID from the response
-                var qbdTxnID = QuickBooksService.GetNodeText(receivePaymentAddRsNode.FirstChild, "TxnID");
-                return qbdTxnID;
+                return QuickBooksService.GetNodeText(receivePaymentAddRsNode.FirstChild, "TxnID");
             }
 
             return null;
@@ -123,8 +122,7 @@ namespace MelreTor.Data.Services
                 XmlNode receivePaymentQueryRsNode = receivePaymentQueryRsNodes[0]!;
 
                 // Get the EditSequence
-                string? editSequence = QuickBooksService.GetNodeText(receivePaymentQueryRsNode.FirstChild, "EditSequence");
-                return editSequence;
+                return QuickBooksService.GetNodeText(receivePaymentQueryRsNode.FirstChild, "EditSequence");
             }
 
             // Return null if no payment found or query failed

@@ -48,8 +48,7 @@ namespace MelreTor.Data.Services
                 XmlNode priceLevelQueryRsNode = priceLevelQueryRsNodes[0]!;
 
                 // Get the EditSequence
-                string? editSequence = QuickBooksService.GetNodeText(priceLevelQueryRsNode.FirstChild, "EditSequence");
-                return editSequence;
+                return QuickBooksService.GetNodeText(priceLevelQueryRsNode.FirstChild, "EditSequence");
             }
 
             // Return null if no price level found or query failed

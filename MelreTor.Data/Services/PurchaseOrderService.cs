@@ -110,8 +110,7 @@ namespace MelreTor.Data.Services
                 XmlNode purchaseOrderQueryRsNode = purchaseOrderQueryRsNodes[0]!;
 
                 // Get the EditSequence
-                string? editSequence = QuickBooksService.GetNodeText(purchaseOrderQueryRsNode.FirstChild, "EditSequence");
-                return editSequence;
+                return QuickBooksService.GetNodeText(purchaseOrderQueryRsNode.FirstChild, "EditSequence");
             }
 
             // Return null if no purchase order found or query failed
