@@ -304,18 +304,18 @@ namespace MelreTor.Data.Services
 
             XmlDocument qbResponseXmlDoc = new XmlDocument();
             qbResponseXmlDoc.LoadXml(response);
-            XmlNode? foo = qbResponseXmlDoc.GetElementsByTagName("EstimateQueryRs")[0].FirstChild;
+            XmlNode? estimateRet = qbResponseXmlDoc.GetElementsByTagName("EstimateQueryRs")[0].FirstChild;
 
             var estimate = new EstimateQuery()
             {
-                TxnID = QuickBooksService.GetNodeText(foo, "TxnID"),
-                EditSequence = QuickBooksService.GetNodeText(foo, "EditSequence"),
+                TxnID = QuickBooksService.GetNodeText(estimateRet, "TxnID"),
+                EditSequence = QuickBooksService.GetNodeText(estimateRet, "EditSequence"),
                 LineRets = new List<LineRet>()
             };
 
             // Only top-level line and group nodes are taken here. Component lines are read from
             // inside each group below.
-            foreach (XmlNode itemLineRet in foo.SelectNodes("./*[self::EstimateLineRet or self::EstimateLineGroupRet]"))
+            foreach (XmlNode itemLineRet in estimateRet.SelectNodes("./*[self::EstimateLineRet or self::EstimateLineGroupRet]"))
             {
                 if (itemLineRet.Name == "EstimateLineRet")
                 {
@@ -428,14 +428,14 @@ namespace MelreTor.Data.Services
             XmlElement qbXML = QuickBooksService.BuildRequestEnvelope(requestXmlDoc, Constants.QBXML_VERSION);
             qbXML.SetAttribute("onError", "stopOnError");
 
-            XmlElement invoiceModRq = requestXmlDoc.CreateElement("EstimateModRq");
-            qbXML.AppendChild(invoiceModRq);
-            XmlElement invoiceMod = requestXmlDoc.CreateElement("EstimateMod");
-            invoiceModRq.AppendChild(invoiceMod);
-            invoiceMod.AppendChild(QuickBooksService.MakeSimpleElem(requestXmlDoc, "TxnID", estimate.TxnID));
+            XmlElement estimateModRq = requestXmlDoc.CreateElement("EstimateModRq");
+            qbXML.AppendChild(estimateModRq);
+            XmlElement estimateMod = requestXmlDoc.CreateElement("EstimateMod");
+            estimateModRq.AppendChild(estimateMod);
+            estimateMod.AppendChild(QuickBooksService.MakeSimpleElem(requestXmlDoc, "TxnID", estimate.TxnID));
             // The EditSequence must match the estimate's current one, or the modify is refused.
             // This is why the estimate is read again after the add.
-            invoiceMod.AppendChild(QuickBooksService.MakeSimpleElem(requestXmlDoc, "EditSequence", estimate.EditSequence));
+            estimateMod.AppendChild(QuickBooksService.MakeSimpleElem(requestXmlDoc, "EditSequence", estimate.EditSequence));
 
             int estLineRetIndex = 0;
             Dictionary<string, XmlElement> lineGroupMapBundleHeaderToGroupMod = new Dictionary<string, XmlElement>();
@@ -471,7 +471,7 @@ namespace MelreTor.Data.Services
                         if (!lineGroupMapBundleHeaderToGroupMod.TryGetValue(estimateLineGroupRet.TxLineId, out XmlElement groupMod))
                         {
                             groupMod = requestXmlDoc.CreateElement("EstimateLineGroupMod");
-                            invoiceMod.AppendChild(groupMod);
+                            estimateMod.AppendChild(groupMod);
                             groupMod.AppendChild(QuickBooksService.MakeSimpleElem(requestXmlDoc, "TxnLineID", estimateLineGroupRet.TxLineId));
                             // The header's quantity is sent here because the add request always
                             // used 1.
@@ -544,7 +544,7 @@ namespace MelreTor.Data.Services
                 if (estLineRet is EstimateLineRet estimateLineRet)
                 {
                     XmlElement estimateLineMod = requestXmlDoc.CreateElement("EstimateLineMod");
-                    invoiceMod.AppendChild(estimateLineMod);
+                    estimateMod.AppendChild(estimateLineMod);
                     estimateLineMod.AppendChild(QuickBooksService.MakeSimpleElem(requestXmlDoc, "TxnLineID", estimateLineRet.TxLineId));
                     estimateLineMod.AppendChild(
                         QuickBooksService.MakeSimpleElem(requestXmlDoc, "Quantity", item.Quantity.ToString("0.0000", CultureInfo.InvariantCulture)));
@@ -556,7 +556,7 @@ namespace MelreTor.Data.Services
                 }
             }
 
-            invoiceModRq.SetAttribute("requestID", "100");
+            estimateModRq.SetAttribute("requestID", "100");
 
             string response = QuickBooksService.GetQuickBooksResponseString(requestXmlDoc.OuterXml);
 

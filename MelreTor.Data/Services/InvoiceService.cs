@@ -340,9 +340,9 @@ public class InvoiceService
 
                 if (invItem.ClassObject != null)
                 {
-                    XmlElement eItemRef = xmlDoc.CreateElement("ClassRef");
-                    invoiceLineAdd.AppendChild(eItemRef);
-                    eItemRef.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "ListID", invItem.ClassObject.ClassQbdlistID));
+                    XmlElement eClassRef = xmlDoc.CreateElement("ClassRef");
+                    invoiceLineAdd.AppendChild(eClassRef);
+                    eClassRef.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "ListID", invItem.ClassObject.ClassQbdlistID));
                 }
 
                 // Amount is omitted when it is zero or negative, which leaves QuickBooks to
@@ -482,13 +482,13 @@ public class InvoiceService
         XmlElement qbXmlMsgsRq = QuickBooksService.BuildRequestEnvelope(xmlDoc, Constants.QBXML_VERSION);
         qbXmlMsgsRq.SetAttribute("onError", "stopOnError");
 
-        XmlElement invoiceAddRq = xmlDoc.CreateElement("TxnDelRq");
-        qbXmlMsgsRq.AppendChild(invoiceAddRq);
+        XmlElement txnDelRq = xmlDoc.CreateElement("TxnDelRq");
+        qbXmlMsgsRq.AppendChild(txnDelRq);
 
-        invoiceAddRq.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "TxnDelType", "Invoice"));
-        invoiceAddRq.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "TxnID", invoiceListId));
+        txnDelRq.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "TxnDelType", "Invoice"));
+        txnDelRq.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "TxnID", invoiceListId));
 
-        invoiceAddRq.SetAttribute("requestID", "100");
+        txnDelRq.SetAttribute("requestID", "100");
 
         string sXmlStr = xmlDoc.OuterXml;
         string sResponse = QuickBooksService.GetQuickBooksResponseString(sXmlStr, context);
@@ -533,16 +533,16 @@ public class InvoiceService
         XmlElement invoiceModRq = xmlDoc.CreateElement("InvoiceModRq");
         qbXmlMsgsRq.AppendChild(invoiceModRq);
 
-        XmlElement invoiceAdd = xmlDoc.CreateElement("InvoiceMod");
-        invoiceModRq.AppendChild(invoiceAdd);
+        XmlElement invoiceMod = xmlDoc.CreateElement("InvoiceMod");
+        invoiceModRq.AppendChild(invoiceMod);
 
-        invoiceAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "TxnID", invoice.TxnID));
+        invoiceMod.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "TxnID", invoice.TxnID));
         // EditSequence comes from the query made right after the add. A change to the invoice in
         // between would make QuickBooks reject this request.
-        invoiceAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "EditSequence", invoice.EditSequence));
+        invoiceMod.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "EditSequence", invoice.EditSequence));
 
         int groupIdx = 0;
-        Dictionary<string, XmlElement> inRets = [];
+        Dictionary<string, XmlElement> groupMods = [];
         string bundleRef = "";
 
         for (int itemIdx = 0; itemIdx < cloudInvoice.InvoiceItems.Count; itemIdx++)
@@ -568,18 +568,18 @@ public class InvoiceService
                 if(invItem.BundleHeader)
                 {
                     // Only the first header of a series opens an InvoiceLineGroupMod. Later items
-                    // of the same series reuse it through inRets, keyed by the group's TxnLineID.
-                    if(!inRets.TryGetValue(group.TxLineId, out var txnLine))
+                    // of the same series reuse it through groupMods, keyed by the group's TxnLineID.
+                    if(!groupMods.TryGetValue(group.TxLineId, out var groupMod))
                     {
-                        txnLine = xmlDoc.CreateElement("InvoiceLineGroupMod");
-                        invoiceAdd.AppendChild(txnLine);
-                        txnLine.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "TxnLineID", group.TxLineId));
+                        groupMod = xmlDoc.CreateElement("InvoiceLineGroupMod");
+                        invoiceMod.AppendChild(groupMod);
+                        groupMod.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "TxnLineID", group.TxLineId));
                         // Group quantity comes from the header item. Four decimals are used here,
                         // while the add request used two decimals and forced the header quantity
                         // to 1.
-                        txnLine.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Quantity", invItem.Quantity.ToString("0.0000", CultureInfo.InvariantCulture)));
+                        groupMod.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Quantity", invItem.Quantity.ToString("0.0000", CultureInfo.InvariantCulture)));
                         
-                        inRets.Add(group.TxLineId, txnLine);
+                        groupMods.Add(group.TxLineId, groupMod);
                         // Any following non-header item in this group is attached under this
                         // TxnLineID.
                         bundleRef = group.TxLineId;
@@ -590,16 +590,16 @@ public class InvoiceService
                     // Only works after a header of the same group has opened bundleRef. A
                     // component with no preceding header makes this indexer throw
                     // KeyNotFoundException, and Create turns that into a deletion of the invoice.
-                    XmlElement txnLine = inRets[bundleRef];
+                    XmlElement groupMod = groupMods[bundleRef];
                     invItem = cloudInvoice.InvoiceItems[itemIdx];
-                    XmlElement invoiceLineAdd = xmlDoc.CreateElement("InvoiceLineMod");
-                    txnLine.AppendChild(invoiceLineAdd);
+                    XmlElement invoiceLineMod = xmlDoc.CreateElement("InvoiceLineMod");
+                    groupMod.AppendChild(invoiceLineMod);
                     // A TxnLineID of -1 asks QuickBooks to add a new line, so each component is
                     // inserted into the group rather than matched to an existing line.
-                    invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "TxnLineID", "-1"));
+                    invoiceLineMod.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "TxnLineID", "-1"));
 
                     XmlElement eItemRef = xmlDoc.CreateElement("ItemRef");
-                    invoiceLineAdd.AppendChild(eItemRef);
+                    invoiceLineMod.AppendChild(eItemRef);
 
                     if (!string.IsNullOrEmpty(invItem.QbItem.ItemQbdlistID))
                     {
@@ -613,27 +613,27 @@ public class InvoiceService
 
                     if(!string.IsNullOrEmpty(invItem.Description))
                     {
-                        invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Desc", invItem.Description));
+                        invoiceLineMod.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Desc", invItem.Description));
                     }
 
                     if (invItem.Category != "Discount")
                     {
-                        invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Quantity", invItem.Quantity.ToString("0.0000", CultureInfo.InvariantCulture)));
+                        invoiceLineMod.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Quantity", invItem.Quantity.ToString("0.0000", CultureInfo.InvariantCulture)));
                     }
 
                     // Rate and Quantity use four decimals and Amount uses two. Amount is always
                     // sent here, even when it is zero.
-                    invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Rate", invItem.Rate.ToString("0.0000", CultureInfo.InvariantCulture)));
+                    invoiceLineMod.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Rate", invItem.Rate.ToString("0.0000", CultureInfo.InvariantCulture)));
 
 
                     if (invItem.ClassObject != null)
                     {
                         XmlElement eClassRef = xmlDoc.CreateElement("ClassRef");
-                        invoiceLineAdd.AppendChild(eClassRef);
+                        invoiceLineMod.AppendChild(eClassRef);
                         eClassRef.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "ListID", invItem.ClassObject.ClassQbdlistID));
                     }
 
-                    invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Amount", invItem.Amount.ToString("0.00", CultureInfo.InvariantCulture)));
+                    invoiceLineMod.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Amount", invItem.Amount.ToString("0.00", CultureInfo.InvariantCulture)));
                 }
             }
 
@@ -641,17 +641,17 @@ public class InvoiceService
             // TxnLineID. Only quantity, rate and amount are resent.
             if (lineRet is InvoiceLineRet line)
             {
-                XmlElement invoiceLineAdd = xmlDoc.CreateElement("InvoiceLineMod");
-                invoiceAdd.AppendChild(invoiceLineAdd);
-                invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "TxnLineID", line.TxLineId));
+                XmlElement invoiceLineMod = xmlDoc.CreateElement("InvoiceLineMod");
+                invoiceMod.AppendChild(invoiceLineMod);
+                invoiceLineMod.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "TxnLineID", line.TxLineId));
 
                 if (invItem.Category != "Discount")
                 {
-                    invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Quantity", invItem.Quantity.ToString("0.0000", CultureInfo.InvariantCulture)));
+                    invoiceLineMod.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Quantity", invItem.Quantity.ToString("0.0000", CultureInfo.InvariantCulture)));
                 }
 
-                invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Rate", invItem.Rate.ToString("0.0000", CultureInfo.InvariantCulture)));
-                invoiceLineAdd.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Amount", invItem.Amount.ToString("0.00", CultureInfo.InvariantCulture)));
+                invoiceLineMod.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Rate", invItem.Rate.ToString("0.0000", CultureInfo.InvariantCulture)));
+                invoiceLineMod.AppendChild(QuickBooksService.MakeSimpleElem(xmlDoc, "Amount", invItem.Amount.ToString("0.00", CultureInfo.InvariantCulture)));
 
                 // Advances past this plain line so the next cloud item lines up with the next
                 // returned line.
