@@ -43,9 +43,9 @@ namespace MelreTor.Data.Classes
         /// </summary>
         public static CloudBundleItem FromDynamicObject(dynamic obj)
         {
-            var cs_obj = new CloudBundleItem();
-            cs_obj.SetValuesFromDynamicObject(obj);
-            return cs_obj;
+            var bundleItem = new CloudBundleItem();
+            bundleItem.SetValuesFromDynamicObject(obj);
+            return bundleItem;
         }
         public void SetValuesFromDynamicObject(dynamic obj)
         {

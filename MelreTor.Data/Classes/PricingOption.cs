@@ -30,15 +30,15 @@ namespace MelreTor.Data.Classes
         /// </summary>
         public static PricingOption FromDynamicObject(dynamic obj)
         {
-            var item = new PricingOption();
-            if (Utils.ObjHasProperty(obj, "PricingOptionName")) item.PricingOptionName = obj.PricingOptionName;
-            if (Utils.ObjHasProperty(obj, "PricingOptionQbdlistID")) item.PricingOptionQbdlistID = obj.PricingOptionQbdlistID;
-            if (Utils.ObjHasProperty(obj, "PricingOptionID")) item.PricingOptionID = obj.PricingOptionID;
-            if (Utils.ObjHasProperty(obj, "PricingOptionActive")) item.PricingOptionActive = obj.PricingOptionActive;
-            if (Utils.ObjHasProperty(obj, "PricingOptionType")) item.PricingOptionType = obj.PricingOptionType;
+            var pricingOption = new PricingOption();
+            if (Utils.ObjHasProperty(obj, "PricingOptionName")) pricingOption.PricingOptionName = obj.PricingOptionName;
+            if (Utils.ObjHasProperty(obj, "PricingOptionQbdlistID")) pricingOption.PricingOptionQbdlistID = obj.PricingOptionQbdlistID;
+            if (Utils.ObjHasProperty(obj, "PricingOptionID")) pricingOption.PricingOptionID = obj.PricingOptionID;
+            if (Utils.ObjHasProperty(obj, "PricingOptionActive")) pricingOption.PricingOptionActive = obj.PricingOptionActive;
+            if (Utils.ObjHasProperty(obj, "PricingOptionType")) pricingOption.PricingOptionType = obj.PricingOptionType;
             // The explicit cast converts whatever numeric type the record holds into decimal.
-            if (Utils.ObjHasProperty(obj, "PricingOptionPercentage")) item.PricingOptionPercentage = (decimal)obj.PricingOptionPercentage;
-            return item;
+            if (Utils.ObjHasProperty(obj, "PricingOptionPercentage")) pricingOption.PricingOptionPercentage = (decimal)obj.PricingOptionPercentage;
+            return pricingOption;
         }
 
         /// <summary>
@@ -49,22 +49,22 @@ namespace MelreTor.Data.Classes
         {
             if (QuickBooksService.NodeIsActive(node))
             {
-                var Item = new PricingOption();
-                Item.PricingOptionActive = true;
-                Item.PricingOptionQbdlistID = QuickBooksService.GetNodeText(node, "ListID");
-                Item.PricingOptionName = QuickBooksService.GetNodeText(node, "Name");
-                Item.PricingOptionType = (QuickBooksService.GetNodeText(node, "PriceLevelType ") == "FixedPercentage") ? (int)PriceLevelType.FixedPercentage : (int)PriceLevelType.PerItem;
-                if (Item.PricingOptionType == (int)PriceLevelType.FixedPercentage)
+                var pricingOption = new PricingOption();
+                pricingOption.PricingOptionActive = true;
+                pricingOption.PricingOptionQbdlistID = QuickBooksService.GetNodeText(node, "ListID");
+                pricingOption.PricingOptionName = QuickBooksService.GetNodeText(node, "Name");
+                pricingOption.PricingOptionType = (QuickBooksService.GetNodeText(node, "PriceLevelType ") == "FixedPercentage") ? (int)PriceLevelType.FixedPercentage : (int)PriceLevelType.PerItem;
+                if (pricingOption.PricingOptionType == (int)PriceLevelType.FixedPercentage)
                 {
                     // The reply gives the percentage as a whole number, so it is stored as a
                     // fraction: 10 becomes 0.10.
-                    Item.PricingOptionPercentage = QuickBooksService.GetNodeDecimal(node, "PriceLevelFixedPercentage") / 100;
+                    pricingOption.PricingOptionPercentage = QuickBooksService.GetNodeDecimal(node, "PriceLevelFixedPercentage") / 100;
                 }
                 else
                 {
                     // Items is set only for per-item levels. For fixed-percentage levels it stays
                     // null, not empty.
-                    Item.Items = new List<PricingOptionItem>();
+                    pricingOption.Items = new List<PricingOptionItem>();
                     // The leading ".//" matches per-item entries at any depth under this node, not
                     // just direct children.
                     foreach (XmlNode perItemNode in node.SelectNodes(".//PriceLevelPerItemRet"))
@@ -75,11 +75,11 @@ namespace MelreTor.Data.Classes
                         if (perItem != null)
                         {
                             perItem.PricingOptionType = (int)PriceLevelType.PerItem;
-                            Item.Items.Add(perItem);
+                            pricingOption.Items.Add(perItem);
                         }
                     }
                 }
-                return Item;
+                return pricingOption;
             }
             return null;
         }

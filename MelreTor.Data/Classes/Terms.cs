@@ -26,17 +26,17 @@ namespace MelreTor.Data.Classes
         /// </summary>
         public static Terms FromDynamicObject(dynamic obj)
         {
-            Terms comp = new Terms();
+            Terms terms = new Terms();
 
-            if (Utils.ObjHasProperty(obj, "Terms")) comp.Name = (string)obj.Terms;
-            if (Utils.ObjHasProperty(obj, "TermsQbdlistID")) comp.TermsQbdlistID = (string)obj.TermsQbdlistID;
-            if (Utils.ObjHasProperty(obj, "TermsID")) comp.TermsID = (int)obj.TermsID;
-            if (Utils.ObjHasProperty(obj, "TermsDayOfMonthDue")) comp.TermsDayOfMonthDue = (int)obj.TermsDayOfMonthDue;
-            if (Utils.ObjHasProperty(obj, "TermsDueDays")) comp.TermsDueDays = (int)obj.TermsDueDays;
-            if (Utils.ObjHasProperty(obj, "TermsDueNextMonthDays")) comp.TermsDueNextMonthDays = (int)obj.TermsDueNextMonthDays;
-            if (Utils.ObjHasProperty(obj, "TermsType")) comp.TermsType = (string)obj.TermsType;
+            if (Utils.ObjHasProperty(obj, "Terms")) terms.Name = (string)obj.Terms;
+            if (Utils.ObjHasProperty(obj, "TermsQbdlistID")) terms.TermsQbdlistID = (string)obj.TermsQbdlistID;
+            if (Utils.ObjHasProperty(obj, "TermsID")) terms.TermsID = (int)obj.TermsID;
+            if (Utils.ObjHasProperty(obj, "TermsDayOfMonthDue")) terms.TermsDayOfMonthDue = (int)obj.TermsDayOfMonthDue;
+            if (Utils.ObjHasProperty(obj, "TermsDueDays")) terms.TermsDueDays = (int)obj.TermsDueDays;
+            if (Utils.ObjHasProperty(obj, "TermsDueNextMonthDays")) terms.TermsDueNextMonthDays = (int)obj.TermsDueNextMonthDays;
+            if (Utils.ObjHasProperty(obj, "TermsType")) terms.TermsType = (string)obj.TermsType;
 
-            return comp;
+            return terms;
         }
         public static Terms ParseNode(XmlNode node)
         {

@@ -98,9 +98,9 @@ namespace MelreTor.Data.Services
             XmlElement add = doc.CreateElement("ItemReceiptAdd");
             reqMsg.AppendChild(add);
 
-            XmlElement vendor_ref = doc.CreateElement("VendorRef");
-            add.AppendChild(vendor_ref);
-            vendor_ref.AppendChild(QuickBooksService.MakeSimpleElem(doc, "ListID", vendor.ListID));
+            XmlElement vendorRef = doc.CreateElement("VendorRef");
+            add.AppendChild(vendorRef);
+            vendorRef.AppendChild(QuickBooksService.MakeSimpleElem(doc, "ListID", vendor.ListID));
             
             // DateTime.MinValue marks an unset date; leaving TxnDate out lets the accounting
             // software pick its default date.

@@ -145,8 +145,8 @@ namespace MelreTor.Data.Services
             {
                 // Element [1] holds the status severity; "Error" means QuickBooks rejected the
                 // change, for example because of a stale EditSequence.
-                var secondArray = QuickBooksService.ProcessQBDResponse(response, queryType + "Rs");
-                if (secondArray[1].Equals("Error")) return null;
+                var responseStatus = QuickBooksService.ProcessQBDResponse(response, queryType + "Rs");
+                if (responseStatus[1].Equals("Error")) return null;
                 var respXML = new XmlDocument();
                 respXML.LoadXml(response);
                 // FirstChild of the Rs node is taken to be the returned item record.
@@ -186,8 +186,8 @@ namespace MelreTor.Data.Services
             if (response.StartsWith("Error:")) throw new Exception("(ItemService.Create): " + response);
             if (response.StartsWith('<'))
             {
-                var arr = QuickBooksService.ProcessQBDResponse(response, queryType + "Rs");
-                if (arr[1].Equals("Error")) throw new Exception("(ItemService.Create): " + arr[2]);
+                var responseStatus = QuickBooksService.ProcessQBDResponse(response, queryType + "Rs");
+                if (responseStatus[1].Equals("Error")) throw new Exception("(ItemService.Create): " + responseStatus[2]);
                 var respXML = new XmlDocument();
                 respXML.LoadXml(response);
                 return QuickBooksService.GetNodeText(respXML.GetElementsByTagName(queryType + "Rs")[0].FirstChild, "ListID");
@@ -221,12 +221,12 @@ namespace MelreTor.Data.Services
             var reqXml = BuildItemQueryByListIdsXml(distinct);
             var response = QuickBooksService.GetQuickBooksResponseString(reqXml, context);
 
-            var arr = QuickBooksService.ProcessQBDResponse(response, "ItemQueryRs") ?? throw new Exception("No response from QuickBooks. Please ensure QuickBooks is running.");
+            var responseStatus = QuickBooksService.ProcessQBDResponse(response, "ItemQueryRs") ?? throw new Exception("No response from QuickBooks. Please ensure QuickBooks is running.");
             // Unlike the lookups above, a non-zero status code throws here instead of returning
             // null.
-            if (!arr[0].Equals("0"))
+            if (!responseStatus[0].Equals("0"))
             {
-                throw new Exception("(ItemService.GetQuantityOnHandByListIds): " + arr[2]);
+                throw new Exception("(ItemService.GetQuantityOnHandByListIds): " + responseStatus[2]);
             }
 
             var doc = new XmlDocument();

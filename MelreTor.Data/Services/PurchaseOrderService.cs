@@ -44,18 +44,18 @@ namespace MelreTor.Data.Services
                 XmlNode purchaseOrderAddRsNode = purchaseOrderAddRsNodes[0]!;
 
                 // Get the PurchaseOrderRet node from the response
-                var rstNode = purchaseOrderAddRsNode.FirstChild;
+                var purchaseOrderRetNode = purchaseOrderAddRsNode.FirstChild;
 
                 // TxnID may be null if the returned record lacks one; LineTxnLineIDs always starts
                 // as an empty list.
                 PurchaseOrderCreateResult poCreateResult = new PurchaseOrderCreateResult()
                 {
-                    TxnID = QuickBooksService.GetNodeText(rstNode, "TxnID"),
+                    TxnID = QuickBooksService.GetNodeText(purchaseOrderRetNode, "TxnID"),
                     LineTxnLineIDs = []
                 };
 
                 // Extract all TxnLineIDs from the PurchaseOrderLineRet nodes in the order returned by QuickBooks
-                XmlNodeList purchaseOrderLineRetNodes = rstNode!.SelectNodes("./PurchaseOrderLineRet")!;
+                XmlNodeList purchaseOrderLineRetNodes = purchaseOrderRetNode!.SelectNodes("./PurchaseOrderLineRet")!;
                 if (purchaseOrderLineRetNodes != null)
                 {
                     foreach (XmlNode txnLineRetNode in purchaseOrderLineRetNodes)

@@ -123,7 +123,7 @@ namespace MelreTor.Data.Services
         {
             XmlDocument doc = new XmlDocument();
             XmlElement el_outer;
-            XmlElement el_required;
+            XmlElement el_add;
 
             el_outer = BuildRequestEnvelope(doc, Constants.QBXML_VERSION);
             // With stopOnError, QuickBooks stops at the first failing request in the envelope.
@@ -131,13 +131,13 @@ namespace MelreTor.Data.Services
 
             // Build the Add
             XmlElement el_addRq = (XmlElement)el_outer.AppendChild(doc.CreateElement("CustomerTypeAddRq"));
-            el_required = (XmlElement)el_addRq.AppendChild(doc.CreateElement("CustomerTypeAdd"));
+            el_add = (XmlElement)el_addRq.AppendChild(doc.CreateElement("CustomerTypeAdd"));
 
             // Name is left out when empty, and QuickBooks then rejects the add; the rejection
             // surfaces as the exception in CreateCustomerType.
             if (!String.IsNullOrEmpty(customerTypeObj.Type))
             {
-                el_required.AppendChild(MakeSimpleElem(doc, "Name", customerTypeObj.Type));
+                el_add.AppendChild(MakeSimpleElem(doc, "Name", customerTypeObj.Type));
             }
 
             // requestID is a fixed value because each envelope carries only one request.
@@ -184,19 +184,19 @@ namespace MelreTor.Data.Services
         {
             XmlDocument doc = new XmlDocument();
             XmlElement el_outer;
-            XmlElement el_required;
+            XmlElement el_add;
 
             el_outer = BuildRequestEnvelope(doc, Constants.QBXML_VERSION);
             el_outer.SetAttribute("onError", "stopOnError");
 
             // Build the Add
             XmlElement el_addRq = (XmlElement)el_outer.AppendChild(doc.CreateElement("JobTypeAddRq"));
-            el_required = (XmlElement)el_addRq.AppendChild(doc.CreateElement("JobTypeAdd"));
+            el_add = (XmlElement)el_addRq.AppendChild(doc.CreateElement("JobTypeAdd"));
 
             // An empty Name leaves the add without a name, and the reply then reports the error.
             if (!String.IsNullOrEmpty(jobTypeObj.Name))
             {
-                el_required.AppendChild(MakeSimpleElem(doc, "Name", jobTypeObj.Name));
+                el_add.AppendChild(MakeSimpleElem(doc, "Name", jobTypeObj.Name));
             }
 
             el_addRq.SetAttribute("requestID", "99");
