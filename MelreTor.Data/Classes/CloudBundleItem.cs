@@ -29,7 +29,7 @@ namespace MelreTor.Data.Classes
 
         public int ItemID { get; set; }
         /// <summary>
-        /// if it is a bundle pointint to an item, this links to our Item/QBD link.
+        /// if it is a bundle pointing to an item, this links to our Item/QBD link.
         /// </summary>
         public string ItemQbdlistID { get; set; }
 

@@ -8,10 +8,8 @@ namespace MelreTor.Data.Classes
         public string ListID { get; set; }
         public string Name { get; set; }
 
-        // ðŸ”¹ ParseNode for static parsing
         public static PaymentMethod ParseNode(XmlNode node)
         {
-           
             // Inactive records yield null rather than an object, so callers building a list must
             // skip null results.
             if (QuickBooksService.NodeIsActive(node))

@@ -39,7 +39,7 @@ namespace MelreTor.Data.Classes
         public int? CustomerID { get; set; }
 
         /// <summary>
-        /// Gets or sets the QDB unique identifier for the customer.
+        /// Gets or sets the QBD unique identifier for the customer.
         /// </summary>
         public string? CustomerQbdlistID { get; set; }
 

@@ -16,7 +16,6 @@ namespace MelreTor.Data.Classes
         {
             if(QuickBooksService.NodeIsActive(node))
             {
-                // Set UnitOfMeasureSet parameters using QuickBooksService.GetNodeText method
                 string listId = QuickBooksService.GetNodeText(node, "ListID");
                 string name = QuickBooksService.GetNodeText(node, "Name");
                 // The abbreviation comes from the nested BaseUnit element, not the set itself.

@@ -15,7 +15,7 @@ public class InvoiceService
     public static string Create(Invoice invoice, Customer customer, QBConnectionContext context)
     {
         string xmlStr = BuildInvoiceAddRqXML(invoice, customer);
-        // With no context, the call goes through the shared QuickBooksService connection.
+        // With no context, QuickBooksService opens a connection for this one call.
         string sResponse = context?.ProcessRequest(xmlStr) ?? QuickBooksService.GetQuickBooksResponseString(xmlStr);
 
         // A transport-level failure comes back as a string starting with "Error:" rather than as
@@ -36,7 +36,6 @@ public class InvoiceService
             XmlDocument xmlResponseDoc = new XmlDocument();
             xmlResponseDoc.LoadXml(sResponse);
 
-            // Get/find requestId value in response doc //			
             XmlNode requestRsNode = xmlResponseDoc.GetElementsByTagName("InvoiceAddRs")[0];
             // FirstChild of InvoiceAddRs is taken to be the InvoiceRet that holds the new TxnID.
             string TxnID = QuickBooksService.GetNodeText(requestRsNode.FirstChild, "TxnID");
@@ -90,7 +89,6 @@ public class InvoiceService
         XmlDocument xmlResponseDoc = new XmlDocument();
         xmlResponseDoc.LoadXml(sResponse);
 
-        // Get/find requestId value in response doc //			
         XmlNode requestRsNode = xmlResponseDoc.GetElementsByTagName("InvoiceQueryRs")[0];
         // The EditSequence must accompany any later modify request for the invoice.
         return QuickBooksService.GetNodeText(requestRsNode.FirstChild, "EditSequence");
@@ -382,7 +380,6 @@ public class InvoiceService
         XmlDocument xmlResponseDoc = new XmlDocument();
         xmlResponseDoc.LoadXml(sResponse);
 
-        // Get/find requestId value in response doc //			
         XmlNode invoiceRetNode = xmlResponseDoc.GetElementsByTagName("InvoiceQueryRs")[0].FirstChild;
 
         InvoiceQuery invoiceQuery = new()

@@ -126,7 +126,7 @@ namespace MelreTor.Data.Services
             switch (Utils.NormalizeCategoryString(item.Category))
             {
                 case "service": queryType = "ItemServiceMod"; break;
-                case "labor": queryType = "ItemServiceMod"; break; // В QB labor item — это ServiceItem
+                case "labor": queryType = "ItemServiceMod"; break; // In QuickBooks a labor item is a service item
                 case "inventory": queryType = "ItemInventoryMod"; break;
                 case "noninventory": queryType = "ItemNonInventoryMod"; break;
                 case "discount": queryType = "ItemDiscountMod"; break;
@@ -212,7 +212,7 @@ namespace MelreTor.Data.Services
             return QuickBooksService.GetNodeText(xmlMsgsRs.GetElementsByTagName("ItemQueryRs")[0].FirstChild, "EditSequence");
         }
 
-        /// <summary>Получить остатки (QuantityOnHand) для массива ListID.</summary>
+        /// <summary>Gets the stock on hand (QuantityOnHand) for a set of ListIDs.</summary>
         public static List<QbItem> GetQuantityOnHandByListIds(IEnumerable<string> listIds, QBConnectionContext context = null)
         {
             var distinct = listIds?.Where(id => !string.IsNullOrEmpty(id)).Distinct().ToList() ?? new List<string>();
@@ -261,8 +261,8 @@ namespace MelreTor.Data.Services
             }
             return requestXML.OuterXml;
         }
-        /// <summary>Ищет ListID товара по FullName.</summary>
-        /// <param name="itemName">FullName товара в QB</param>
+        /// <summary>Finds the ListID of an item by its FullName.</summary>
+        /// <param name="itemName">The item's FullName in QuickBooks</param>
         public static string FindListIDByName(string itemName, QBConnectionContext context = null)
         {
             var responseString = QuickBooksService.GetQuickBooksResponseString(QuickBooksService.GetQuickBooksQueryXmlStringWithFullName("ItemQueryRq", itemName), context);

@@ -41,7 +41,7 @@ namespace MelreTor.Data.Services
         /// </summary>
         public static string? Create(Payment payment)
         {
-            // Get the customer GUID
+            // Get the customer ListID
             string customerQbdListId = payment.Customer!.CustomerQbdlistID!;
 
             // Build the QBXML request
@@ -78,7 +78,7 @@ namespace MelreTor.Data.Services
                 // element; ProcessQBDResponse has already looked for that same tag.
                 XmlNode receivePaymentAddRsNode = receivePaymentAddRsNodes[0]!;
 
-                // Parse QBDListID from the response
+                // Parse the TxnID from the response
                 return QuickBooksService.GetNodeText(receivePaymentAddRsNode.FirstChild, "TxnID");
             }
 

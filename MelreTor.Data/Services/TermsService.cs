@@ -174,10 +174,7 @@ namespace MelreTor.Data.Services
             // Create the Xml document
             XmlDocument inputXMLDoc = new XmlDocument();
 
-            // Add the prolog processing instruction 
             XmlElement qbXML = QuickBooksService.BuildRequestEnvelope(inputXMLDoc, Constants.QBXML_VERSION);
-
-            // Add the message set request
             qbXML.SetAttribute("onError", "stopOnError");
 
             // Create the main request aggregates
@@ -209,10 +206,7 @@ namespace MelreTor.Data.Services
             // Create the Xml document
             XmlDocument inputXMLDoc = new XmlDocument();
 
-            // Add the prolog processing instruction 
             XmlElement qbXML = QuickBooksService.BuildRequestEnvelope(inputXMLDoc, Constants.QBXML_VERSION);
-
-            // Add the message set request
             qbXML.SetAttribute("onError", "stopOnError");
 
             // Create the main request aggregates
