@@ -2,15 +2,13 @@ namespace MelreTor.Data.Classes
 {
     public class QuoteItem : BaseItem
     {
-        
         public int QuoteItemID { get; set; }
 
-        
         public int QuoteID { get; set; }
 
-        
         public string Item { get; set; }
-    public static QuoteItem FromDynamicObject(dynamic obj)
+
+        public static QuoteItem FromDynamicObject(dynamic obj)
         {
             var ret = new QuoteItem();
 

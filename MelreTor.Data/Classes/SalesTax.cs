@@ -1,14 +1,10 @@
-using MelreTor.Core.Services;
 using MelreTor.Data.Services;
-using System.Text.Json.Serialization;
 using System.Xml;
-
 
 namespace MelreTor.Data.Classes
 {
     public class SalesTax
-
-    { 
+    {
         public string SalesTaxQbdlistID { get; set; }
 
         public string Name { get; set; }

@@ -1,13 +1,10 @@
-using MelreTor.Data;
 using MelreTor.Data.Services;
 using System.Collections.Generic;
-using System.Text.Json.Serialization;
 
 namespace MelreTor.Data.Classes
 {
     public class SalesTaxGroup
     {
-     
         public string SalesTaxQbdlistID { get; set; }
         public string Name { get; set; }
         public decimal Rate { get; set; }

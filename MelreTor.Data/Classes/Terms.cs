@@ -1,7 +1,4 @@
 using System.Xml;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Dynamic;
 using MelreTor.Data.Services;
 
 namespace MelreTor.Data.Classes

@@ -9,7 +9,7 @@ namespace MelreTor.Data.Services
 {
     public class EstimateService
     {
- private class ItemRef
+        private class ItemRef
         {
             public string ListID { get; set; }
             public string FullName { get; set; }

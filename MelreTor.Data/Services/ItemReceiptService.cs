@@ -2,7 +2,6 @@ using System;
 using System.Xml;
 using System.Collections.Generic;
 using MelreTor.Data.Classes;
-using MelreTor.Data.Services;
 
 namespace MelreTor.Data.Services
 {

@@ -2,7 +2,6 @@ using MelreTor.Data.Classes;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Xml;
 

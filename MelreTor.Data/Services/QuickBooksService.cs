@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Xml;
 using Interop.QBXMLRP2Lib;
-using MelreTor.Core.Services;
 
 namespace MelreTor.Data.Services
 {
