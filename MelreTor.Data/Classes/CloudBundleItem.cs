@@ -29,7 +29,7 @@ namespace MelreTor.Data.Classes
 
         public int ItemID { get; set; }
         /// <summary>
-        /// if it is a bundle pointint to an item, this links to our Item/QBD link.
+        /// if it is a bundle pointing to an item, this links to our Item/QBD link.
         /// </summary>
         public string ItemQbdlistID { get; set; }
 
@@ -43,9 +43,9 @@ namespace MelreTor.Data.Classes
         /// </summary>
         public static CloudBundleItem FromDynamicObject(dynamic obj)
         {
-            var cs_obj = new CloudBundleItem();
-            cs_obj.SetValuesFromDynamicObject(obj);
-            return cs_obj;
+            var bundleItem = new CloudBundleItem();
+            bundleItem.SetValuesFromDynamicObject(obj);
+            return bundleItem;
         }
         public void SetValuesFromDynamicObject(dynamic obj)
         {

@@ -1,14 +1,10 @@
-using MelreTor.Core.Services;
 using MelreTor.Data.Services;
-using System.Text.Json.Serialization;
 using System.Xml;
-
 
 namespace MelreTor.Data.Classes
 {
     public class SalesTax
-
-    { 
+    {
         public string SalesTaxQbdlistID { get; set; }
 
         public string Name { get; set; }
@@ -71,15 +67,12 @@ namespace MelreTor.Data.Classes
 
             // TaxVendorListId and SalesTaxCombinedRate are not read from the node and stay at
             // their defaults.
-            var salestax = new SalesTax
+            return new SalesTax
             {
                 SalesTaxQbdlistID = listId,
                 Name = name,
                 Rate = rate
             };
-
-            return salestax;
-
         }
     }
 }

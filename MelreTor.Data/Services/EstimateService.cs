@@ -9,7 +9,7 @@ namespace MelreTor.Data.Services
 {
     public class EstimateService
     {
- private class ItemRef
+        private class ItemRef
         {
             public string ListID { get; set; }
             public string FullName { get; set; }
@@ -304,20 +304,20 @@ namespace MelreTor.Data.Services
 
             XmlDocument qbResponseXmlDoc = new XmlDocument();
             qbResponseXmlDoc.LoadXml(response);
-            XmlNode? foo = qbResponseXmlDoc.GetElementsByTagName("EstimateQueryRs")[0].FirstChild;
+            XmlNode? estimateRet = qbResponseXmlDoc.GetElementsByTagName("EstimateQueryRs")[0].FirstChild;
 
             var estimate = new EstimateQuery()
             {
-                TxnID = QuickBooksService.GetNodeText(foo, "TxnID"),
-                EditSequence = QuickBooksService.GetNodeText(foo, "EditSequence"),
+                TxnID = QuickBooksService.GetNodeText(estimateRet, "TxnID"),
+                EditSequence = QuickBooksService.GetNodeText(estimateRet, "EditSequence"),
                 LineRets = new List<LineRet>()
             };
 
             // Only top-level line and group nodes are taken here. Component lines are read from
             // inside each group below.
-            foreach (XmlNode itemLineRet in foo.SelectNodes("./*[self::EstimateLineRet or self::EstimateLineGroupRet]"))
+            foreach (XmlNode itemLineRet in estimateRet.SelectNodes("./*[self::EstimateLineRet or self::EstimateLineGroupRet]"))
             {
-                if ((itemLineRet as XmlNode).Name == "EstimateLineRet")
+                if (itemLineRet.Name == "EstimateLineRet")
                 {
                     var lineRet = new EstimateLineRet
                     {
@@ -328,7 +328,7 @@ namespace MelreTor.Data.Services
                         Desc = QuickBooksService.GetNodeText(itemLineRet, "Desc")
                     };
 
-                    var itemRefNode = itemLineRet.SelectSingleNode("ItemRef") as XmlNode;
+                    var itemRefNode = itemLineRet.SelectSingleNode("ItemRef");
                     if (itemRefNode != null)
                     {
                         lineRet.ItemRef = new ItemRef
@@ -340,7 +340,7 @@ namespace MelreTor.Data.Services
 
                     estimate.LineRets.Add(lineRet);
                 }
-                else if ((itemLineRet as XmlNode).Name == "EstimateLineGroupRet")
+                else if (itemLineRet.Name == "EstimateLineGroupRet")
                 {
                     var lineGroup = new EstimateLineGroupRet
                     {
@@ -349,7 +349,7 @@ namespace MelreTor.Data.Services
                         EstimateLines = new List<EstimateLineRet>()
                     };
 
-                    var itemGroupRefNode = itemLineRet.SelectSingleNode("ItemGroupRef") as XmlNode;
+                    var itemGroupRefNode = itemLineRet.SelectSingleNode("ItemGroupRef");
                     if (itemGroupRefNode != null)
                     {
                         lineGroup.ItemGroupRef = new ItemRef
@@ -360,7 +360,7 @@ namespace MelreTor.Data.Services
                     }
 
                     // The descendant search collects every EstimateLineRet inside the group.
-                    var lineNodes = itemLineRet.SelectNodes(".//EstimateLineRet") as XmlNodeList;
+                    var lineNodes = itemLineRet.SelectNodes(".//EstimateLineRet");
                     foreach (XmlNode lineNode in lineNodes)
                     {
                         var itemLine = new EstimateLineRet
@@ -372,7 +372,7 @@ namespace MelreTor.Data.Services
                             Desc = QuickBooksService.GetNodeText(lineNode, "Desc")
                         };
 
-                        var itemRefNode = lineNode.SelectSingleNode("ItemRef") as XmlNode;
+                        var itemRefNode = lineNode.SelectSingleNode("ItemRef");
                         if (itemRefNode != null)
                         {
                             itemLine.ItemRef = new ItemRef
@@ -428,14 +428,14 @@ namespace MelreTor.Data.Services
             XmlElement qbXML = QuickBooksService.BuildRequestEnvelope(requestXmlDoc, Constants.QBXML_VERSION);
             qbXML.SetAttribute("onError", "stopOnError");
 
-            XmlElement invoiceModRq = requestXmlDoc.CreateElement("EstimateModRq");
-            qbXML.AppendChild(invoiceModRq);
-            XmlElement invoiceMod = requestXmlDoc.CreateElement("EstimateMod");
-            invoiceModRq.AppendChild(invoiceMod);
-            invoiceMod.AppendChild(QuickBooksService.MakeSimpleElem(requestXmlDoc, "TxnID", estimate.TxnID));
+            XmlElement estimateModRq = requestXmlDoc.CreateElement("EstimateModRq");
+            qbXML.AppendChild(estimateModRq);
+            XmlElement estimateMod = requestXmlDoc.CreateElement("EstimateMod");
+            estimateModRq.AppendChild(estimateMod);
+            estimateMod.AppendChild(QuickBooksService.MakeSimpleElem(requestXmlDoc, "TxnID", estimate.TxnID));
             // The EditSequence must match the estimate's current one, or the modify is refused.
             // This is why the estimate is read again after the add.
-            invoiceMod.AppendChild(QuickBooksService.MakeSimpleElem(requestXmlDoc, "EditSequence", estimate.EditSequence));
+            estimateMod.AppendChild(QuickBooksService.MakeSimpleElem(requestXmlDoc, "EditSequence", estimate.EditSequence));
 
             int estLineRetIndex = 0;
             Dictionary<string, XmlElement> lineGroupMapBundleHeaderToGroupMod = new Dictionary<string, XmlElement>();
@@ -471,7 +471,7 @@ namespace MelreTor.Data.Services
                         if (!lineGroupMapBundleHeaderToGroupMod.TryGetValue(estimateLineGroupRet.TxLineId, out XmlElement groupMod))
                         {
                             groupMod = requestXmlDoc.CreateElement("EstimateLineGroupMod");
-                            invoiceMod.AppendChild(groupMod);
+                            estimateMod.AppendChild(groupMod);
                             groupMod.AppendChild(QuickBooksService.MakeSimpleElem(requestXmlDoc, "TxnLineID", estimateLineGroupRet.TxLineId));
                             // The header's quantity is sent here because the add request always
                             // used 1.
@@ -544,7 +544,7 @@ namespace MelreTor.Data.Services
                 if (estLineRet is EstimateLineRet estimateLineRet)
                 {
                     XmlElement estimateLineMod = requestXmlDoc.CreateElement("EstimateLineMod");
-                    invoiceMod.AppendChild(estimateLineMod);
+                    estimateMod.AppendChild(estimateLineMod);
                     estimateLineMod.AppendChild(QuickBooksService.MakeSimpleElem(requestXmlDoc, "TxnLineID", estimateLineRet.TxLineId));
                     estimateLineMod.AppendChild(
                         QuickBooksService.MakeSimpleElem(requestXmlDoc, "Quantity", item.Quantity.ToString("0.0000", CultureInfo.InvariantCulture)));
@@ -556,7 +556,7 @@ namespace MelreTor.Data.Services
                 }
             }
 
-            invoiceModRq.SetAttribute("requestID", "100");
+            estimateModRq.SetAttribute("requestID", "100");
 
             string response = QuickBooksService.GetQuickBooksResponseString(requestXmlDoc.OuterXml);
 

@@ -2,7 +2,6 @@ using MelreTor.Data.Classes;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Xml;
 
@@ -20,7 +19,7 @@ namespace MelreTor.Data.Services
         /// </summary>
         public static List<QbItem> GetItemsWithIterator(int chunkSize)
         {
-            System.Collections.Generic.List<QbItem> returnList = new System.Collections.Generic.List<QbItem>();
+            List<QbItem> returnList = new List<QbItem>();
             GetItemsRecursive(returnList, null, chunkSize);
             return returnList;
         }
@@ -55,15 +54,15 @@ namespace MelreTor.Data.Services
             string newIteratorId = iteratorIdAttribute.Value;
             // Each child of ItemQueryRs is one item record of any kind; ParseNode may return null
             // for nodes it does not handle, and those are dropped.
-            foreach (var qbItemNode in itemQueryRsNode.ChildNodes)
+            foreach (XmlNode qbItemNode in itemQueryRsNode.ChildNodes)
             {
                 // Assembly records are skipped here and again in GetQuantityOnHandByListIds, so
                 // they never reach the caller.
-                if (((XmlNode)qbItemNode).Name.Equals("ItemInventoryAssemblyRet"))
+                if (qbItemNode.Name.Equals("ItemInventoryAssemblyRet"))
                 {
                     continue;
                 }
-                var qbItem = QbItem.ParseNode((XmlNode)qbItemNode);
+                var qbItem = QbItem.ParseNode(qbItemNode);
                 if (qbItem != null) returnList.Add(qbItem);
             }
             // Zero remaining means this page was the last one; the final iterator ID is not used
@@ -80,16 +79,16 @@ namespace MelreTor.Data.Services
         /// </summary>
         public static string GetRequestString(bool useIterator, string iteratorId, int chunkSize)
         {
-            System.Xml.XmlDocument requestXML = new System.Xml.XmlDocument();
-            requestXML.AppendChild((System.Xml.XmlNode)requestXML.CreateXmlDeclaration("1.0", null, null));
-            requestXML.AppendChild((System.Xml.XmlNode)requestXML.CreateProcessingInstruction("qbxml", Constants.QBXML_VERSION_STRING));
-            System.Xml.XmlElement qbXML = requestXML.CreateElement("QBXML");
-            requestXML.AppendChild((System.Xml.XmlNode)qbXML);
-            System.Xml.XmlElement qbXMLMsgsRq = requestXML.CreateElement("QBXMLMsgsRq");
-            qbXML.AppendChild((System.Xml.XmlNode)qbXMLMsgsRq);
+            XmlDocument requestXML = new XmlDocument();
+            requestXML.AppendChild(requestXML.CreateXmlDeclaration("1.0", null, null));
+            requestXML.AppendChild(requestXML.CreateProcessingInstruction("qbxml", Constants.QBXML_VERSION_STRING));
+            XmlElement qbXML = requestXML.CreateElement("QBXML");
+            requestXML.AppendChild(qbXML);
+            XmlElement qbXMLMsgsRq = requestXML.CreateElement("QBXMLMsgsRq");
+            qbXML.AppendChild(qbXMLMsgsRq);
             qbXMLMsgsRq.SetAttribute("onError", "stopOnError");
-            System.Xml.XmlElement itemQueryRq = requestXML.CreateElement("ItemQueryRq");
-            qbXMLMsgsRq.AppendChild((System.Xml.XmlNode)itemQueryRq);
+            XmlElement itemQueryRq = requestXML.CreateElement("ItemQueryRq");
+            qbXMLMsgsRq.AppendChild(itemQueryRq);
             // Only one request is sent per message, so a fixed requestID is enough to match the
             // reply.
             itemQueryRq.SetAttribute("requestID", "1");
@@ -104,9 +103,9 @@ namespace MelreTor.Data.Services
                 {
                     itemQueryRq.SetAttribute("iterator", "Start");
                 }
-                System.Xml.XmlElement maxRecords = requestXML.CreateElement("MaxReturned");
+                XmlElement maxRecords = requestXML.CreateElement("MaxReturned");
                 maxRecords.InnerText = $"{chunkSize}";
-                itemQueryRq.AppendChild((System.Xml.XmlNode)maxRecords);
+                itemQueryRq.AppendChild(maxRecords);
             }
             return requestXML.OuterXml;
         }
@@ -126,7 +125,7 @@ namespace MelreTor.Data.Services
             switch (Utils.NormalizeCategoryString(item.Category))
             {
                 case "service": queryType = "ItemServiceMod"; break;
-                case "labor": queryType = "ItemServiceMod"; break; // В QB labor item — это ServiceItem
+                case "labor": queryType = "ItemServiceMod"; break; // In QuickBooks a labor item is a service item
                 case "inventory": queryType = "ItemInventoryMod"; break;
                 case "noninventory": queryType = "ItemNonInventoryMod"; break;
                 case "discount": queryType = "ItemDiscountMod"; break;
@@ -145,8 +144,8 @@ namespace MelreTor.Data.Services
             {
                 // Element [1] holds the status severity; "Error" means QuickBooks rejected the
                 // change, for example because of a stale EditSequence.
-                var secondArray = QuickBooksService.ProcessQBDResponse(response, queryType + "Rs");
-                if (secondArray[1].Equals("Error")) return null;
+                var responseStatus = QuickBooksService.ProcessQBDResponse(response, queryType + "Rs");
+                if (responseStatus[1].Equals("Error")) return null;
                 var respXML = new XmlDocument();
                 respXML.LoadXml(response);
                 // FirstChild of the Rs node is taken to be the returned item record.
@@ -186,8 +185,8 @@ namespace MelreTor.Data.Services
             if (response.StartsWith("Error:")) throw new Exception("(ItemService.Create): " + response);
             if (response.StartsWith('<'))
             {
-                var arr = QuickBooksService.ProcessQBDResponse(response, queryType + "Rs");
-                if (arr[1].Equals("Error")) throw new Exception("(ItemService.Create): " + arr[2]);
+                var responseStatus = QuickBooksService.ProcessQBDResponse(response, queryType + "Rs");
+                if (responseStatus[1].Equals("Error")) throw new Exception("(ItemService.Create): " + responseStatus[2]);
                 var respXML = new XmlDocument();
                 respXML.LoadXml(response);
                 return QuickBooksService.GetNodeText(respXML.GetElementsByTagName(queryType + "Rs")[0].FirstChild, "ListID");
@@ -212,7 +211,7 @@ namespace MelreTor.Data.Services
             return QuickBooksService.GetNodeText(xmlMsgsRs.GetElementsByTagName("ItemQueryRs")[0].FirstChild, "EditSequence");
         }
 
-        /// <summary>Получить остатки (QuantityOnHand) для массива ListID.</summary>
+        /// <summary>Gets the stock on hand (QuantityOnHand) for a set of ListIDs.</summary>
         public static List<QbItem> GetQuantityOnHandByListIds(IEnumerable<string> listIds, QBConnectionContext context = null)
         {
             var distinct = listIds?.Where(id => !string.IsNullOrEmpty(id)).Distinct().ToList() ?? new List<string>();
@@ -221,12 +220,12 @@ namespace MelreTor.Data.Services
             var reqXml = BuildItemQueryByListIdsXml(distinct);
             var response = QuickBooksService.GetQuickBooksResponseString(reqXml, context);
 
-            var arr = QuickBooksService.ProcessQBDResponse(response, "ItemQueryRs") ?? throw new Exception("No response from QuickBooks. Please ensure QuickBooks is running.");
+            var responseStatus = QuickBooksService.ProcessQBDResponse(response, "ItemQueryRs") ?? throw new Exception("No response from QuickBooks. Please ensure QuickBooks is running.");
             // Unlike the lookups above, a non-zero status code throws here instead of returning
             // null.
-            if (!arr[0].Equals("0"))
+            if (!responseStatus[0].Equals("0"))
             {
-                throw new Exception("(ItemService.GetQuantityOnHandByListIds): " + arr[2]);
+                throw new Exception("(ItemService.GetQuantityOnHandByListIds): " + responseStatus[2]);
             }
 
             var doc = new XmlDocument();
@@ -261,8 +260,8 @@ namespace MelreTor.Data.Services
             }
             return requestXML.OuterXml;
         }
-        /// <summary>Ищет ListID товара по FullName.</summary>
-        /// <param name="itemName">FullName товара в QB</param>
+        /// <summary>Finds the ListID of an item by its FullName.</summary>
+        /// <param name="itemName">The item's FullName in QuickBooks</param>
         public static string FindListIDByName(string itemName, QBConnectionContext context = null)
         {
             var responseString = QuickBooksService.GetQuickBooksResponseString(QuickBooksService.GetQuickBooksQueryXmlStringWithFullName("ItemQueryRq", itemName), context);

@@ -41,7 +41,7 @@ namespace MelreTor.Data.Services
         /// </summary>
         public static string? Create(Payment payment)
         {
-            // Get the customer GUID
+            // Get the customer ListID
             string customerQbdListId = payment.Customer!.CustomerQbdlistID!;
 
             // Build the QBXML request
@@ -78,9 +78,8 @@ namespace MelreTor.Data.Services
                 // element; ProcessQBDResponse has already looked for that same tag.
                 XmlNode receivePaymentAddRsNode = receivePaymentAddRsNodes[0]!;
 
-                // Parse QBDListID from the response
-                var qbdTxnID = QuickBooksService.GetNodeText(receivePaymentAddRsNode.FirstChild, "TxnID");
-                return qbdTxnID;
+                // Parse the TxnID from the response
+                return QuickBooksService.GetNodeText(receivePaymentAddRsNode.FirstChild, "TxnID");
             }
 
             return null;
@@ -123,8 +122,7 @@ namespace MelreTor.Data.Services
                 XmlNode receivePaymentQueryRsNode = receivePaymentQueryRsNodes[0]!;
 
                 // Get the EditSequence
-                string? editSequence = QuickBooksService.GetNodeText(receivePaymentQueryRsNode.FirstChild, "EditSequence");
-                return editSequence;
+                return QuickBooksService.GetNodeText(receivePaymentQueryRsNode.FirstChild, "EditSequence");
             }
 
             // Return null if no payment found or query failed
